@@ -1,0 +1,128 @@
+using MileRa.DataModel;
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+namespace MileRa.Activity
+{
+	public partial class RtnActuator : IRoutine
+	{
+		private bool ExecAuto_n(CommSession sess, dynamic p)
+		{
+			ECUVariant eCUVariant = dr.ActiveECU.GetECU();
+			RtnGetVal val = new RtnGetVal();
+			p.Timer = Convert.ToUInt32(act.time[0]) * p.conv;
+			if (!IgnoreCommonDiagSession)
+			{
+				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.DiagOnActuator);
+				if (commParam != null && !IRoutine.ExecRtn(val, sess, eCUVariant, commParam.Service, commParam.RequestParam))
+				{
+					act.Status = "Failed";
+					act.Result = val.Resp.Result;
+					Resp = val.Resp;
+					statusCallback();
+					return false;
+				}
+			}
+			if (!IgnoreCommonSKDLL)
+			{
+				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.RoutineStart);
+				if (commParam != null)
+				{
+					SeedKeyLoader seedKeyLoader = new SeedKeyLoader();
+					seedKeyLoader.LoadDll(commParam);
+					if (!seedKeyLoader.Execute(dr, out var _, out var response))
+					{
+						Resp = response;
+						return false;
+					}
+				}
+				dynamic paramType = p.GetType();
+				AllowStop = paramType != typeof(Actuator_START_TIMER_RES_Param) && !string.IsNullOrEmpty(p.Services[1]);
+				bool hasMon = paramType.ToString().Contains("MON") && !string.IsNullOrEmpty(p.Services[3]);
+				bool hasTimer = paramType.ToString().Contains("TIMER") && p.Timer > 0;
+				if (!ExecRtn(val, sess, eCUVariant, p.Services[0], p.Start))
+				{
+					act.Status = "Failed";
+					act.Result = val.Resp.Result;
+					Resp = val.Resp;
+					statusCallback();
+					return false;
+				}
+				_exitReason exitReason = _exitReason.EXP;
+				DateTime now = DateTime.Now;
+				while (true)
+				{
+					double totalMilliseconds = (DateTime.Now - now).TotalMilliseconds;
+					if (hasTimer && totalMilliseconds >= p.Timer)
+					{
+						exitReason = _exitReason.TIMER;
+						break;
+					}
+					if (hasMon)
+					{
+						if (!ExecRtn(val, sess, eCUVariant, p.Services[3], p.Mon))
+						{
+							act.Status = "Monitor: Failed";
+							act.Result = val.Resp.Result;
+							Resp = val.Resp;
+							statusCallback();
+							return false;
+						}
+						Debug.Print(val.Resp.Result);
+						if (val.Resp.Result != p.MonVal)
+						{
+							exitReason = _exitReason.MON;
+							break;
+						}
+					}
+					string status = ((hasTimer && !hasMon) ? ("Remaining: " + ((p.Timer - totalMilliseconds) / 1000).ToString("0.0") + " s") : (hasMon ? ("Running: " + (totalMilliseconds / 1000.0).ToString("0.0") + " s") : "Started"));
+					act.Status = status;
+					statusCallback();
+					if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && (AllowStop || (!hasTimer && !hasMon)))
+					{
+						exitReason = _exitReason.STOP;
+						break;
+					}
+				}
+				Resp = val.Resp;
+				if (AllowStop && !ExecRtn(val, sess, eCUVariant, p.Services[1], p.Stop))
+				{
+					act.Status = "Failed";
+					act.Result = val.Resp.Result;
+					statusCallback();
+					return false;
+				}
+				if (!ExecRtn(val, sess, eCUVariant, p.Services[2], p.Res))
+				{
+					act.Status = "Get Result: Failed";
+					act.Result = val.Resp.Result;
+					statusCallback();
+					return false;
+				}
+				switch (exitReason)
+				{
+				case _exitReason.MON:
+					act.Status = "Completed";
+					break;
+				case _exitReason.STOP:
+					act.Status = ((!(hasTimer || hasMon)) ? "Completed" : "Stopped");
+					act.Result = "Aborted by User";
+					break;
+				case _exitReason.TIMER:
+					act.Status = ((!hasMon) ? "Completed" : ("Timeout[" + p.Timer + "]"));
+					break;
+				default:
+					act.Status = "Unknown";
+					break;
+				}
+			}
+			dynamic hasResVal = !string.IsNullOrEmpty(p.ResVal);
+			dynamic matched = val.Resp.Result == p.ResVal;
+			string result = (hasResVal ? (matched ? "Success" : "Unsuccess") : val.Resp.Result);
+			act.Result = result;
+			statusCallback();
+			return true;
+		}
+	}
+}

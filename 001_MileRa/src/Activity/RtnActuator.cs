@@ -1,0 +1,44 @@
+using MileRa.DataModel;
+using MileRa.galvovik;
+using System;
+using System.Threading;
+using System.Diagnostics;
+
+namespace MileRa.Activity
+{
+    public partial class RtnActuator : IRoutine
+    {
+        Diagroot dr;
+        Actuator act;
+        Actuator act2;
+        private readonly Action statusCallback;
+        public bool AllowStop;
+        public bool IgnoreCommonDiagSession = false;
+        public bool IgnoreCommonSKDLL = false;
+
+        AutoResetEvent userFlag = new AutoResetEvent(false);
+
+        public RtnActuator(Diagroot dr, Actuator act, Action statusCallback)
+        {
+            this.statusCallback = statusCallback;
+            this.dr = dr;
+            this.act = act;
+        }
+
+        public RtnActuator(Diagroot dr, Actuator act,Actuator act2, Action statusCallback)
+        {
+            this.statusCallback = statusCallback;
+            this.dr = dr;
+            this.act = act;
+            this.act2 = act2;
+        }
+
+        string setVal;
+        bool stopped;
+        public override void SetValue(string v)
+        {
+            setVal = v;
+            userFlag.Set();
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using System.ComponentModel.Design;
+
+
+namespace Dalverel.AutoUpdate
+{
+}

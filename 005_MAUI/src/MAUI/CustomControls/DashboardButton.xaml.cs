@@ -1,0 +1,10 @@
+using Microsoft.Maui.Controls;
+
+namespace MAUI.CustomControls;
+public partial class DashboardButton : ContentView
+{
+	public DashboardButton()
+	{
+		InitializeComponent();
+	}
+}
