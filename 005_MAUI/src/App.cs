@@ -53,7 +53,7 @@ public static class APP
         // Start a background thread for the auto-update check
         new System.Threading.Thread(() =>
         {
-            if (upd.CheckUpdate(e => { }) == Result.UpdateAvailable)
+            if (upd.CheckUpdate(e => { }) == Result.NewVersion)
             {
                 if (w.GetUpdateConfirmation())
                 {

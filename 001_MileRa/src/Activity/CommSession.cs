@@ -5,7 +5,6 @@ using DorvoRia;
 using MileRa.DataModel;
 using galvovik;
 
-using IDB;
 namespace MileRa.Activity
 {
     /// <summary>
@@ -77,9 +76,9 @@ namespace MileRa.Activity
             {
                 switch (r.ErrType)
                 {
-                    case ECUResponse.ErrorType.NoError: return r;
-                    case ECUResponse.ErrorType.NegResp: return r;
-                    case ECUResponse.ErrorType.Unsupported: return r;
+                    case ECUResponse.ErrorType.NoErr: return r;
+                    case ECUResponse.ErrorType.NegativeResponse: return r;
+                    case ECUResponse.ErrorType.InvalidResponse: return r;
                 }
             }
             // Retry After 30ms
@@ -90,10 +89,10 @@ namespace MileRa.Activity
 
             switch (r.ErrType)
             {
-                case ECUResponse.ErrorType.NoError: return r;
-                case ECUResponse.ErrorType.NegResp: return r;
-                case ECUResponse.ErrorType.Fault_78:
-                case ECUResponse.ErrorType.Unsupported: return r;
+                case ECUResponse.ErrorType.NoErr: return r;
+                case ECUResponse.ErrorType.NegativeResponse: return r;
+                case ECUResponse.ErrorType.ResponsePending:
+                case ECUResponse.ErrorType.InvalidResponse: return r;
             }
             // Retry After 50ms
             Thread.Sleep(50);
@@ -122,7 +121,7 @@ namespace MileRa.Activity
         {
             if (HandShakeRoutine == null)
             {
-                cCommParam c = ECU.GetECU().GetCommParam(eCommParamType.TesterPresent);
+                cCommParam c = ECU.GetECU().GetCommParam(eCommParamType.HandShake);
                 HandShakeRoutine = RoutineFactory.Get(ECU, c);
             }
             return HandShakeRoutine;
@@ -131,7 +130,7 @@ namespace MileRa.Activity
         public Service GetHistService(int idx, string param)
         {
             ECUVariant v = ECU.GetECU();
-            cCommParam c = v.GetCommParam(eCommParamType.HistDTC);
+            cCommParam c = v.GetCommParam(eCommParamType.DTCHistory);
             if (c == null) throw new InvalidDataEntryException("Comparam not set for History DTC");
             string[] ss = c.Service.Split(',');
             if (idx >= ss.Length) return null;
@@ -142,7 +141,7 @@ namespace MileRa.Activity
         {
             if (StartCommRoutine == null)
             {
-                cCommParam c = ECU.GetECU().GetCommParam(eCommParamType.StartC);
+                cCommParam c = ECU.GetECU().GetCommParam(eCommParamType.StartComm);
                 StartCommRoutine = RoutineFactory.Get(ECU, c);
             }
             return StartCommRoutine;

@@ -6,7 +6,6 @@ using DorvoRia;
 using MileRa.DataModel;
 using galvovik;
 
-using IDB;
 namespace MileRa.Activity
 {
     public class RoutineParam
@@ -48,6 +47,8 @@ namespace MileRa.Activity
         }
 
         public virtual bool Stop() { return false; }
+
+        public virtual void SetValue(string v) { }
 
         public virtual void Dispose()
         {

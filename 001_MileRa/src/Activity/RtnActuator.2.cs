@@ -14,7 +14,7 @@ namespace MileRa.Activity
 			p.Timer = Convert.ToUInt32(act.time[0]) * p.conv;
 			if (!IgnoreCommonDiagSession)
 			{
-				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.DiagOnActuator);
+				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.ActuatorDiagSession);
 				if (commParam != null && !IRoutine.ExecRtn(val, sess, eCUVariant, commParam.Service, commParam.RequestParam))
 				{
 					act.Status = "Failed";
@@ -26,7 +26,7 @@ namespace MileRa.Activity
 			}
 			if (!IgnoreCommonSKDLL)
 			{
-				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.RoutineStart);
+				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.ActuatorSKDll);
 				if (commParam != null)
 				{
 					SeedKeyLoader seedKeyLoader = new SeedKeyLoader();

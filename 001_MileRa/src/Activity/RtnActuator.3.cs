@@ -26,7 +26,7 @@ namespace MileRa.Activity
 			_exitReason exitReason = _exitReason.EXP;
 			if(!IgnoreCommonDiagSession)
 			{
-				cCommParam cParm = ecu.GetCommParam(eCommParamType.CommonDiagSession); //Common Diag Session
+				cCommParam cParm = ecu.GetCommParam(eCommParamType.ActuatorDiagSession); //Common Diag Session
 				if(cParm != null)
 				{
 					if(IRoutine.ExecRtn(check, sess, ecu, cParm.Service, cParm.RequestParam) == false)
@@ -41,7 +41,7 @@ namespace MileRa.Activity
 			}
 			if(!IgnoreCommonSKDLL)
 			{
-				cCommParam cParm = ecu.GetCommParam(eCommParamType.CommonSKDLL); //Common SK DLL
+				cCommParam cParm = ecu.GetCommParam(eCommParamType.ActuatorSKDll); //Common SK DLL
 				if(cParm != null)
 				{
 					//ver 1.0.1.28

@@ -19,7 +19,7 @@ namespace MileRa.Activity
             if (!IgnoreCommonDiagSession)
             {
                 cCommParam cp;
-                cp = ecu.GetCommParam(eCommParamType.DiagSess);
+                cp = ecu.GetCommParam(eCommParamType.DiagSession);
                 if (cp != null)
                 {
                     if (!IRoutine.ExecRtn(r, sess, ecu, cp.Service,
@@ -36,7 +36,7 @@ namespace MileRa.Activity
 
             if (!IgnoreCommonSKDLL)
             {
-                cCommParam cp6 = ecu.GetCommParam(eCommParamType.SecAccessDLL);
+                cCommParam cp6 = ecu.GetCommParam(eCommParamType.SKDll1);
                 if (cp6 != null)
                 {
                     SeedKeyLoader loader = new SeedKeyLoader();

@@ -2,11 +2,8 @@ using System;
 using System.Threading;
 using MileRa.DataModel;
 using DorvoRia;
-using static galvovik.ZEDC;
-using static MileRa.DataModel.DiagnosisBasic;
 using galvovik;
 
-using static MileRa.Activity.Activity;
 
 namespace MileRa.Activity
 {
@@ -47,7 +44,7 @@ namespace MileRa.Activity
 
             if (!IgnoreCommonSKDLL)
             {
-                var cp = ecu.GetCommParam(eCommParamType.SeedKeyDLL);
+                var cp = ecu.GetCommParam(eCommParamType.SKDll1);
                 if (cp != null)
                 {
                     SeedKeyLoader skdl = new SeedKeyLoader();

@@ -1,5 +1,4 @@
 using MileRa.DataModel;
-using MileRa.galvovik;
 using System;
 using System.Threading;
 using System.Diagnostics;
@@ -8,6 +7,8 @@ namespace MileRa.Activity
 {
     public partial class RtnActuator : IRoutine
     {
+        enum _exitReason { EXP, TIMER, MON, STOP }
+
         Diagroot dr;
         Actuator act;
         Actuator act2;

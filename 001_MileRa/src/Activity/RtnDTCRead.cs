@@ -5,7 +5,6 @@ using DorvoRia;
 using MileRa.DataModel;
 using galvovik;
 
-using IDB;
 namespace MileRa.Activity
 {
 	public class RtnDTCReadEnv : IRoutine
@@ -81,7 +80,7 @@ namespace MileRa.Activity
 		internal Tuple<string, string, string>[] Result;
 		private cDTCConfig cfg;
 
-		public RtnDTCRead(bool isHistory)
+		public RtnDTCRead(bool isHistory = false)
 		{
 			this.isHistory = isHistory;
 		}

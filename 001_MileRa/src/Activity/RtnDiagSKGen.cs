@@ -2,7 +2,6 @@ using DorvoRia;
 using MileRa.DataModel;
 using galvovik;
 
-using IDB;
 namespace MileRa.Activity
 {
   public class RtnDiagSKGen : IRoutine
@@ -30,7 +29,7 @@ namespace MileRa.Activity
         }
       }
 
-      cCommParam dll = ecu.GetCommParam(eCommParamType.KeyGenDll);
+      cCommParam dll = ecu.GetCommParam(eCommParamType.SKDll1);
       if (dll != null)
       {
         SeedKeyLoader skl = new SeedKeyLoader();

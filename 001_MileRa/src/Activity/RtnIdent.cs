@@ -2,7 +2,6 @@ using DorvoRia;
 using MileRa.DataModel;
 using galvovik;
 
-using IDB;
 namespace MileRa.Activity
 {
     public class RtnIdent : IRoutine

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MileRa.Activity;
 using MileRa.DataModel;
 using DorvoRia;
+using galvovik;
 using Tuple = System.Tuple;
 
 namespace MileRa.UIFlow

@@ -19,7 +19,7 @@ namespace MileRa.UIFlow
         {
             if (IsLocked) return false;
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.Adjustments, actL1, l2);
+            var L = e.GetDataList(EGroupType.Adjustment, actL1, l2);
 
             List<Tuple<string, string, string, string>> lst = new List<Tuple<string, string, string, string>>();
             List<DynVal> lv = new List<DynVal>();
@@ -133,7 +133,7 @@ namespace MileRa.UIFlow
         {
             if (IsLocked) return false;
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.Actuators, actL1, l2);
+            var L = e.GetDataList(EGroupType.Actuator, actL1, l2);
             List<Tuple<string, string, string, string>> lst = new List<Tuple<string, string, string, string>>();
             actList.Clear();
             foreach (var l in L)
@@ -230,7 +230,7 @@ namespace MileRa.UIFlow
         {
             Stop();
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.DynamicValues, actL1, l2);
+            var L = e.GetDataList(EGroupType.DynVal, actL1, l2);
             List<Tuple<string, string>> lst = new List<Tuple<string, string>>();
             dynList.Clear();
             foreach (var l in L)

@@ -9,15 +9,11 @@
  * they are set.
  */
 using DorvoRia;
-using MileRa.Diagroot;
 using System.Collections.Generic;
-using Dalverel.SerialCom;
 using System;
 using System.Windows;
-using MileRa.galvovik;
 using Microsoft.Win32;
 using Dalverel.AutoUpdate;
-using Dalverel.UI;
 using MileRa.DataModel.DtcModel;
 using Newtonsoft.Json;
 

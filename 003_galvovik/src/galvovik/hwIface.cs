@@ -751,10 +751,10 @@ namespace galvovik
             new Thread(new ThreadStart(() =>
             {
                 Thread.Sleep(1000);
-                App2HW = true;
                 // A Baudrate starting with "KL" puts the simulator in K-Line mode; any other value
                 // turns K-Line mode off.
                 _sim.KLine = cfg.Baudrate.StartsWith("KL");
+                App2HW = true;
                 CfgDone = true;
                 // CfgDone is written before the event is set, so a thread woken by CfgDoneEvent
                 // already sees it as true.

@@ -3,7 +3,6 @@
  * behavior for filling panels and each step's choice list.
  */
 using MileRa;
-using MileRa.UICore;
 using MileRa.UIFlow;
 using Microsoft.Maui.Controls;
 
@@ -20,4 +19,11 @@ namespace MAUI
         OEM, Model, Image, Ecu, EcuImage, Done
     }
     public delegate string[] GetListEventHandler(ListType t, string v);
+}
+namespace MAUI
+{
+    public static class ItemWave
+    {
+        public enum State { stDone = 2, stTout = 3 }
+    }
 }

@@ -8,7 +8,6 @@
  * The shared _isLoading flag is changed only while _loadingSemaphore is held.
  */
 using MileRa.DataModel;
-using MileRa.Logic;
 using MileRa.UIFlow;
 using Microsoft.Maui.Controls;
 using MauiPopup;
@@ -76,6 +75,11 @@ namespace MAUI
         public override void UpdateResVal(string mne, string v)
         {
             viewEvacFill.UpdateResVal(mne, v);
+        }
+
+        public override void UpdateTime(List<Tuple<string, string, string>> p)
+        {
+            viewEvacFill.UpdateTime(p);
         }
 
         public override void InitPreCond(List<Tuple<string, string, string, string, string>> p)
@@ -211,6 +215,14 @@ namespace MAUI
             viewRepairBleed.UpdateResVal(mne, v);
         }
 
+        public override void UpdateDynVal(string mne, string v)
+        {
+        }
+
+        public override void UpdateTime(List<Tuple<string, string, string>> p)
+        {
+        }
+
         /// <summary>
         /// Same mapping as EvacFill: the status text is always set first, then stDone gives (true,
         /// false), stTout gives (false, true) and anything else gives (false, false).
@@ -317,6 +329,25 @@ namespace MAUI
         public override void UpdateResVal(string mne, string v)
         {
             viewEol.UpdateResVal(mne, v);
+        }
+
+        public override void UpdateDynVal(string mne, string v)
+        {
+            viewEol.UpdateDynVal(mne, v);
+        }
+
+        public override void UpdateTime(List<Tuple<string, string, string>> p)
+        {
+            viewEol.UpdateTime(p);
+        }
+
+        public override void InitDynResult(List<Tuple<string, string, string>> p)
+        {
+            viewEol.InitResList(p);
+        }
+
+        public override void InitUI(string content, string imagePath, List<Tuple<string, string, string, string, string>> preCond, List<Tuple<string, string, string>> dynVals, List<Tuple<string, string, string>> resList)
+        {
         }
 
         protected override void UpdateState(int st)

@@ -165,7 +165,7 @@ namespace MAUI
     class UIDTC : IViewDTC
     {
         private ViewDtcs viewDTC;
-        public UIDTC(ViewDtcs viewDTC, bool isHistory)
+        public UIDTC(ViewDtcs viewDTC, bool isHistory = false)
         {
             this.viewDTC = viewDTC;
             viewDTC.UIEvent += ViewDTC_UIEvent;
@@ -213,7 +213,7 @@ namespace MAUI
 
         public override void Init(Diagroot dr, object param)
         {
-            base.Init(dr, EGroupType.Actuator_list);
+            base.Init(dr, EGroupType.Actuator);
         }
         public override void SetDataFields(List<Tuple<string, string, string, string>> name_stat_res,
                                            Action<int> OnStart,

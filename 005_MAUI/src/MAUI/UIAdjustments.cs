@@ -1,4 +1,5 @@
 using MileRa.UIFlow;
+using View = MileRa.UIFlow.View;
 using MileRa.DataModel;
 using StubToCleanUP;
 
@@ -19,7 +20,7 @@ internal class UIAdjustments : IViewAdjustments
     public override View Content => new() { ViewType = ViewType.Service, Widget = viewAdjustments };
     public override void Init(Diagroot dr, object param)
     {
-        base.Init(dr, EGroupType.Adjust);
+        base.Init(dr, EGroupType.Adjustment);
     }
     public override void SetDataFields(List<Tuple<string, string, string, string>> name_val_unit_uiparam, Action<int, string> OnValueChange)
     {

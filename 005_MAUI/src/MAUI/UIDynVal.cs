@@ -1,4 +1,5 @@
 using MileRa.UIFlow;
+using View = MileRa.UIFlow.View;
 
 using MAUI.Views;
 
@@ -17,7 +18,7 @@ internal class UIDynVal : IViewDynVal
 
     public override void Init(MileRa.DataModel.Diagroot dr, object param)
     {
-        base.Init(dr, MileRa.DataModel.EGroupType.Dyn);
+        base.Init(dr, MileRa.DataModel.EGroupType.DynVal);
     }
 
     public override void SetDataFields(List<Tuple<string, string>> name_unit)

@@ -1,4 +1,5 @@
 using MileRa.UIFlow;
+using View = MileRa.UIFlow.View;
 
 using StubToCleanUP;
 

@@ -5,7 +5,6 @@
  * failure is written by the static LicLog and leaves the values not yet assigned at their
  * defaults.
  */
-using Dalverel.UI;
 using System;
 using System.IO;
 using System.Net;

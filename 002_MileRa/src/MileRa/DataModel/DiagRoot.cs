@@ -11,8 +11,6 @@ using System.IO;
 using System.Linq;
 using galvovik;
 using DorvoRia;
-using Dalverel.DynScript;
-using ScriptPuller;
 
 namespace MileRa.DataModel
 {
@@ -24,6 +22,7 @@ namespace MileRa.DataModel
         /// </summary>
         public static Diagroot DR;
         public static dynamic Lic;
+        public static ECU ActiveECU => DR?.ActiveECU;
         /// <summary>
         /// Changes AppData's root first, so the flash list and image paths used later also resolve
         /// under this root.
@@ -103,9 +102,9 @@ namespace MileRa.DataModel
         }
 
         /// <summary>
-        /// Reloads the flash list, then collects each distinct model name of the matching OEM. A
-        /// model is tagged ",f" when some flash entry's Ecu equals the model name, so a flashable
-        /// "ModelX" is returned as "ModelX,f". Returns null when no OEM has this display text.
+        /// Reloads the flash list, then collects each distinct model name of the matching OEM, as
+        /// GetModel, GetImage, GetEcuList and SelectVehicle match it. Returns null when no OEM has
+        /// this display text.
         /// </summary>
         public string[] GetUniqueVehList(string oem)
         {
@@ -119,7 +118,7 @@ namespace MileRa.DataModel
                 HashSet<string> hs = new HashSet<string>();
                 foreach (var v in o.VehicleList)
                 {
-                    hs.Add(v.ModelName + (IsFlashingEnabled(v.ModelName)?",f":""));
+                    hs.Add(v.ModelName);
                 }
 
                 return hs.ToArray();

@@ -79,7 +79,7 @@ namespace MileRa.DataModel
         /// Builds a fresh Service, separate from ECUVariant.ServiceCache, and applies requestParam;
         /// an unknown service name throws.
         /// </summary>
-        public static Service Get(ECUVariant ecu, string service, string requestParam)
+        public static Service Get(ECUVariant ecu, string service, string requestParam = "")
         {
             foreach (cService c in ecu.ServiceList)
                 if (c.ServiceName == service)

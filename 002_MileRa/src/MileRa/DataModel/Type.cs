@@ -43,5 +43,6 @@ namespace MileRa.DataModel
         ActuatorSKDll,
         SKDll1,
         DTCHistory,
+        ReqSeed,
     }
 }

@@ -1,5 +1,4 @@
 using MileRa.DataModel;
-using MileRa.galvovik;
 
 using MauiPopup.Views;
 

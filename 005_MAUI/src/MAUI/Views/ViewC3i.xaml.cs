@@ -1,6 +1,5 @@
 using MileRa.DataModel;
 using MileRa.UIFlow;
-using MAUI.DataModel;
 using System;
 using C = System.Console;
 

@@ -126,6 +126,11 @@ public partial class ViewGenRtn : ContentView
     {
        
     }
+
+    internal void UpdateResVal(string mne, string v)
+    {
+        resCond.Update(mne, v);
+    }
     /// <summary>
     /// Tracks the highlighted menu Border by instance, since MethodDetail carries no colour to
     /// bind.
