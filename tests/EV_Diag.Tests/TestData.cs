@@ -1,9 +1,9 @@
 namespace EV_Diag.Tests;
 
 /// <summary>
-/// The shipped database for tests: a temporary copy at EV-Diag/AppData under a folder that
-/// XDG_DATA_HOME names. Call Init before anything touches MileRa.DataModel.AppData, whose static
-/// constructor reads the data root once.
+/// The shipped database for tests: a fresh copy at EV-Diag/AppData under the test output's
+/// xdg-data folder, which XDG_DATA_HOME then names. Call Init before anything touches
+/// MileRa.DataModel.AppData, whose static constructor reads the data root once.
 /// </summary>
 public static class TestData
 {
@@ -11,8 +11,7 @@ public static class TestData
     static string root;
 
     /// <summary>
-    /// Copies the database once (removed when the process ends) and returns the copy's AppData
-    /// folder, ending with '/'.
+    /// Copies the database once and returns the copy's AppData folder, ending with '/'.
     /// </summary>
     public static string Init()
     {
@@ -23,7 +22,9 @@ public static class TestData
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "AppData", "DiagRoot.json")))
                 dir = dir.Parent ?? throw new DirectoryNotFoundException("AppData/DiagRoot.json");
-            string home = Path.Combine(Path.GetTempPath(), "evdiag-" + Guid.NewGuid().ToString("N"));
+            string home = Path.Combine(AppContext.BaseDirectory, "xdg-data");
+            if (Directory.Exists(home))
+                Directory.Delete(home, true);
             string src = Path.Combine(dir.FullName, "AppData");
             foreach (var f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
             {
@@ -32,10 +33,6 @@ public static class TestData
                 File.Copy(f, to);
             }
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
-            {
-                try { Directory.Delete(home, true); } catch (IOException) { }
-            };
             root = Path.Combine(home, "EV-Diag", "AppData") + "/";
             return root;
         }
