@@ -430,7 +430,7 @@ namespace MAUI
 
         public override void ShowEx(Exception ex)
         {
-
+            frm.DisplayAlert("Error", ex.Message, "OK");
         }
         /// <summary>
         /// Assumes DefaultMainList is still a MainMenuControl: the as-cast is not null-checked, so

@@ -39,14 +39,14 @@ namespace MileRa.DataModel
         
 
         /// <summary>
-        /// Returns the text of HW.cfg when the file exists and "Demo" when it does not. Other IO
+        /// Returns the trimmed text of HW.cfg when the file exists and "Demo" when it does not. Other IO
         /// errors still propagate.
         /// </summary>
         public static string GetHWName()
         {
             try
             {
-                return File.ReadAllText(root + "HW.cfg");
+                return File.ReadAllText(root + "HW.cfg").Trim();
             }
             catch (FileNotFoundException)
             {
@@ -66,6 +66,13 @@ namespace MileRa.DataModel
         {
             root = r;
             return root + "DiagRoot.json";
+        }
+        /// <summary>
+        /// settings.cfg, the store SettingsManager.Default reads and writes off Windows.
+        /// </summary>
+        public static string GetSettingsFile()
+        {
+            return root + "settings.cfg";
         }
         public static string GetDllRoot()
         {
