@@ -8,6 +8,7 @@ namespace EV_Diag.Tests;
 /// <summary>
 /// The Demo ECU through the Demo hardware, a CommSession and each ECU's own frame formatter.
 /// </summary>
+[Collection("Session")]
 public class DemoSimTests : IClassFixture<DemoSimTests.Sessions>
 {
     /// <summary>
