@@ -36,6 +36,33 @@ public static class APP
     static int logState = 0;
     static String logFile = "";
 
+    static readonly object updGate = new object();
+    static AndrUpdater updater;
+
+    /// <summary>
+    /// The updater the start made in CheckUpdates, or one made at the first use when the start
+    /// made none.
+    /// </summary>
+    public static AndrUpdater Updater
+    {
+        get
+        {
+            lock (updGate)
+                return updater ??= new AndrUpdater(new BlCfg());
+        }
+    }
+
+    /// <summary>
+    /// The licence the updater holds (its LocalLic; its Name and Company name the user in Record
+    /// and Report). A server that refuses gives an expired licence with no name.
+    /// </summary>
+    public static Lic Lic => Updater.LocalLic ?? new Lic();
+
+    /// <summary>
+    /// The app's start: one instance only (a second one asks the first to come forward and ends),
+    /// the update check against the update server, and the bring-to-front watch. w answers
+    /// GetUpdateConfirmation() (asks the user) and BTF() (brings the window forward).
+    /// </summary>
     public static void CheckUpdates(dynamic w)
     {
         SIMutex.CreateNewMutex("SyriNo");
@@ -46,7 +73,7 @@ public static class APP
             return;
         }
 
-        var upd = new Dalverel.AutoUpdate.AndrUpdater(new Dalverel.AutoUpdate.BlCfg());
+        var upd = Updater;
         var ver = upd.LocalVersion?.Split('.');
         if (ver?.Length == 4) Title += "." + ver[3];
 
@@ -77,7 +104,7 @@ public static class APP
                     x.BTF();
                 }
             }
-        }) { Name = "BTFMonitor" }.Start();
+        }) { Name = "BTFMonitor", IsBackground = true }.Start();
     }
 
     internal static void ShowErr(string v)

@@ -1,3 +1,14 @@
+/*
+ * The program's settings. On Windows SettingsManager.Default is the registry key
+ * HKCU\Software\IVAECUDiag\Settings; elsewhere the registry throws PlatformNotSupportedException,
+ * so Default is a FileSettings over settings.cfg in the data folder (MileRa.DataModel.AppData),
+ * shipped in AppData/. A key missing from the store gives the caller's default.
+ *
+ * FileSettings is a key=value text file (';' starts a comment line). Like the registry it is read
+ * and written: SaveSetting rewrites the file, keeping its other lines, and a read picks up a change
+ * another process made to the file (the second instance's "BringToFront"). Without a data folder
+ * it holds the saved values in memory only.
+ */
 using Microsoft.Win32;
 using System;
 using System.Collections;
@@ -7,24 +18,54 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-static class SettingsManager
+public static class SettingsManager
 {
     public static SettingsManager.RegSettings Default;
     static SettingsManager()
     {
-        Default = new RegSettings(@"HKEY_CURRENT_USER\Software\IVAECUDiag\Settings");
+        if (OperatingSystem.IsWindows())
+            Default = new RegSettings(@"HKEY_CURRENT_USER\Software\IVAECUDiag\Settings");
+        else
+            Default = new FileSettings(SettingsFile());
     }
+
+    /// <summary>
+    /// settings.cfg in the data folder; null when the data folder is missing.
+    /// </summary>
+    static string SettingsFile()
+    {
+        try
+        {
+            return MileRa.DataModel.AppData.GetSettingsFile();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
     public class FileSettings : RegSettings
     { 
         string _file;
+        readonly object _lock = new object();
+        DateTime _stamp;
         public FileSettings(string file)
         {
             _file = file;
             Load(_file);
         }
 
+        /// <summary>
+        /// The file read and written; null for a store kept in memory only.
+        /// </summary>
+        public string FileName => _file;
+
         private void Load(string file)
         {
+            _store.Clear();
+            if (file == null || !System.IO.File.Exists(file))
+                return;
+            _stamp = System.IO.File.GetLastWriteTimeUtc(file);
             string[] lines = System.IO.File.ReadAllLines(file);
             foreach(var sLine in lines)
             {
@@ -43,17 +84,80 @@ static class SettingsManager
             }
         }
 
+        /// <summary>
+        /// Reads the file again when it changed since it was last read or written here.
+        /// </summary>
+        private void Refresh()
+        {
+            if (_file != null && System.IO.File.Exists(_file) && System.IO.File.GetLastWriteTimeUtc(_file) != _stamp)
+                Load(_file);
+        }
+
         Dictionary<string, string> _store = new Dictionary<string, string>();
         public override string GetSetting(string setting, string defvalue)
         {
-            if (_store.ContainsKey(setting))
-                return _store[setting];
-            return defvalue;
+            lock (_lock)
+            {
+                try
+                {
+                    Refresh();
+                }
+                catch (System.IO.IOException)
+                {
+                }
+                if (_store.ContainsKey(setting))
+                    return _store[setting];
+                return defvalue;
+            }
         }
 
+        /// <summary>
+        /// Stores the value and rewrites the file: the key's line is replaced, or added at the end.
+        /// A value or key holding a line break, or '=' in the key, is refused (false).
+        /// </summary>
         public override bool SaveSetting(string setting, object value)
         {
-            return false;
+            string v = value?.ToString() ?? "";
+            if (string.IsNullOrWhiteSpace(setting) || setting.IndexOfAny(new[] { '=', '\r', '\n' }) >= 0 || setting.Trim().StartsWith(";")
+                || v.IndexOfAny(new[] { '\r', '\n' }) >= 0)
+                return false;
+            setting = setting.Trim();
+            v = v.Trim();
+            lock (_lock)
+            {
+                try
+                {
+                    Refresh();
+                    _store[setting] = v;
+                    if (_file == null)
+                        return true;
+                    var lines = new List<string>(System.IO.File.Exists(_file) ? System.IO.File.ReadAllLines(_file) : new string[0]);
+                    bool found = false;
+                    for (int i = 0; i < lines.Count; i++)
+                    {
+                        if (lines[i].StartsWith(";"))
+                            continue;
+                        string[] parts = lines[i].Split(new string[] { "=" }, 2, StringSplitOptions.None);
+                        if (parts.Length == 2 && parts[0].Trim() == setting)
+                        {
+                            lines[i] = found ? null : setting + "=" + v;
+                            found = true;
+                        }
+                    }
+                    lines.RemoveAll(l => l == null);
+                    if (!found)
+                        lines.Add(setting + "=" + v);
+                    string tmp = _file + ".tmp";
+                    System.IO.File.WriteAllLines(tmp, lines);
+                    System.IO.File.Move(tmp, _file, true);
+                    _stamp = System.IO.File.GetLastWriteTimeUtc(_file);
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
         }
     }
     public class RegSettings

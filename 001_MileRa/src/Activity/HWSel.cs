@@ -45,7 +45,7 @@ namespace MileRa.Activity
                     else { filename = ap + filename; }
                 }
                 {
-                    Assembly assembly = Assembly.LoadFile(filename);
+                    Assembly assembly = Assembly.LoadFile(Path.GetFullPath(filename));
                     if (assembly == null) return null;
                     dynamic hwObj = assembly.CreateInstance("Factory");
                     if (hwObj == null) return null;

@@ -12,35 +12,14 @@ namespace MileRa.Activity
 			ECUVariant eCUVariant = dr.ActiveECU.GetECU();
 			RtnGetVal val = new RtnGetVal();
 			p.Timer = Convert.ToUInt32(act.time[0]) * p.conv;
-			if (!IgnoreCommonDiagSession)
+			if (!Prepare(sess, eCUVariant, eCommParamType.ActuatorDiagSession, eCommParamType.ActuatorSKDll))
+				return false;
 			{
-				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.ActuatorDiagSession);
-				if (commParam != null && !IRoutine.ExecRtn(val, sess, eCUVariant, commParam.Service, commParam.RequestParam))
-				{
-					act.Status = "Failed";
-					act.Result = val.Resp.Result;
-					Resp = val.Resp;
-					statusCallback();
-					return false;
-				}
-			}
-			if (!IgnoreCommonSKDLL)
-			{
-				DorvoRia.cCommParam commParam = eCUVariant.GetCommParam(eCommParamType.ActuatorSKDll);
-				if (commParam != null)
-				{
-					SeedKeyLoader seedKeyLoader = new SeedKeyLoader();
-					seedKeyLoader.LoadDll(commParam);
-					if (!seedKeyLoader.Execute(dr, out var _, out var response))
-					{
-						Resp = response;
-						return false;
-					}
-				}
 				dynamic paramType = p.GetType();
 				AllowStop = paramType != typeof(Actuator_START_TIMER_RES_Param) && !string.IsNullOrEmpty(p.Services[1]);
 				bool hasMon = paramType.ToString().Contains("MON") && !string.IsNullOrEmpty(p.Services[3]);
 				bool hasTimer = paramType.ToString().Contains("TIMER") && p.Timer > 0;
+				mayStop = AllowStop || (!hasTimer && !hasMon);
 				if (!ExecRtn(val, sess, eCUVariant, p.Services[0], p.Start))
 				{
 					act.Status = "Failed";
@@ -79,7 +58,7 @@ namespace MileRa.Activity
 					string status = ((hasTimer && !hasMon) ? ("Remaining: " + ((p.Timer - totalMilliseconds) / 1000).ToString("0.0") + " s") : (hasMon ? ("Running: " + (totalMilliseconds / 1000.0).ToString("0.0") + " s") : "Started"));
 					act.Status = status;
 					statusCallback();
-					if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && (AllowStop || (!hasTimer && !hasMon)))
+					if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && stopped && (AllowStop || (!hasTimer && !hasMon)))
 					{
 						exitReason = _exitReason.STOP;
 						break;

@@ -24,43 +24,14 @@ namespace MileRa.Activity
 			RtnGetVal check = new RtnGetVal();
 			bool monitorable, timerable;
 			_exitReason exitReason = _exitReason.EXP;
-			if(!IgnoreCommonDiagSession)
-			{
-				cCommParam cParm = ecu.GetCommParam(eCommParamType.ActuatorDiagSession); //Common Diag Session
-				if(cParm != null)
-				{
-					if(IRoutine.ExecRtn(check, sess, ecu, cParm.Service, cParm.RequestParam) == false)
-					{
-						act.Status = "Failed";
-						act.Result = check.Resp.Result;
-						Resp = check.Resp;
-						statusCallback();
-						return false;
-					}
-				}
-			}
-			if(!IgnoreCommonSKDLL)
-			{
-				cCommParam cParm = ecu.GetCommParam(eCommParamType.ActuatorSKDll); //Common SK DLL
-				if(cParm != null)
-				{
-					//ver 1.0.1.28
-					SeedKeyLoader skld = new SeedKeyLoader();
-					skld.LoadDll(cParm);
-					string cmd;
-					galvovik.ECUResponse resp;
-					if (skld.Execute(dr, out cmd, out resp) == false)
-					{
-						Resp = resp;
-						return false;
-					}
-				}
-			}
+			if (!Prepare(sess, ecu, eCommParamType.ActuatorDiagSession, eCommParamType.ActuatorSKDll))
+				return false;
 			dynamic paramType = p.GetType();
 
 			AllowStop = paramType != typeof(Actuator_START_TIMER_RES_Param) && !string.IsNullOrEmpty(p.Services[1]);
 			monitorable = paramType.ToString().Contains("MON") && !string.IsNullOrEmpty(p.Services[3]);
 			timerable = paramType.ToString().Contains("TIMER") && p.Timer > 0;
+			mayStop = AllowStop || (!timerable && !monitorable);
 
 			if (!ExecRtn(check, sess, ecu, p.Services[0], p.Start)) 
 			{ //start now
@@ -123,7 +94,7 @@ namespace MileRa.Activity
 					act.Status = s;
 					statusCallback();
 
-					if (userFlag.WaitOne(new TimeSpan(0,0,0,0, 100)))
+					if (userFlag.WaitOne(new TimeSpan(0,0,0,0, 100)) && stopped)
 					{  //used stopped by user
 						if ( (AllowStop || (!timerable && !monitorable)) ) {
 							exitReason = _exitReason.STOP;

@@ -16,43 +16,15 @@ namespace MileRa.Activity
             act.time[0] = (Convert.ToUInt32(act.time[0]) * p.conv).ToString();
             p.Timer = Convert.ToUInt32(act.time[0]) * 10;
 
-            if (!IgnoreCommonDiagSession)
-            {
-                cCommParam cp;
-                cp = ecu.GetCommParam(eCommParamType.DiagSession);
-                if (cp != null)
-                {
-                    if (!IRoutine.ExecRtn(r, sess, ecu, cp.Service,
-                        cp.RequestParam))
-                    {
-                        act.Status = "Failed";
-                        act.Result = r.Resp.Result;
-                        Resp = r.Resp;
-                        statusCallback.Invoke();
-                        return false;
-                    }
-                }
-            }
-
-            if (!IgnoreCommonSKDLL)
-            {
-                cCommParam cp6 = ecu.GetCommParam(eCommParamType.SKDll1);
-                if (cp6 != null)
-                {
-                    SeedKeyLoader loader = new SeedKeyLoader();
-                    loader.LoadDll(cp6);
-                    if (!loader.Execute(dr, out string seed, out galvovik.ECUResponse ecuResp))
-                    {
-                        Resp = ecuResp; return false;
-                    }
-                }
-            }
+            if (!Prepare(sess, ecu, eCommParamType.DiagSession, eCommParamType.SKDll1))
+                return false;
 
             var type = p.GetType();
 
             AllowStop = type != typeof(Actuator_START_TIMER_RES_Param) && !String.IsNullOrEmpty(p.Services[1]);
             bool isMon = type.ToString().Contains("MON") && !String.IsNullOrEmpty(p.Services[3]);
             bool isTimer = type.ToString().Contains("TIMER") && p.Timer > 0;
+            mayStop = AllowStop || (!isTimer && !isMon);
 
             if (act.time.Count < 2)
             {
@@ -122,7 +94,7 @@ namespace MileRa.Activity
                 }
                 act.Status = exec_status;
                 statusCallback.Invoke();
-                if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)))
+                if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && stopped)
                 {
                     if (AllowStop || (!isTimer && !isMon))
                     {

@@ -26,41 +26,14 @@ namespace MileRa.Activity
                 return false;
             }
 
-            if (!IgnoreCommonDiagSession)
-            {
-                var cp = ecu.GetCommParam(eCommParamType.DiagSession);
-                if (cp != null)
-                {
-                    if (!ExecRtn(rg, sess, ecu, cp.Service, cp.RequestParam))
-                    {
-                        act.Status = "Failed";
-                        act.Result = rg.Resp.Result;
-                        Resp = rg.Resp;
-                        statusCallback();
-                        return false;
-                    }
-                }
-            }
-
-            if (!IgnoreCommonSKDLL)
-            {
-                var cp = ecu.GetCommParam(eCommParamType.SKDll1);
-                if (cp != null)
-                {
-                    SeedKeyLoader skdl = new SeedKeyLoader();
-                    skdl.LoadDll(cp);
-                    if(!skdl.Execute(dr, out String keyhiststr, out galvovik.ECUResponse ecur))
-                    {
-                        Resp = ecur;
-                        return false;
-                    }
-                }
-            }
+            if (!Prepare(sess, ecu, eCommParamType.DiagSession, eCommParamType.SKDll1))
+                return false;
 
             var paramType = p.GetType();
             AllowStop = paramType != typeof(Actuator_START_TIMER_RES_Param) && !String.IsNullOrEmpty(p.Services[1]);
             bool useMonitor = paramType.ToString().Contains("MON") && !String.IsNullOrEmpty(p.Services[3]);
             bool useTimer = paramType.ToString().Contains("TIMER") && p.Timer > 0;
+            mayStop = AllowStop || (!useTimer && !useMonitor);
 
             if (!ExecRtn(rg, sess, ecu, p.Services[0], p.Start + act.time[0] + act.time[1]))
             {
@@ -132,7 +105,7 @@ namespace MileRa.Activity
                 act.Status = timerRem;
                 statusCallback();
 
-                if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)))
+                if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && stopped)
                 {
                     if (AllowStop || (!useTimer && !useMonitor))
                     {

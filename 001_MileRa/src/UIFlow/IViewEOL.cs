@@ -308,7 +308,6 @@ namespace MileRa.UIFlow
                 }
 
             }
-            dynValsList = list;
             InitResList(list);
             rtn = new RtnDynVal(dynVals, false);
         }
@@ -496,7 +495,7 @@ namespace MileRa.UIFlow
                                 StatMsg = msg;
                                 st = -1;
                                 UpdateState(st);
-                                return;
+                                break;
                             }
                         }
                         st = 21;
@@ -521,7 +520,7 @@ namespace MileRa.UIFlow
                         if (i >= ParamList.Count)
                         {
                             st = 4;
-                            i = 1;
+                            i = 0;
                         }
                         else
                         {
@@ -607,7 +606,7 @@ namespace MileRa.UIFlow
                         IsLocked = false;
                         Stopped = true;
                         stopDone.Set();
-                        break;
+                        return;
                 }
             }
         }

@@ -180,7 +180,6 @@ namespace MileRa.UIFlow
                 }
 
             }
-            dynValsList = list;
             InitDynResult(list);
             rtn = new RtnDynVal(dynVals, false);
 

@@ -226,7 +226,7 @@ namespace MileRa.UIFlow {
 							StatMsg = stat_msg;
 							st = -1;
 							UpdateState(st);
-							return;
+							break;
 						}
 					}
 					st = 21;

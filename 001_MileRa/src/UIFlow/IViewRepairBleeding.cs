@@ -157,6 +157,8 @@ namespace MileRa.UIFlow
             ParseIdent(ecu, viewParam.Ident, ref ident, ref IdentList, ref rtnIdent);
             ParseDynList_Res(ecu, viewParam.Result, ref results, ref resultsList, ref rtnDynRes);
             ParseParameter(ecu, viewParam.Parameter.Split(';'));
+            ParseDynList(ecu, viewParam.DynVals, ref dynVals, ref dynValsList, ref rtnDynVal);
+            adj_eol = viewParam.Adjustment;
 
             skDllParam = string.IsNullOrWhiteSpace(viewParam.SKDll) ? null : ecu.GetCommParam(viewParam.SKDll);
 
@@ -207,7 +209,6 @@ namespace MileRa.UIFlow
                 }
             }
 
-            dynValsList = list;
             InitDynResult(list);
             rtn = new RtnDynVal(tmpSeryDynVal, false);
         }
@@ -547,7 +548,7 @@ namespace MileRa.UIFlow
                                 StatMsg = reason;
                                 st = -1;
                                 UpdateState(st);
-                                return;
+                                break;
                             }
                         }
                        

@@ -19,7 +19,7 @@ namespace MileRa.UIFlow
         {
             if (IsLocked) return false;
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.Adjustment, actL1, l2);
+            var L = e.GetDataList(groupType, actL1, l2);
 
             List<Tuple<string, string, string, string>> lst = new List<Tuple<string, string, string, string>>();
             List<DynVal> lv = new List<DynVal>();
@@ -133,7 +133,7 @@ namespace MileRa.UIFlow
         {
             if (IsLocked) return false;
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.Actuator, actL1, l2);
+            var L = e.GetDataList(groupType, actL1, l2);
             List<Tuple<string, string, string, string>> lst = new List<Tuple<string, string, string, string>>();
             actList.Clear();
             foreach (var l in L)
@@ -191,6 +191,10 @@ namespace MileRa.UIFlow
     public abstract class IViewDynVal : IUIView
     {
         protected string actL1;
+        /// <summary>
+        /// The group type this screen lists, as Init's param gives it.
+        /// </summary>
+        protected EGroupType groupType = EGroupType.DynVal;
         private List<DataModel.DynVal> dynList = new List<DataModel.DynVal>();
         private readonly Dictionary<string, int> valList = new Dictionary<string, int>();
         protected DataModel.Diagroot dr;
@@ -216,6 +220,7 @@ namespace MileRa.UIFlow
         {
             this.dr = dr;
             EGroupType gt = (EGroupType)param;
+            groupType = gt;
             string[] sl = dr.ActiveECU.GetECU().GetL1Menu(gt);
             if (sl != null)
                 SetL1Menu(sl, (string l1) => {
@@ -230,7 +235,7 @@ namespace MileRa.UIFlow
         {
             Stop();
             var e = dr.ActiveECU.GetECU();
-            var L = e.GetDataList(EGroupType.DynVal, actL1, l2);
+            var L = e.GetDataList(groupType, actL1, l2);
             List<Tuple<string, string>> lst = new List<Tuple<string, string>>();
             dynList.Clear();
             foreach (var l in L)
@@ -253,7 +258,7 @@ namespace MileRa.UIFlow
             if (thDynList != null)
             {
                 stopSignal.Set();
-                rtn.Stop();
+                rtn?.Stop();
                 thDynList.Join();
                 thDynList = null;
             }

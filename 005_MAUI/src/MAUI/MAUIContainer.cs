@@ -552,7 +552,7 @@ namespace MAUI
             get
             {
                 if (_uiAdjustment == null)
-                    _uiAdjustment = new UIAdjustments(new StubToCleanUP.ViewAdjustments(),this);
+                    _uiAdjustment = new UIAdjustments(new ViewAdjustments(),this);
                 return _uiAdjustment;
             }
         }

@@ -233,10 +233,14 @@ namespace MAUI
                     } 
                     catch (Exception e)
                     {
+                        // OnStart runs on the view's worker thread: the alert goes to the UI thread.
                         DBG.LogEx(this,e);
-                        SetDataValue(idx, "Failed", "Exception");
-                        this.parent.ShowEx(e);
+                        SetDataValue(idx, "Failed", e.Message);
                         IsLocked = false;
+                        Microsoft.Maui.Dispatching.IDispatcher d = null;
+                        try { d = viewActuators.Dispatcher; } catch (Exception) { }
+                        if (d != null && d.IsDispatchRequired) d.Dispatch(() => this.parent.ShowEx(e));
+                        else this.parent.ShowEx(e);
                     }
                 }, OnStop,OnValueChange);
         }

@@ -1,7 +1,6 @@
 using MileRa.UIFlow;
 using View = MileRa.UIFlow.View;
 using MileRa.DataModel;
-using StubToCleanUP;
 
 using MAUI.Views;
 

@@ -3,6 +3,9 @@ using View = MileRa.UIFlow.View;
 
 using MAUI.Views;
 
+// The tests drive the screen adapters and views, which are internal (the program's one such line).
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("EV_Diag.Tests")]
+
 namespace MAUI;
 internal class UIDynVal : IViewDynVal
 {

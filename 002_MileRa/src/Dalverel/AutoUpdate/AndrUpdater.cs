@@ -106,9 +106,10 @@ namespace Dalverel.AutoUpdate
         private AndrUpdater(string userParam, Func<string, int, bool> cb = null)
         {
             this.userParam = userParam;
+            // The configured update server wins: BlCfg takes it from the setting UpdateURL and
+            // bl.cfg, and falls back to the address in the code.
             Cfg = new BlCfg
             {
-                BaseURL = "http://updates.example/al/app/do",
                 LocalPath = Path.GetFullPath(Assembly.GetEntryAssembly().Location + "//..")
             };
             Load(cb);
@@ -296,7 +297,7 @@ namespace Dalverel.AutoUpdate
                     break;
                 }
             })
-            { Name = "SrvLicProc" }.Start();
+            { Name = "SrvLicProc", IsBackground = true }.Start();
         }
     }
 }

@@ -1,7 +1,9 @@
 /*
- * Loads updater settings at construction. Defaults are set first, then an optional bl.cfg beside
+ * Loads updater settings at construction. Defaults are set first (the base URL from the setting
+ * UpdateURL, whose default is the address in the code), then an optional bl.cfg beside
  * the executing assembly may override the warning period, base URL and credentials, and may blank
- * the licence log path. The file's bytes can be passed through HD.EncDec before parsing. Any
+ * the licence log path. The file's bytes can be passed through HD.EncDec before parsing (which
+ * leaves them as they are, so only a plain bl.cfg is read). Any
  * failure is written by the static LicLog and leaves the values not yet assigned at their
  * defaults.
  */
@@ -22,7 +24,11 @@ namespace Dalverel.AutoUpdate
         /// </summary>
         public static int WarningDays = 15;
         public readonly ICredentials Cred;
-        public string BaseURL = "http://updates.example/al/app/do";
+        /// <summary>
+        /// The update server: the setting UpdateURL, whose default is the address written here; a
+        /// bl.cfg beside the program overrides it.
+        /// </summary>
+        public string BaseURL = SettingsManager.Default.GetSetting("UpdateURL", "http://updates.example/al/app/do");
         public readonly string AppExe = "ECUDiag.exe";
         public string LocalPath;
         private string LicLogFile;

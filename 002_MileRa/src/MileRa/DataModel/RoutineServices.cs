@@ -217,6 +217,22 @@ namespace MileRa.DataModel
         public string UIParam;
 
         /// <summary>
+        /// Run time in ms of the timer forms, parsed from the routine string or set by the routine
+        /// that runs it (RtnActuator's set-time, EOL and two-actuator variants), so it is writable
+        /// on every form; 0 on the forms without a timer.
+        /// </summary>
+        public uint Timer;
+        /// <summary>
+        /// Second run time in ms, used by the two-actuator variant.
+        /// </summary>
+        public uint Timer2;
+        /// <summary>
+        /// Multiplier from a set time (Actuator.time) to ms: the last field of the `_new` timer
+        /// form, 1 on every other form.
+        /// </summary>
+        public uint conv = 1;
+
+        /// <summary>
         /// conv has the form "m:c" and gives the linear value v*m + c. For example, conv "0.5:-40"
         /// and v "100" give 100*0.5 - 40 = 10. A conv without ':' throws IndexOutOfRangeException,
         /// and Double.Parse follows the current culture.
@@ -275,7 +291,6 @@ namespace MileRa.DataModel
     public class Actuator_START_STOP_TIMER_RES_Param : IRoutineParam
     {
         public readonly string Stop;
-        public readonly uint Timer;
 
         /// <summary>
         /// Shared layout, five fields: "svc,start,stop,res[:val],timer". Per-field layout, four
@@ -334,9 +349,6 @@ namespace MileRa.DataModel
     public class Actuator_START_STOP_TIMER_RES_Param_new : IRoutineParam
     {
         public readonly string Stop;
-        public uint Timer;
-        public uint Timer2;
-        public uint conv;
 
         public Actuator_START_STOP_TIMER_RES_Param_new(string param)
         {
@@ -472,7 +484,6 @@ namespace MileRa.DataModel
 
     public class Actuator_START_TIMER_RES_Param : IRoutineParam
     {
-        public readonly uint Timer;
 
         /// <summary>
         /// Shared layout, four fields: "svc,start,res[:val],timer". Per-field layout, three fields:
@@ -520,7 +531,6 @@ namespace MileRa.DataModel
         public readonly string Mon;
         public readonly string MonVal;
         public readonly string Stop;
-        public readonly uint Timer;
 
         /// <summary>
         /// Shared layout, six fields: "svc,start,stop,res[:val],mon:monVal,timer". Per-field
@@ -582,8 +592,6 @@ namespace MileRa.DataModel
         public readonly string Mon;
         public readonly string MonVal;
         public readonly string Stop;
-        public uint Timer;
-        public uint Timer2;
 
         /// <summary>
         /// Same layouts as Actuator_START_MON_STOP_TIMER_RES_Param, except that a bad timer gives 0

@@ -109,7 +109,7 @@ public class Cmd : ICmd
         CmdId = raw[1];
         Seq = raw[2];
         Len = raw[3];
-        Len += raw[4];
+        Len += raw[4] * 256;
         if (Len + 7 > raw.Length)
         {
             IsValid = false;
@@ -508,14 +508,14 @@ public class Cmd : ICmd
         var ev = new AutoResetEvent(false);
         byte[] rxData = null;
         string[] opts = Environment.GetCommandLineArgs();
-        string devPort = opts.Length > 1 ? opts[1] : "192.168.32.1";
+        string devPort = opts.Length > 1 ? opts[1] : SettingsManager.Default.GetSetting("WLAddr", "192.168.32.1");
         if (devPort.StartsWith("COM"))
         {
             comm = new SerComm(devPort);
         }
         else
         {
-            comm = new TCPComm(devPort, "800,300");
+            comm = new TCPComm(devPort, SettingsManager.Default.GetSetting("WLPort", "800,300"));
         }
         comm.OnData = delegate (byte[] d, int l)
         {

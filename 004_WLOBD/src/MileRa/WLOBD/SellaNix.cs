@@ -107,9 +107,9 @@ namespace MileRa.WLOBD
             multiECUMode = !string.IsNullOrWhiteSpace(cfg.FilterMask);
 
             if (cfg.Baudrate.StartsWith("KL"))
-                cfg.Iface = CommIterface.KLineInterface;
+                cfg.Iface = CommIterface.KLine;
             else
-                cfg.Iface = CommIterface.CANInterface;
+                cfg.Iface = CommIterface.CAN;
 
             string prevCommName = SettingsManager.Default.GetSetting("LastComm", "");
 
@@ -128,7 +128,7 @@ namespace MileRa.WLOBD
 
             SettingsManager.Default.SaveSetting("LastComm", comm.Name);
 
-            if (cfg.Iface == CommIterface.KLineInterface)
+            if (cfg.Iface == CommIterface.KLine)
             {
                 _flag = 0x00;
 
@@ -294,13 +294,13 @@ namespace MileRa.WLOBD
 
             if (d.Length > 254)
             {
-                byte[] p = new byte[d.Length + 3];
+                byte[] p = new byte[d.Length + 1];
 
-                int j = 1;
+                int j = 2;
                 p[0] = 0xFF;
-                p[1] = (byte)(d.Length / 256);
-                p[2] = (byte)(d.Length);
-                for (int i = 3; i < p.Length - 1; i++)
+                p[1] = (byte)((d.Length - 2) / 256);
+                p[2] = (byte)(d.Length - 2);
+                for (int i = 3; i < p.Length; i++)
                     p[i] = d[j++];
 
                 return p;
@@ -342,8 +342,8 @@ namespace MileRa.WLOBD
                                 break;
                             }
 
-                            if (res.ErrType == ECUResponse.ErrorType.ResultInvalid ||
-                                res.ErrType == ECUResponse.ErrorType.ResultNegative)
+                            if (res.ErrType == ECUResponse.ErrorType.InvalidResponse ||
+                                res.ErrType == ECUResponse.ErrorType.NegativeResponse)
                             {
                                 Thread.Sleep(100);
                             }
@@ -394,10 +394,10 @@ namespace MileRa.WLOBD
                         }
                     }
 
-                    return new ECUResponse() { IsPositive = false, Result = "HW No Resp", ErrType = ECUResponse.ErrorType.HardwareFailure };
+                    return new ECUResponse() { IsPositive = false, Result = "HW No Resp", ErrType = ECUResponse.ErrorType.HWErr };
                 }
 
-                if (res.ErrType == ECUResponse.ErrorType.ResultNegative)
+                if (res.ErrType == ECUResponse.ErrorType.NegativeResponse)
                 {
                     return res;
                 }
@@ -416,11 +416,11 @@ namespace MileRa.WLOBD
                 if (!App2HW)
                 {
                     Begin(cfg);
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW not active" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW not active" };
                 }
 
                 if (comm == null)
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW not active" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW not active" };
 
                 lock (comm)
                 {
@@ -436,14 +436,14 @@ namespace MileRa.WLOBD
                 if (r == 1)
                 {
                     Stop();
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW disconnected" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW disconnected" };
                 }
 
                 lastTs = DateTime.Now;
 
                 if (!comm.RxWait.WaitOne(500))
                 {
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.TimeoutOccured, Result = "No Response" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.Timeout, Result = "No Response" };
                 }
 
                 if (comm.LastNak != null)
@@ -474,11 +474,11 @@ namespace MileRa.WLOBD
                                 HW2ECU = false;
 
                             ECUConfig();
-                            return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "ECU disconnected" };
+                            return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "ECU disconnected" };
                         }
 
                         ECUResponse rsp = rq.FF.GetResponse(resRx.Payload);
-                        if (rsp.ErrType == ECUResponse.ErrorType.Continue)
+                        if (rsp.ErrType == ECUResponse.ErrorType.ResponsePending)
                         {
                             continue;
                         }
@@ -487,11 +487,11 @@ namespace MileRa.WLOBD
                     }
                 } while (comm.RxWait.WaitOne(1000));
 
-                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.TimeoutOccured, Result = "Partial Response" };
+                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.Timeout, Result = "Partial Response" };
             }
             catch (Exception e)
             {
-                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = e.Message };
+                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = e.Message };
             }
 
             return res;
@@ -500,7 +500,7 @@ namespace MileRa.WLOBD
         private ECUResponse GetECUResponseAsyncCAN(ECURequest rq)
         {
             ECUResponse ee = GetECUResponseAsyncCAN2(rq);
-            if(ee.ErrType == ECUResponse.ErrorType.TimeoutOccured)
+            if(ee.ErrType == ECUResponse.ErrorType.Timeout)
             {
                 Thread.Sleep(500);
                 ee = GetECUResponseAsyncCAN2(rq);
@@ -524,7 +524,7 @@ namespace MileRa.WLOBD
                 if (!App2HW)
                 {
                     Begin(cfg);
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW not active" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW not active" };
                 }
 
                 rqp = rq.GetReq();
@@ -532,7 +532,7 @@ namespace MileRa.WLOBD
 
                 if (comm == null)
                 {
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW not active" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW not active" };
                 }
 
                 FlushQ2Async(); // lock -> comm
@@ -548,7 +548,7 @@ namespace MileRa.WLOBD
                 if (r == 1)
                 {
                     Stop();
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = "HW disconnected" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = "HW disconnected" };
                 }
 
                 lastTs = DateTime.Now;
@@ -556,7 +556,7 @@ namespace MileRa.WLOBD
                 if (!comm.RxWait.WaitOne(1000))
                 {
                     _OnLog(null);
-                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.TimeoutOccured, Result = "ECU No Response" };
+                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.Timeout, Result = "ECU No Response" };
                 }
 
                 if (comm.LastNak != null)
@@ -603,7 +603,7 @@ namespace MileRa.WLOBD
                                 case Cmd.CMDTxCANFrame.AddFrameRes.Complete:
                                     ECUResponse rsp = rq.FF.GetResponse(FormatFFCAN(mfr.Payload, true));
 
-                                    if (rsp.ErrType == ECUResponse.ErrorType.Continue)
+                                    if (rsp.ErrType == ECUResponse.ErrorType.ResponsePending)
                                         continue;
 
                                     return rsp;
@@ -612,7 +612,7 @@ namespace MileRa.WLOBD
                                     continue; // next frame
 
                                 default:
-                                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.ProtocolError, Result = addRes.ToString() };
+                                    return new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.CorruptResponse, Result = addRes.ToString() };
                             }
                         }
                         else
@@ -627,18 +627,18 @@ namespace MileRa.WLOBD
 
                                 var xx = rq.FF.GetResponse(rqp);
 
-                                if (xx.ErrType == ECUResponse.ErrorType.Continue)
+                                if (xx.ErrType == ECUResponse.ErrorType.ResponsePending)
                                 {
                                     rxt = 5000;
                                     continue;
                                 }
 
-                                if (xx.IsPositive || xx.ErrType == ECUResponse.ErrorType.ResultNegative)
+                                if (xx.IsPositive || xx.ErrType == ECUResponse.ErrorType.NegativeResponse)
                                 {
                                     return xx;
                                 }
 
-                                if (xx.ErrType == ECUResponse.ErrorType.ResultEmpty || i >= rr.Count)
+                                if (xx.ErrType == ECUResponse.ErrorType.Timeout || i >= rr.Count)
                                 {
                                     return xx;
                                 }
@@ -648,11 +648,11 @@ namespace MileRa.WLOBD
 
                 } while (comm.RxWait.WaitOne(rq.RxTout + rxt));
 
-                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.ResultInvalid, Result = "Partial Response" };
+                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.InvalidResponse, Result = "Partial Response" };
             }
             catch (Exception e)
             {
-                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HardwareFailure, Result = e.Message };
+                res = new ECUResponse() { IsPositive = false, ErrType = ECUResponse.ErrorType.HWErr, Result = e.Message };
             }
 
             return res;

@@ -82,7 +82,7 @@ public partial class Splash : ContentPage, INotifyPropertyChanged
         try
         {
             HttpClient client = new HttpClient();
-            string url = "https://license-server.example/license/license.php";
+            string url = SettingsManager.Default.GetSetting("LicenseURL", "https://license-server.example/license/license.php");
 
             // Prepare the POST data
             var payload = new { uuid = uuid };

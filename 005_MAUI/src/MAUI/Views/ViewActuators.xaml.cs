@@ -2,224 +2,195 @@ using MileRa.UIFlow;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
 using System.Linq;
 using System.Threading;
+using Microsoft.Maui.Graphics;
+using MAUI.CustomControls;
 
 namespace MAUI.Views;
 
+/// <summary>
+/// Actuators: the L2 groups of the chosen L1 on the left; the actuators of the chosen group with
+/// status and result, the value control of the selected actuator (by its UIParam), and Start /
+/// Stop. Selecting an actuator in the list (CollectionView selection, the one selection form of
+/// this view) configures the value control; Start runs the actuator on its own thread, and the
+/// rows update in place as the routine reports.
+/// </summary>
 public partial class ViewActuators
 {
-	private SelectionHandler _callback;
+    static readonly Color Normal = Color.FromArgb("#939598");
+    static readonly Color Selected = Color.FromArgb("#F47F21");
 
-	AutoResetEvent dgvDVChanged = new AutoResetEvent(false);
-	Thread bgw;
-	ObservableCollection<ActuatorsClass>? list;
-	Action<int> OnStart;
-	Action<int> OnStop;
-	SelectionHandler callback;
+    ObservableCollection<ActuatorsClass> list = new ObservableCollection<ActuatorsClass>();
+    List<ViewDynVal.DyModelClass> menu = new List<ViewDynVal.DyModelClass>();
+    ViewDynVal.DyModelClass menuSelected;
+    Action<int> OnStart;
+    Action<int> OnStop;
+    SelectionHandler callback;
+    bool ignoreSelection;
+    volatile int runningIdx = -1;
     public bool VerticalMode { get; set; }
 
     public ViewActuators()
-	{
-		InitializeComponent();
-		bgw = new Thread(() =>
-		{
-			try
-			{
-				while (true)
-				{
-					dgvDVChanged.WaitOne();
-					Device.BeginInvokeOnMainThread(() =>
-					{
-						collectionViewAct.ItemsSource = null;
-                        collectionViewAct.ItemsSource = list;
-					});
-					Thread.Sleep(100);
-				}
-			}
-			catch (Exception ex)
-			{
-				DBG.LogEx(this, ex);
-			}
-		})
-		{
-			Name = "MAUIActuators"
-		};
-		bgw.Start();
-	}
-	internal void SetDataFields(List<Tuple<string, string, string,string>> name_stat_res, Action<int> OnStart, Action<int> OnStop, Action<string> OnValueChange)
-	{
-		APP.Log("App: ViewActuators: Count: " + name_stat_res.Count.ToString());
-		list = new ObservableCollection<ActuatorsClass>();
-		this.OnStart = OnStart;
-		this.OnStop = OnStop;
-		btnStart.IsEnabled = false;
-		btnStop.IsEnabled = false;
-		for (int i = 0; i < name_stat_res.Count; i++)
-		{
-			string status = "";
-			string result = "";
-			if (name_stat_res[i].Item2 == "Completed")
-			{
-				status = "Success";
-				result = "Completed";
-			}
-            else
-            {
-                status = name_stat_res[i].Item3;
-                result = name_stat_res[i].Item2;
-            }
-            ActuatorsClass actuatorsClass2 = new ActuatorsClass
-			{
-				Name = name_stat_res[i].Item1,
-				Result = result,
-				Status = status,
-				UIParam = name_stat_res[i].Item4
-            };
-			list.Add(actuatorsClass2);
-		}
-		if (collectionViewAct.ItemsSource != null)
-		{
-			(collectionViewAct.ItemsSource as ObservableCollection<ActuatorsClass>)!.Clear();
-		}
-        collectionViewAct.ItemsSource = list;
-		ucActCtrl.ValueChanged = OnValueChange;
-	}
-	internal void SetDataValue(int idx, string stat, string res)
-	{
-		list[idx].Result = stat;
-		list[idx].Status = res;
-		if (stat == "Completed")
-		{
-			list[idx].Status = "Success";
-			list[idx].Result = "Completed";
-		}
-	}
-	public static void DoEvents()
     {
-	}
-	internal void SetL2Menu(string[] l2, SelectionHandler callback)
-	{
-		this.callback = callback;
-		callback.Invoke(l2[0]);
-	}
-	void CollectionViewAct_SelectionChanged(object sender, SelectionChangedEventArgs e)
-	{
-		var selectedItem = e.CurrentSelection.FirstOrDefault() as ActuatorsClass;
-		if (selectedItem == null)
-		{
-			btnStart.IsEnabled = false;
-			btnStop.IsEnabled = false;
-			return;
-		}
-		if (selectedItem != null)
-		{
-			foreach (var item in list!)
-			{
-				if (item.Result == "Started" || item.Result.Contains("Remaining") || item.Result.Contains("Running"))
-				{
-					btnStart.IsEnabled = false;
-                    btnStop.IsEnabled = true;
-					return;
-                }
-				btnStart.IsEnabled = true;
-				btnStop.IsEnabled = false;
-			}
-		}
-	}
-	[Obsolete]
-    void BtnStart_Click(object sender, EventArgs e)
-	{
-		var actuatorsClass = collectionViewAct.SelectedItem as ActuatorsClass;
-		IList<ActuatorsClass>? list = collectionViewAct.ItemsSource as IList<ActuatorsClass>;
-		int num = -1;
-		if (actuatorsClass != null && list != null)
-		{
-			num = list.IndexOf(actuatorsClass);
-		}
-		actuatorsClass!.Index = num;
-		if (actuatorsClass.Index < 0)
-		{
-			return;
-		}
-		btnStart.IsEnabled = false;
-        btnStop.IsEnabled = true;
-		ucActCtrl.SetEnable(true);
+        InitializeComponent();
+    }
 
-		new Thread(() =>
-		{
-			OnStart(actuatorsClass.Index);
-			Device.BeginInvokeOnMainThread(() =>
-			{
-				btnStop.IsEnabled = false;
-				btnStart.IsEnabled = true;
-				ucActCtrl.SetEnable(false);
-			});
-		})
-		{
-			Name = "MAUIActuators"
-		}.Start();
-	}
-	void BtnStop_Click(object sender, EventArgs e)
-	{
-		var actuatorsClass = collectionViewAct.SelectedItem as ActuatorsClass;
-		OnStop?.Invoke(actuatorsClass!.Index);
-	}
-	void DgvDY_SelectedCellsChanged(object sender, SelectedItemChangedEventArgs e)
-	{
-		var actuatorsClass = collectionViewAct.SelectedItem as ActuatorsClass;
-		if (actuatorsClass == null)
-		{
-			btnStart.IsEnabled = false;
-			btnStop.IsEnabled = false;
-			return;
-        }
-        else
-		{
-			btnStart.IsEnabled = true;
-			btnStop.IsEnabled = false;
-			ucActCtrl.SetUIParam(actuatorsClass.UIParam);
-		}
-	}
-	ViewCell lastCell = null;
+    /// <summary>The rows shown.</summary>
+    internal IReadOnlyList<ActuatorsClass> Rows => list;
+    /// <summary>The L2 groups shown.</summary>
+    internal IReadOnlyList<string> L2Items => menu.Select(m => m.Name).ToList();
+    /// <summary>The value control of the selected actuator.</summary>
+    internal UCActControl ValueControl => ucActCtrl;
+    internal bool CanStart => btnStart.IsEnabled;
+    internal bool CanStop => btnStop.IsEnabled;
 
-	void ViewCell_Tapped(object sender, EventArgs e)
-	{
-		// Reset the background color of the last tapped ViewCell's Content property
-		if (lastCell != null)
-			lastCell.View.BackgroundColor = Microsoft.Maui.Graphics.Color.FromHex("#000000");
-
-		// Get the tapped ViewCell
-		ViewCell tappedCell = (ViewCell)sender;
-
-		// Change the background color of the current ViewCell's Content property
-		if (tappedCell.View != null)
-		{
-			tappedCell.View.BackgroundColor = Microsoft.Maui.Graphics.Color.FromHex("#87CEEB");
-			lastCell = tappedCell; // Store the current ViewCell as last tapped
-		}
-	}
-	private Border _previousTappedBorder = null;
-
-    private void OnBorderTapped(object sender, EventArgs e)
+    internal void SetDataFields(List<Tuple<string, string, string, string>> name_stat_res, Action<int> OnStart, Action<int> OnStop, Action<string> OnValueChange)
     {
-        var currentBorder = sender as Border;
-
-        if (currentBorder != null)
+        APP.Log("App: ViewActuators: Count: " + name_stat_res.Count.ToString());
+        this.OnStart = OnStart;
+        this.OnStop = OnStop;
+        list = new ObservableCollection<ActuatorsClass>(name_stat_res.Select((n, i) => new ActuatorsClass
         {
-            // Reset background of the previously tapped Border, if any
-            if (_previousTappedBorder != null)
+            Name = n.Item1,
+            Status = n.Item2,
+            Result = n.Item3,
+            UIParam = n.Item4,
+            Index = i,
+        }));
+        ignoreSelection = true;
+        collectionViewAct.SelectedItem = null;
+        collectionViewAct.ItemsSource = list;
+        ignoreSelection = false;
+        ucActCtrl.ValueChanged = OnValueChange;
+        ucActCtrl.SetUIParam("");
+        UpdateButtons();
+    }
+
+    /// <summary>Called from the routine's thread as it reports.</summary>
+    internal void SetDataValue(int idx, string stat, string res)
+    {
+        var l = list;
+        if (idx < 0 || idx >= l.Count) return;
+        l[idx].Status = stat;
+        l[idx].Result = res;
+    }
+
+    internal void SetL2Menu(string[] l2, SelectionHandler callback)
+    {
+        this.callback = callback;
+        menu = (l2 ?? new string[0]).Select(n => new ViewDynVal.DyModelClass { Name = n, BackgroundColor = Normal }).ToList();
+        menuSelected = null;
+        ignoreSelection = true;
+        ActMenu.ItemsSource = menu;
+        ActMenu.SelectedItem = null;
+        ignoreSelection = false;
+        if (menu.Count > 0) SelectL2(menu[0].Name);
+    }
+
+    /// <summary>Chooses an L2 group as a tap on it does.</summary>
+    internal void SelectL2(string name)
+    {
+        var item = menu.FirstOrDefault(m => m.Name == name);
+        if (item == null) return;
+        if (ActMenu.SelectedItem == item) SelectMenu(item);
+        else ActMenu.SelectedItem = item; // raises SelectionChanged
+    }
+
+    /// <summary>Selects an actuator row as a tap on it does.</summary>
+    internal void SelectActuator(int idx)
+    {
+        collectionViewAct.SelectedItem = idx >= 0 && idx < list.Count ? list[idx] : null;
+    }
+
+    void SelectMenu(ViewDynVal.DyModelClass item)
+    {
+        if (callback == null || runningIdx >= 0) return;
+        if (menuSelected != null) menuSelected.BackgroundColor = Normal;
+        item.BackgroundColor = Selected;
+        menuSelected = item;
+        callback(item.Name);
+    }
+
+    void MenuOnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (ignoreSelection) return;
+        if (e.CurrentSelection.FirstOrDefault() is ViewDynVal.DyModelClass item)
+            SelectMenu(item);
+    }
+
+    void CollectionViewAct_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (ignoreSelection) return;
+        var selected = e.CurrentSelection.FirstOrDefault() as ActuatorsClass;
+        if (runningIdx < 0)
+            ucActCtrl.SetUIParam(selected?.UIParam);
+        UpdateButtons();
+    }
+
+    void UpdateButtons()
+    {
+        var selected = collectionViewAct.SelectedItem as ActuatorsClass;
+        bool running = runningIdx >= 0;
+        btnStart.IsEnabled = selected != null && !running;
+        btnStop.IsEnabled = running;
+        ucActCtrl.SetEnable(running);
+    }
+
+    /// <summary>
+    /// Starts the selected actuator on its own thread; returns that thread, or null when nothing
+    /// is selected or an actuator is running.
+    /// </summary>
+    internal Thread StartSelected()
+    {
+        if (collectionViewAct.SelectedItem is not ActuatorsClass a || runningIdx >= 0 || OnStart == null)
+            return null;
+        int idx = list.IndexOf(a);
+        if (idx < 0) return null;
+        var start = OnStart;
+        runningIdx = idx;
+        UpdateButtons();
+        var th = new Thread(() =>
+        {
+            try
             {
-                _previousTappedBorder.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#FFFFFF"); // Original color
+                start(idx);
             }
+            finally
+            {
+                runningIdx = -1;
+                OnUI(UpdateButtons);
+            }
+        })
+        {
+            Name = "MAUIActuators",
+            IsBackground = true,
+        };
+        th.Start();
+        return th;
+    }
 
-            // Apply background color to the currently tapped Border
-            currentBorder.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#F47F21"); // New color
+    internal void StopRunning()
+    {
+        int idx = runningIdx;
+        if (idx >= 0) OnStop?.Invoke(idx);
+    }
 
-            // Store the currently tapped Border as the previous one for the next tap
-            _previousTappedBorder = currentBorder;
-        }
+    void BtnStart_Click(object sender, EventArgs e)
+    {
+        StartSelected();
+    }
+
+    void BtnStop_Click(object sender, EventArgs e)
+    {
+        StopRunning();
+    }
+
+    void OnUI(Action a)
+    {
+        IDispatcher d = null;
+        try { d = Dispatcher; } catch (Exception) { }
+        if (d == null || !d.IsDispatchRequired) a();
+        else d.Dispatch(a);
     }
 }

@@ -36,7 +36,8 @@ public partial class ViewDtcs
         BindingContext = this;
         UpdateStatusBar();
     }
-    public bool ShowErase { get { return true; } set { } }
+    bool showErase;
+    public bool ShowErase { get { return showErase; } set { showErase = value; OnPropertyChanged(); } }
 
     public event WinUIEventHandler? UIEvent;
     string basePath = "";
@@ -49,9 +50,10 @@ public partial class ViewDtcs
                 DTCModelClass model = new DTCModelClass();
                 model.Code = code[i].Item1;
                 model.Text = code[i].Item2;
-                model.Status = conversions.GetStringConversion(code[i].Item3);
+                model.Status = code[i].Item3;
                 list.Add(model);
             }
+        collectionViewEnv.ItemsSource = list;
     }
 
     internal void UpdateCode(string basePath, Tuple<string, string, string>[] code, SelectionHandler callback)
@@ -154,9 +156,9 @@ public partial class ViewDtcs
             _previousTappedBorder = currentBorder;
         }
 		
-		if (currentBorder?.BindingContext is IdentModelClass model)
+		if (currentBorder?.BindingContext is DTCModelClass model)
         {
-            OnECUSelected(model.Name);
+            envCallback?.Invoke(model.Link);
         }
     }
 

@@ -4,15 +4,23 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 namespace MAUI.Views;
 
+/// <summary>
+/// Dynamic values: the L2 groups of the chosen L1 on the left, the values of the chosen group
+/// (name, value, unit) on the right. Values arrive from the reading thread through SetDataValue
+/// and update their rows in place.
+/// </summary>
 public partial class ViewDynVal : ContentView
 {
+    static readonly Color Normal = Color.FromArgb("#939598");
+    static readonly Color Selected = Color.FromArgb("#F47F21");
+
     private MileRa.UIFlow.SelectionHandler _callback;
-    private Thread bgw;
-    private List<DyModelClass> dyModel;
-    private List<DynModelClass> list;
-    private AutoResetEvent dgvDVChanged = new AutoResetEvent(false);
+    private List<DyModelClass> dyModel = new List<DyModelClass>();
+    private List<DynModelClass> list = new List<DynModelClass>();
     private DyModelClass previousSelectedItem;
     private Border _previousTappedBorder = null;
+    private bool ignoreSelection;
+
     public ViewDynVal()
     {
         InitializeComponent();
@@ -21,7 +29,7 @@ public partial class ViewDynVal : ContentView
     public class DyModelClass : INotifyPropertyChanged
     {
         public string Name { get; set; }
-        private Color backgroundColor = Color.FromArgb("#999999");
+        private Color backgroundColor = Normal;
 
         public Color BackgroundColor
         {
@@ -35,92 +43,78 @@ public partial class ViewDynVal : ContentView
                 }
             }
         }
-        public event PropertyChangedEventHandler? PropertyChanged;
-        protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
+
+    /// <summary>The rows shown: name, value, unit.</summary>
+    internal IReadOnlyList<DynModelClass> Rows => list;
+
+    /// <summary>The L2 groups shown.</summary>
+    internal IReadOnlyList<string> L2Items => dyModel.Select(d => d.Name).ToList();
+
     internal void SetDataFields(List<Tuple<string, string>> name_unit)
     {
-        list = new List<DynModelClass>();
-        for (int i = 0; i < name_unit.Count; i++)
-        {
-            var eachItem = new DynModelClass
-            {
-                Name = name_unit[i].Item1,
-                Value = "",
-                Unit = name_unit[i].Item2
-            };
-            list.Add(eachItem);
-        }
-        // Reset the ItemsSource
-        collectionViewDV.ItemsSource = null;
+        list = name_unit.Select(n => new DynModelClass { Name = n.Item1, Value = "", Unit = n.Item2 }).ToList();
         collectionViewDV.ItemsSource = list;
-
-        // Scroll to the first element
-        Device.BeginInvokeOnMainThread(() =>
-        {
-            if (list.Count > 0)
-            {
-                collectionViewDV.ScrollTo(index: 0, position: ScrollToPosition.Start);
-            }
-        });
+        if (list.Count > 0)
+            OnUI(() => collectionViewDV.ScrollTo(index: 0, position: ScrollToPosition.Start, animate: false));
     }
 
+    /// <summary>
+    /// Called from the reading thread; the row raises PropertyChanged, which the binding carries
+    /// to the UI thread.
+    /// </summary>
     internal void SetDataValue(int idx, string val)
     {
-        
-        list[idx].Value = val; 
-        dgvDVChanged.Set();
-        Thread.Yield();
+        var l = list;
+        if (idx >= 0 && idx < l.Count)
+            l[idx].Value = val;
     }
 
     internal void SetL2Menu(string[] l2, MileRa.UIFlow.SelectionHandler callback)
     {
         _callback = callback;
-        dyModel = new List<DyModelClass>();
-        int count = 1;
-        foreach (var lab in l2)
-        {
-            if (count == 1)
-            {
-                dyModel.Add(new DyModelClass { Name = lab, BackgroundColor = Color.FromArgb("#939598") });
-                count++;
-            }
-            else
-            {
-                dyModel.Add(new DyModelClass { Name = lab, BackgroundColor = Color.FromArgb("#939598") });
-                count++;
-            }
-            
-
-        }
+        dyModel = (l2 ?? new string[0]).Select(n => new DyModelClass { Name = n, BackgroundColor = Normal }).ToList();
+        previousSelectedItem = null;
+        ignoreSelection = true;
         DynMenu.ItemsSource = dyModel;
-        ProcessSelection(l2[0]);
+        DynMenu.SelectedItem = null;
+        ignoreSelection = false;
+        if (dyModel.Count > 0)
+            SelectL2(dyModel[0].Name);
     }
 
-    private void ProcessSelection(string v)
+    /// <summary>
+    /// Chooses an L2 group as a tap on it does.
+    /// </summary>
+    internal void SelectL2(string name)
     {
-        _callback(v);
+        var item = dyModel.FirstOrDefault(d => d.Name == name);
+        if (item == null) return;
+        if (DynMenu.SelectedItem == item)
+            Select(item);
+        else
+            DynMenu.SelectedItem = item; // raises SelectionChanged
     }
 
-    private void MenuOnSelectionChanged(object? sender, Microsoft.Maui.Controls.SelectionChangedEventArgs e)
+    private void Select(DyModelClass item)
     {
-        // Reset the previous color
-        dyModel.ElementAt(0).BackgroundColor = Color.FromArgb("#939598");
         if (previousSelectedItem != null)
-        {
-            previousSelectedItem.BackgroundColor = Color.FromArgb("#939598");
+            previousSelectedItem.BackgroundColor = Normal;
+        item.BackgroundColor = Selected;
+        previousSelectedItem = item;
+        _callback?.Invoke(item.Name);
+    }
 
-        }
-        DyModelClass currentSelected = e.CurrentSelection.FirstOrDefault() as DyModelClass;
-        if (currentSelected != null)
-        {
-            currentSelected.BackgroundColor = Color.FromArgb("#F47F21");
-            previousSelectedItem = currentSelected;
-            ProcessSelection(currentSelected.Name);
-        }
+    private void MenuOnSelectionChanged(object sender, Microsoft.Maui.Controls.SelectionChangedEventArgs e)
+    {
+        if (ignoreSelection) return;
+        if (e.CurrentSelection.FirstOrDefault() is DyModelClass currentSelected)
+            Select(currentSelected);
     }
 
     private void OnBorderTapped(object sender, EventArgs e)
@@ -128,11 +122,17 @@ public partial class ViewDynVal : ContentView
         if (sender is Border currentBorder)
         {
             if (_previousTappedBorder != null)
-            {
-                _previousTappedBorder.BackgroundColor = Color.FromArgb("#FFFFFF"); // Reset the previous selection
-            }
-            currentBorder.BackgroundColor = Color.FromArgb("#F47F21"); // Set the current back  ground color
-            _previousTappedBorder = currentBorder; // Update to track the currently selected border
+                _previousTappedBorder.BackgroundColor = Color.FromArgb("#FFFFFF");
+            currentBorder.BackgroundColor = Selected;
+            _previousTappedBorder = currentBorder;
         }
+    }
+
+    private void OnUI(Action a)
+    {
+        IDispatcher d = null;
+        try { d = Dispatcher; } catch (Exception) { }
+        if (d == null || !d.IsDispatchRequired) a();
+        else d.Dispatch(a);
     }
 }

@@ -326,7 +326,7 @@ public partial class ViewEOL : ContentView
 
     private void btnStop_Clicked(object sender, EventArgs e)
     {
-        var selectedItem = RepairBleeding_Parameter.SelectedItem;
+        var selectedItem = EolParameter.SelectedItem;
         UIEvent?.Invoke(MileRa.UIFlow.UIEvent.StopBleeding, null);
     }
 

@@ -184,7 +184,12 @@ public partial class ViewEvacFill : ContentView
 
 	internal void InitParameter(List<Tuple<string, string, string, string>> p)
 	{
-		
+        parameterView.Init(string.Join(";", p.Select(t => t.Item2)));
+        for (int i = 0; i < p.Count; i++)
+        {
+            Parameter.list[i].Status = p[i].Item3;
+            Parameter.list[i].Result = p[i].Item4;
+        }
     }
 
     internal void InitDynList(List<Tuple<string, string, string>> p)
@@ -304,6 +309,7 @@ public partial class ViewEvacFill : ContentView
         var convertedList = new List<Tuple<string, string>>();
 		foreach (var item in paramList)
 		{
+            convertedList.Add(new Tuple<string, string>(item.Name, item.Status));
 		}
 		UIEvent?.Invoke(MileRa.UIFlow.UIEvent.START_WITH_PARAMS, convertedList);
         ContentSPnl.Children.Clear();

@@ -36,6 +36,8 @@ public partial class ViewGenRtn : ContentView
     {
         InitializeComponent();
         coolantRoutineManager = new CoolantRoutineManager(this);
+        preCond = new PreCondition();
+        measureCond = new Measurement();
         resCond = new UIResult();
         perCond = new Parameter();
         Methods = new ObservableCollection<MethodDetail>
@@ -48,12 +50,24 @@ public partial class ViewGenRtn : ContentView
 
     internal void EnableState(bool v1, bool v2)
     {
-        
+        Dispatcher.Dispatch(() =>
+        {
+            btnStart.IsEnabled = v1;
+            btnStop.IsEnabled = v2;
+        });
     }
 
     internal void InitUI(string content,string imagePath, List<Tuple<string, string, string, string, string>> preCondList, List<Tuple<string, string, string>> dynVals, List<Tuple<string, string, string>> resList)
     {
-   
+        InitPreCond(preCondList);
+        measureCond.Init(dynVals);
+        resCond.Init(resList);
+        Dispatcher.Dispatch(() =>
+        {
+            RoutinePnl.Children.Clear();
+            foreach (var v in new Microsoft.Maui.IView[] { new Microsoft.Maui.Controls.Image { Source = imagePath }, new Label { Text = content }, preCond, measureCond, resCond })
+                RoutinePnl.Children.Add(v);
+        });
     }
 
     internal void SetStatusMsg(string statMsg)
@@ -76,6 +90,7 @@ public partial class ViewGenRtn : ContentView
     /// </summary>
     internal void UpdateDynVal(string mne, string v)
     {
+        measureCond.Update(mne, v);
         if (mne == "Coolant_Level")
         {
             if (v == "Low")
@@ -119,12 +134,12 @@ public partial class ViewGenRtn : ContentView
 
     internal void InitPreCond(List<Tuple<string, string, string, string, string>> p)
     {
-        
+        preCond.Init(p);
     }
 
     internal void UpdatePreCond(string mne, float v, Edituple<float, float, bool> e)
     {
-       
+        preCond.Update(mne, v, e);
     }
 
     internal void UpdateResVal(string mne, string v)

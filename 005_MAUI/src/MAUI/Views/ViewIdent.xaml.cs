@@ -44,7 +44,7 @@ public partial class ViewIdent : ContentView
     {
         APP.Log("App: ViewIdent: SetDataValue["+ idx + "]: " + val);
         list[idx].Value = val;
-        collectionViewVehicle.ItemsSource = list;
+        collectionViewVehicle.ItemsSource = list.ToList();
     }
 
     internal void SetDTCCode(Tuple<string, string, string>[] result)

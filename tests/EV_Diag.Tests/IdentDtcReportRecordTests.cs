@@ -1,0 +1,149 @@
+using System.Reflection;
+using DorvoRia;
+using MAUI;
+using MAUI.Views;
+using Microsoft.Maui.Controls;
+using MileRa.Activity;
+using MileRa.DataModel;
+using MileRa.UIFlow;
+using StubToCleanUP;
+using Xunit;
+
+namespace EV_Diag.Tests;
+
+/// <summary>
+/// Read Info, DTC, DTC History, Generate Report and Record on the Demo ECU through their adapters
+/// and views, each test on its own Demo hardware.
+/// </summary>
+[Collection("Session")]
+public class IdentDtcReportRecordTests : IDisposable
+{
+    readonly Diagroot dr;
+
+    public IdentDtcReportRecordTests()
+    {
+        TestData.Init();
+        Host.Dispatcher.Install();
+        DiagData.Init();
+        DiagData.Lic = new Dalverel.AutoUpdate.Lic { Name = "Tester", Company = "Acme" };
+        dr = DiagData.DR;
+        dr.ActiveOEM = "Demo Motors";
+        dr.SelectVehicle("Demo EV", "2024");
+        dr.ActiveVeh.RegNo = "KA01";
+    }
+
+    public void Dispose()
+    {
+        ECUSession.Close(dr.ActiveECU);
+    }
+
+    void Connect(string ecu)
+    {
+        dr.SelectECU(ecu);
+        dr.ActiveECU.GetECU();
+        ECUSession.Init(new galvovik.HwSim());
+        var s = ECUSession.GetSession(dr.ActiveECU);
+        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to " + ecu);
+    }
+
+    static IEnumerable<string> Rows(Element view, string list)
+    {
+        foreach (var m in ((CollectionView)view.FindByName(list)).ItemsSource)
+            yield return m switch
+            {
+                IdentModelClass i => i.Name + "=" + i.Value,
+                MAUI.Views.DTCModelClass d => d.Code + "|" + d.Text + "|" + d.Status,
+                _ => m.ToString(),
+            };
+    }
+
+    static void RunPending(BindableObject view)
+    {
+        ((Host.Dispatcher)view.Dispatcher).RunPending(TimeSpan.Zero);
+    }
+
+    [Fact]
+    public void ReadInfoShowsEveryIdentificationAndTheCodes()
+    {
+        Connect("VCU");
+        var view = new ViewIdent();
+        new UIIdent(view).Init(dr, null);
+        Assert.Equal(new[] { "ECU Serial Number=123456", "Software Version=202", "Hardware Version=3" }, Rows(view, "collectionViewVehicle"));
+        Assert.Equal(new[] { "P0A80_00|Replace hybrid/EV battery pack|Active", "P0562_00|System voltage low|Active" }, Rows(view, "collectionDtc"));
+    }
+
+    [Theory]
+    [InlineData("VCU", "_00")]
+    [InlineData("BMS", "")]
+    public void DtcReadsTapsHistoryAndErase(string ecu, string sfx)
+    {
+        Connect(ecu);
+        var view = new ViewDtcs { ShowErase = true };
+        var ui = new UIDTC(view);
+        ui.Init(dr, null);
+        Assert.Equal(new[] { "P0A80" + sfx + "|Replace hybrid/EV battery pack|Active", "P0562" + sfx + "|System voltage low|Active" }, Rows(view, "collectionViewDtc1"));
+
+        var row = ((IEnumerable<MAUI.Views.DTCModelClass>)((CollectionView)view.FindByName("collectionViewDtc1")).ItemsSource).First();
+        typeof(ViewDtcs).GetMethod("OnBorderTapped", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { new Border { BindingContext = row }, EventArgs.Empty });
+        Assert.Contains("35|°C", Rows(view, "collectionViewEnv").First());
+
+        var hist = new ViewDtcs();
+        new UIDTC(hist, true).Init(dr, null);
+        Assert.Equal("U0100" + sfx + "|Lost communication with ECM/PCM|Confirmed", Rows(hist, "collectionViewDtc1").Last());
+
+        ui.HandleActivity(UIEvent.EraseDTC, null);
+        Assert.Equal(new[] { " |No DTCs|" }, Rows(view, "collectionViewDtc1"));
+    }
+
+    [Fact]
+    public void ReportShowsUserVehicleIdentCodesAndValues()
+    {
+        Connect("VCU");
+        var view = new ViewReport();
+        new UIReport(view).Init(dr, null);
+        var rows = view.Rows.Children.OfType<Label>().Select(l => l.Text).ToList();
+        Assert.Contains("Created by: Tester, Acme", rows);
+        Assert.Contains("Vehicle: Demo EV, KA01", rows);
+        Assert.Contains("ECU Serial Number: 123456", rows);
+        Assert.Contains("2, P0562_00, System voltage low, Active", rows);
+        Assert.Contains("VIN: MLRDEMO0123456789", rows);
+        Assert.Contains(rows, r => r.StartsWith("State of charge: ") && r.EndsWith(" %"));
+    }
+
+    [Fact]
+    public void RecordLogsRowsUntilStopped()
+    {
+        Connect("VCU");
+        var view = new ViewRecord();
+        var ui = new UIRecord(view);
+        ui.Init(dr, null);
+        view.UIEvent(UIEvent.Act1, 100);
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(view.LogFile) && File.ReadAllLines(view.LogFile).Length > 2, 5000));
+        view.UIEvent(UIEvent.Act2, null);
+        Assert.True(SpinWait.SpinUntil(() => !ui.IsLocked, 5000));
+
+        var lines = File.ReadAllLines(view.LogFile);
+        Assert.EndsWith("/Record/Tester_Demo Motors_Demo EV_KA01.csv", view.LogFile);
+        Assert.Equal("Time(ms),VehSpeed,MotorSpeed,SOC", lines[0]);
+        Assert.All(lines[1].Split(','), v => Assert.NotEmpty(v));
+        Thread.Sleep(300);
+        Assert.Equal(lines.Length, File.ReadAllLines(view.LogFile).Length);
+        RunPending(view);
+        Assert.Equal("Not running", view.Status.Text);
+    }
+
+    [Fact]
+    public void RecordWithoutRecordValuesReportsNotRunning()
+    {
+        Connect("VCU");
+        dr.ActiveECU.GetECU().Menu.Remove(EGroupType.RecDynVal);
+        var view = new ViewRecord();
+        var ui = new UIRecord(view);
+        ui.Init(dr, null);
+        view.UIEvent(UIEvent.Act1, 100);
+        RunPending(view);
+        Assert.False(ui.IsLocked);
+        Assert.Null(view.LogFile);
+        Assert.Equal("Not running", view.Status.Text);
+    }
+}

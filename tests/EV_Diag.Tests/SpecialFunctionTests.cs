@@ -1,0 +1,218 @@
+using System.Reflection;
+using MAUI;
+using MAUI.CustomControls;
+using MAUI.Views;
+using Microsoft.Maui.Controls;
+using MileRa.Activity;
+using MileRa.DataModel;
+using MileRa.UIFlow;
+using Xunit;
+
+namespace EV_Diag.Tests;
+
+/// <summary>
+/// The seven special functions of the Demo VCU through their adapters and views (Repair Bleeding
+/// through its IView class, as its view's popups need the platform's main thread).
+/// </summary>
+[Collection("Session")]
+public class SpecialFunctionTests : IDisposable
+{
+    readonly Diagroot dr;
+    IUIView fn;
+
+    public SpecialFunctionTests()
+    {
+        TestData.Init();
+        Host.Dispatcher.Install();
+        DiagData.Init();
+        dr = DiagData.DR;
+        dr.ActiveOEM = "Demo Motors";
+        dr.SelectVehicle("Demo EV", "2024");
+        dr.SelectECU("VCU");
+        dr.ActiveECU.GetECU();
+        ECUSession.Init(new galvovik.HwSim());
+        var s = ECUSession.GetSession(dr.ActiveECU);
+        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to VCU");
+    }
+
+    public void Dispose()
+    {
+        fn?.Stop();
+        ECUSession.Close(dr.ActiveECU);
+    }
+
+    /// <summary>Inits the function on its view and pumps the view's dispatcher until done.</summary>
+    T Start<T>(T f, string name) where T : IUIView
+    {
+        fn = f;
+        f.Init(dr, name);
+        return f;
+    }
+
+    static void Until(IUIView f, Func<bool> done, int ms = 20000)
+    {
+        var d = (Host.Dispatcher)((BindableObject)f.Content.Widget).Dispatcher;
+        var end = DateTime.Now.AddMilliseconds(ms);
+        while (!done() && DateTime.Now < end)
+            d.RunPending(TimeSpan.FromMilliseconds(20));
+        Assert.True(done(), "status: " + Stat(f));
+    }
+
+    static string Stat(object f)
+    {
+        for (var t = f.GetType(); t != null; t = t.BaseType)
+            if (t.GetField("StatMsg", BindingFlags.NonPublic | BindingFlags.Instance) is FieldInfo fi)
+                return (string)fi.GetValue(f);
+        return null;
+    }
+
+    static void Click(object view, string handler) =>
+        view.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, EventArgs.Empty });
+
+    static IEnumerable<T> All<T>(IUIView f) => ((Element)f.Content.Widget).GetVisualTreeDescendants().OfType<T>();
+
+    static string[] Values(Element view, string list) =>
+        ((CollectionView)view.FindByName(list)).ItemsSource.Cast<MesurementModelClass>().Select(m => m.Value).ToArray();
+
+    [Fact]
+    public void C3iReadsTheInjectorCodesAndWritesAChangedOne()
+    {
+        var f = Start(new UIC3i(new ViewC3i()), "Injector codes (C3i)");
+        Until(f, () => All<Label>(f).Any(l => l.Text == "Success") && All<Entry>(f).Count(e => e.Text?.Length == 6) == 4);
+        var inj = All<Entry>(f).ToArray();
+        inj[1].Text = "ABC123";
+        var codes = inj.Select(e => e.Text).ToArray();
+        Click(f.Content.Widget, "btnWrite_Clicked");
+        inj[1].Text = "";
+        Click(f.Content.Widget, "btnRead_Clicked");
+        Until(f, () => inj[1].Text == "ABC123");
+        Assert.Equal(codes, inj.Select(e => e.Text));
+    }
+
+    [Fact]
+    public void DpfReadsACasesValuesAndWritesThem()
+    {
+        var f = Start(new UIDPF(new StubToCleanUP.ViewDPF()), "Particulate filter (DPF)");
+        Until(f, () => All<Label>(f).Any(l => l.Text == "Read Success") && All<Entry>(f).Count() == 2);
+        f.HandleActivity(UIEvent.Act2, Tuple.Create(3, new[] { Tuple.Create("DpfAshLoad", "42"), Tuple.Create("DpfSootMass", "1250") }));
+        Until(f, () => All<Label>(f).Any(l => l.Text == "Write Success"));
+        f.HandleActivity(UIEvent.Act1, 3);
+        Until(f, () => All<Entry>(f).Select(e => e.Text).SequenceEqual(new[] { "42", "1250" }));
+    }
+
+    [Fact]
+    public void SpcsRunsItsRoutineAndFillsBeforeDuringAndAfter()
+    {
+        var f = Start(new UISPCS(new StubToCleanUP.ViewSPCS()), "Injector quantity (SPCS)");
+        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+        f.HandleActivity(UIEvent.Act1, null);
+        Until(f, () => All<Label>(f).Any(l => l.Text == "SPCS Completed Successfully..."));
+        foreach (var col in new[] { "Before", "During", "After" })
+        {
+            var rows = All<VerticalStackLayout>(f).Single(v => v.Children.FirstOrDefault() is Label l && l.Text == col).Children;
+            Assert.Equal(5, rows.Count);
+        }
+    }
+
+    [Fact]
+    public void GenericRoutineChecksPreconditionsRunsAndShowsItsResults()
+    {
+        var f = Start(new UIGenRtn(new ViewGenRtn()), "Cooling cycle");
+        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+        f.HandleActivity(UIEvent.START, null);
+        Until(f, () => Stat(f) == "Cooling cycle: Completed, Success");
+        Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+    }
+
+    [Fact]
+    public void EvacFillRunsBothActuatorsForTheTimesGiven()
+    {
+        var view = new ViewEvacFill();
+        var f = Start(new EvacFill(view), "Evacuate & fill");
+        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+        Assert.Equal(new[] { "Evacuation time", "Pump start" }, Parameter.list.Select(p => p.Name));
+        Parameter.list[0].Status = "3";
+        Parameter.list[1].Status = "1";
+        var t0 = DateTime.Now;
+        Click(view, "btnStart_Clicked");
+        Until(f, () => Stat(f) == "Evacuate & fill: Completed, 1" && All<UIResult>(f).Any());
+        Assert.InRange((DateTime.Now - t0).TotalSeconds, 3, 8);
+        Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+    }
+
+    /// <summary>Repair Bleeding's IView class with what it shows kept.</summary>
+    class Bleed : IViewRepairBleeding
+    {
+        public readonly Dictionary<int, string> Rows = new();
+        public readonly Dictionary<string, string> Res = new();
+        public string Stat => StatMsg;
+        public override MileRa.UIFlow.View Content => null;
+        public override event UIEventHandler UIEvent;
+        public override void SetDataValue(int idx, string status, string result) { lock (Rows) Rows[idx] = status + ", " + result; }
+        public override void UpdateResVal(string mne, string v) { lock (Res) Res[mne] = v; }
+        protected override void UpdateState(int st) { }
+        public override void UpdatePreCond(string mne, float v, Edituple<float, float, bool> e) { }
+        public override void UpdateIdent(string mne, string v) { }
+        public override void UpdateDynVal(string mne, string v) { }
+        public override void UpdateTime(List<Tuple<string, string, string>> p) { }
+        public override void InitIdent(List<Tuple<string, string>> p) { }
+        public override void InitDynResult(List<Tuple<string, string, string>> p) { }
+        public override void InitPreCond(List<Tuple<string, string, string, string, string>> p) { }
+        public override void InitDynList(List<Tuple<string, string, string>> p) { }
+        public override void InitParameter(List<Tuple<string, string, string, string>> p) { }
+        public override void InitUI(int count, int codeLen, List<Tuple<string, string, string, string, string>> p, List<Tuple<string, string, string>> dynVals, List<Tuple<string, string, string>> resList) { }
+    }
+
+    [Fact]
+    public void RepairBleedingRunsEachWheelAndShowsTheResult()
+    {
+        var f = Start(new Bleed(), "Repair bleeding");
+        Assert.True(SpinWait.SpinUntil(() => f.Stat == "Pre-Conditions Passed", 10000));
+        var wheels = new[] { "ACTBLEEDFL", "ACTBLEEDFR", "ACTBLEEDRL", "ACTBLEEDRR" };
+        for (int i = 0; i < wheels.Length; i++)
+        {
+            f.HandleActivity(UIEvent.REPAIRBLEED_EXECUTE, wheels[i] + "," + i);
+            Assert.True(SpinWait.SpinUntil(() => { lock (f.Rows) return f.Rows.GetValueOrDefault(i) == "Completed, 1"; }, 10000), wheels[i]);
+        }
+        Assert.True(SpinWait.SpinUntil(() => f.Stat == "Repair bleeding: Completed, 1" && f.Res.Count == 2, 10000), f.Stat);
+    }
+
+    [Fact]
+    public void EolRunsItsStepsWithTheActuationAndDelayTimes()
+    {
+        var view = new ViewEOL();
+        var f = Start(new EOL(view), "End of line");
+        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+        EolParameter.SelectedItem = EolParameter.list[0];
+        Click(view, "btnStart_Clicked");
+        Until(f, () => Stat(f) == "End of line: Completed, 1" && All<UIResult>(f).Any());
+        Assert.Equal(new[] { "Completed", "pump Turned ON", "Inlet Valves Turned ON", "Completed" }, EolParameter.list.Select(p => p.Result));
+        Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+    }
+
+    [Fact]
+    public void APreconditionOutOfRangeStopsTheRoutineWithItsMessage()
+    {
+        var sf = dr.ActiveECU.GetECU().GetSplFunc("Cooling cycle");
+        sf.ViewParam = sf.ViewParam.Replace("AuxBattVolt,0,25", "VehSpeed,0,10");
+        var f = Start(new UIGenRtn(new ViewGenRtn()), "Cooling cycle");
+        f.HandleActivity(UIEvent.START, null);
+        Until(f, () => Stat(f) == "Precondtion not passed");
+        Thread.Sleep(1000);
+        Assert.Equal("Precondtion not passed", Stat(f));
+        Assert.Equal("Not Tested", dr.ActiveECU.GetECU().GetActuator("ActCool").Status);
+    }
+
+    [Fact]
+    public void StopDuringARunEndsIt()
+    {
+        var f = Start(new UIGenRtn(new ViewGenRtn()), "Cooling cycle");
+        f.HandleActivity(UIEvent.START, null);
+        var act = dr.ActiveECU.GetECU().GetActuator("ActCool");
+        Until(f, () => act.Status.StartsWith("Remaining"));
+        var t0 = DateTime.Now;
+        f.HandleActivity(UIEvent.STOP, null);
+        Assert.True((DateTime.Now - t0).TotalSeconds < 3);
+        Assert.StartsWith("Cooling cycle: Stopped", Stat(f));
+    }
+}
