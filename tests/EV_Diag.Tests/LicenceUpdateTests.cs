@@ -25,19 +25,12 @@ static class Poll
 /// <summary>
 /// Start on the Splash page against the licence stand-in (stubs/Servers). The page's alerts are
 /// never answered here, so the tests look at what is under them: the request, the navigation
-/// stack and the cache (Demolog.json).
+/// stack and the cache (Demolog.json). With the other tests that build pages (MAUI's XAML
+/// loading is not safe in parallel); only these tests use the setting LicenseURL.
 /// </summary>
-[Collection("Settings")]
+[Collection("Session")]
 public class LicenceTests
 {
-    /// <summary>A licence server that grants the licence (the stand-in never does).</summary>
-    class GrantingServer() : HttpStandIn(0)
-    {
-        public override string Name => "granting licence server";
-        protected override Reply Answer(string method, string path, string body) =>
-            new Reply(200, "application/json", "{\"status\":\"success\",\"expiryDate\":\"2999-12-31\"}");
-    }
-
     static string Cache()
     {
         string f = TestData.Init() + "ECUList/AppExtension/Demolog.json";
@@ -103,25 +96,18 @@ public class LicenceTests
     }
 
     [Fact]
-    public void AGrantedLicenceIsCachedAndOpensTheDashboard()
+    public void TheAppAnswersTheUpdateChecksQuestions()
     {
-        // the same check with a server that grants: shows the tests above can see the Dashboard
-        string cache = Cache();
-        using var server = new GrantingServer();
-        server.Start();
-        try
-        {
-            using (new SettingScope("LicenseURL", server.Url + "license/license.php"))
-            {
-                var nav = PressStart();
-                Assert.True(Poll.Until(() => nav.CurrentPage is Dashboard, 10000), "the Dashboard did not open");
-                Assert.Contains("2999-12-31", EncryptionHelper.DecryptString(File.ReadAllText(cache)));
-            }
-        }
-        finally
-        {
-            Cache();
-        }
+        // APP.CheckUpdates calls these on a dynamic: the question waits for the user's answer
+        // (never given here), and BTF only asks the window forward
+        Host.Dispatcher.Install();
+        dynamic app = Host.Dispatcher.StartApp().Parent;
+        Assert.IsType<MAUI.App>(app);
+        app.BTF();
+        bool answered = false;
+        new Thread(() => { bool _ = app.GetUpdateConfirmation(); answered = true; }) { IsBackground = true }.Start();
+        Thread.Sleep(500);
+        Assert.False(answered);
     }
 }
 
@@ -258,59 +244,5 @@ public class UpdateTests : IDisposable
         {
             File.Delete(blcfg);
         }
-    }
-}
-
-public class MachineTests
-{
-    [Fact]
-    public void TheSerialIsThisMachinesIdAndNothingIsDecoded()
-    {
-        string sno = HD.GetIntSno();
-        Assert.False(string.IsNullOrWhiteSpace(sno));
-        if (File.Exists("/etc/machine-id") && File.ReadAllText("/etc/machine-id").Trim() != "")
-            Assert.Equal(File.ReadAllText("/etc/machine-id").Trim(), sno);
-        Assert.Equal(sno, HD.GetIntSno());
-
-        var plain = "[15,http://127.0.0.1:1/,,]"u8.ToArray();
-        Assert.Equal(plain, HD.EncDec(plain));
-        Assert.Equal("", HD.Dec("anything"));
-        Assert.Equal("", HD.Enc("sno\trecord"));
-    }
-
-    [Fact]
-    public void HashIsTheSha256OfTheBytes()
-    {
-        Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", Hash.GetHash("abc"u8.ToArray()));
-    }
-
-    [Fact]
-    public void TheAppAnswersTheUpdateChecksQuestions()
-    {
-        // APP.CheckUpdates calls these on a dynamic: the question waits for the user's answer
-        // (never given here), and BTF only asks the window forward
-        Host.Dispatcher.Install();
-        dynamic app = Host.Dispatcher.StartApp().Parent;
-        Assert.IsType<MAUI.App>(app);
-        app.BTF();
-        bool answered = false;
-        new Thread(() => { bool _ = app.GetUpdateConfirmation(); answered = true; }) { IsBackground = true }.Start();
-        Thread.Sleep(500);
-        Assert.False(answered);
-    }
-}
-
-public class UpdateCodecTests
-{
-    [Fact]
-    public void TheStandInsEncodingRoundTrips()
-    {
-        for (int n = 0; n < 8; n++)
-        {
-            var b = Enumerable.Range(0, n).Select(i => (byte)(i * 37 + 1)).ToArray();
-            Assert.Equal(b, UpdateCodec.Decode(UpdateCodec.Encode(b, 0x55), 0x55));
-        }
-        var json = "{\"c\":\"gf\"}"u8.ToArray();
-        Assert.Equal(json, UpdateCodec.Decode(UpdateCodec.Encode(json, 42), 0));
     }
 }

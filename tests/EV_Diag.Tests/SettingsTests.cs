@@ -41,9 +41,10 @@ public class SettingsTests
         var file = Assert.IsType<SettingsManager.FileSettings>(SettingsManager.Default);
         Assert.Equal(Path.GetFullPath(root + "settings.cfg"), Path.GetFullPath(file.FileName));
 
-        string url = File.ReadAllLines(root + "settings.cfg").Single(l => l.StartsWith("LicenseURL=")).Substring(11);
+        // UpdateURL: changed only by the tests of this collection
+        string url = File.ReadAllLines(root + "settings.cfg").Single(l => l.StartsWith("UpdateURL=")).Substring(10);
         Assert.StartsWith("http://127.0.0.1:", url);
-        Assert.Equal(url, SettingsManager.Default.GetSetting("LicenseURL", "default"));
+        Assert.Equal(url, SettingsManager.Default.GetSetting("UpdateURL", "default"));
         Assert.Equal("default", SettingsManager.Default.GetSetting("NoSuchKey", "default"));
         Assert.Equal(7, SettingsManager.Default.GetSetting("NoSuchKey", 7));
     }

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace EV_Diag.Tests;
 
+[Collection("Session")]
 public class StartTests
 {
     [Fact]

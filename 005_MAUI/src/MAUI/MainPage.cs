@@ -24,7 +24,7 @@ public class MainPage : ContentPage
 
         DiagData.Init();
         var hw = HWSel.OpenHw(AppData.GetHWName());
-        DiagData.Lic = new { Name = Environment.UserName, Company = "" };
+        DiagData.Lic = APP.Lic;
         Container = new MAUIContainer(this, SetViewContent);
         new DiagFlow(Container).Run(DiagData.DR, hw);
     }
