@@ -14,6 +14,7 @@ public static class Program
     {
         var dispatcher = Dispatcher.Install();
         var window = Dispatcher.StartApp();
+        ((IWindow)window).Created();
         Page shown = null;
         while (true)
         {

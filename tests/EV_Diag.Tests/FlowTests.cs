@@ -97,6 +97,7 @@ public class FlowTests
         var sess = ECUSession.GetSession(DiagData.DR.ActiveECU);
         Call(page.Container.Ident.Content.Widget, "Button_Close", new Button(), EventArgs.Empty);
         Pump(() => page.Container.ActView == page.Container.VehSelection);
+        Assert.False(DiagData.DR.ActHw.HW2ECU);
         Pump(() => sess != ECUSession.GetSession(DiagData.DR.ActiveECU));
     }
 

@@ -37,11 +37,11 @@ public class IdentDtcReportRecordTests : IDisposable
         ECUSession.Close(dr.ActiveECU);
     }
 
-    void Connect(string ecu)
+    void Connect(string ecu, galvovik.HwSim hw = null)
     {
         dr.SelectECU(ecu);
         dr.ActiveECU.GetECU();
-        ECUSession.Init(new galvovik.HwSim());
+        ECUSession.Init(hw ?? new galvovik.HwSim());
         var s = ECUSession.GetSession(dr.ActiveECU);
         Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to " + ecu);
     }
@@ -55,6 +55,11 @@ public class IdentDtcReportRecordTests : IDisposable
                 MAUI.Views.DTCModelClass d => d.Code + "|" + d.Text + "|" + d.Status,
                 _ => m.ToString(),
             };
+    }
+
+    static void Tap(ViewDtcs view, MAUI.Views.DTCModelClass row)
+    {
+        typeof(ViewDtcs).GetMethod("OnBorderTapped", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { new Border { BindingContext = row }, EventArgs.Empty });
     }
 
     static void RunPending(BindableObject view)
@@ -84,7 +89,7 @@ public class IdentDtcReportRecordTests : IDisposable
         Assert.Equal(new[] { "P0A80" + sfx + "|Replace hybrid/EV battery pack|Active", "P0562" + sfx + "|System voltage low|Active" }, Rows(view, "collectionViewDtc1"));
 
         var row = ((IEnumerable<MAUI.Views.DTCModelClass>)((CollectionView)view.FindByName("collectionViewDtc1")).ItemsSource).First();
-        typeof(ViewDtcs).GetMethod("OnBorderTapped", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(view, new object[] { new Border { BindingContext = row }, EventArgs.Empty });
+        Tap(view, row);
         Assert.Contains("35|°C", Rows(view, "collectionViewEnv").First());
 
         var hist = new ViewDtcs();
@@ -93,6 +98,23 @@ public class IdentDtcReportRecordTests : IDisposable
 
         ui.HandleActivity(UIEvent.EraseDTC, null);
         Assert.Equal(new[] { " |No DTCs|" }, Rows(view, "collectionViewDtc1"));
+        Tap(view, ((IEnumerable<MAUI.Views.DTCModelClass>)((CollectionView)view.FindByName("collectionViewDtc1")).ItemsSource).Single());
+        Assert.Empty(Rows(view, "collectionViewEnv"));
+    }
+
+    [Fact]
+    public void ErasingOneEcusCodesOnTheDemoHardwareLeavesTheOthers()
+    {
+        var hw = new galvovik.HwSim();
+        Connect("VCU", hw);
+        var ui = new UIDTC(new ViewDtcs());
+        ui.Init(dr, null);
+        ui.HandleActivity(UIEvent.EraseDTC, null);
+        ECUSession.Close(dr.ActiveECU);
+        Connect("BMS", hw);
+        var view = new ViewDtcs();
+        new UIDTC(view).Init(dr, null);
+        Assert.Equal(2, Rows(view, "collectionViewDtc1").Count());
     }
 
     [Fact]

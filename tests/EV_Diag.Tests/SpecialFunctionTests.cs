@@ -101,6 +101,26 @@ public class SpecialFunctionTests : IDisposable
     }
 
     [Fact]
+    public void BadC3iCodesAndDpfValuesShowAWriteErrorAndLeaveTheScreenUsable()
+    {
+        var c3i = Start(new UIC3i(new ViewC3i()), "Injector codes (C3i)");
+        Until(c3i, () => All<Label>(c3i).Any(l => l.Text == "Success"));
+        foreach (var (code, err) in new[] { ("ABCI23", "Write Err:Invalid Char: I"), ("AB", "Write Err:Index was outside the bounds of the array.") })
+        {
+            All<Entry>(c3i).ElementAt(1).Text = code;
+            Click(c3i.Content.Widget, "btnWrite_Clicked");
+            Until(c3i, () => All<Label>(c3i).Any(l => l.Text == err));
+            Assert.False(c3i.IsLocked);
+        }
+
+        var dpf = Start(new UIDPF(new StubToCleanUP.ViewDPF()), "Particulate filter (DPF)");
+        Until(dpf, () => All<Label>(dpf).Any(l => l.Text == "Read Success"));
+        dpf.HandleActivity(UIEvent.Act2, Tuple.Create(3, new[] { Tuple.Create("DpfAshLoad", "abc") }));
+        Until(dpf, () => All<Label>(dpf).Any(l => l.Text?.StartsWith("Write Err: ") == true));
+        Assert.False(dpf.IsLocked);
+    }
+
+    [Fact]
     public void SpcsRunsItsRoutineAndFillsBeforeDuringAndAfter()
     {
         var f = Start(new UISPCS(new StubToCleanUP.ViewSPCS()), "Injector quantity (SPCS)");
@@ -178,16 +198,19 @@ public class SpecialFunctionTests : IDisposable
     }
 
     [Fact]
-    public void EolRunsItsStepsWithTheActuationAndDelayTimes()
+    public void EolRunsItsStepsWithTheActuationAndDelayTimesAgainOnReload()
     {
         var view = new ViewEOL();
         var f = Start(new EOL(view), "End of line");
-        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
-        EolParameter.SelectedItem = EolParameter.list[0];
-        Click(view, "btnStart_Clicked");
-        Until(f, () => Stat(f) == "End of line: Completed, 1" && All<UIResult>(f).Any());
-        Assert.Equal(new[] { "Completed", "pump Turned ON", "Inlet Valves Turned ON", "Completed" }, EolParameter.list.Select(p => p.Result));
-        Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+        for (int run = 0; run < 2; run++, f.Reload())
+        {
+            Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+            EolParameter.SelectedItem = EolParameter.list[0];
+            Click(view, "btnStart_Clicked");
+            Until(f, () => Stat(f) == "End of line: Completed, 1" && All<UIResult>(f).Any());
+            Assert.Equal(new[] { "Completed", "pump Turned ON", "Inlet Valves Turned ON", "Completed" }, EolParameter.list.Select(p => p.Result));
+            Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+        }
     }
 
     [Fact]

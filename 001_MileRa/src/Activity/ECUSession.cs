@@ -28,6 +28,7 @@ namespace MileRa.Activity
         internal static void Close(ECU ecu)
         {
             _hw.Stop();
+            _hw.HW2ECU = false;
             if (_sessions.ContainsKey(ecu))
             {
                 _sessions[ecu].Stop();

@@ -45,7 +45,15 @@ namespace MileRa.UIFlow
                     break;
                 case MileRa.UIFlow.UIEvent.Act2:
                     Tuple<int, string[]> t = (Tuple<int, string[]>)data;
-                    Write(t.Item1, t.Item2);
+                    try
+                    {
+                        Write(t.Item1, t.Item2);
+                    }
+                    catch (Exception e) when (e is InvalidDataEntryException || e is IndexOutOfRangeException)
+                    {
+                        UpdateFields(t.Item2, "Write Err:" + e.Message);
+                        IsLocked = false;
+                    }
                     break;
             }
         }

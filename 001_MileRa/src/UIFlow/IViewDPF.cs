@@ -41,7 +41,15 @@ namespace MileRa.UIFlow
                     break;
                 case MileRa.UIFlow.UIEvent.Act2: // Write
                     var t = (Tuple<int, System.Tuple<string, string>[]>)data;
-                    Write(t.Item1, t.Item2);
+                    try
+                    {
+                        Write(t.Item1, t.Item2);
+                    }
+                    catch (FormatException e)
+                    {
+                        UpdateStatus(false, "Write Err: " + e.Message);
+                        IsLocked = false;
+                    }
                     break;
             }
         }

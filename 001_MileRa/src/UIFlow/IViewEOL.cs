@@ -59,7 +59,8 @@ namespace MileRa.UIFlow
         public bool IsLocked { get; private set; }
         public void Reload()
         {
-            throw new NotImplementedException();
+            Stop();
+            Init(dr, name);
         }
         public void Stop()
         {
@@ -151,6 +152,9 @@ namespace MileRa.UIFlow
                     Stop();
                     break;
                 case MileRa.UIFlow.UIEvent.Act4:
+                    i = idx = 0;
+                    ActTime.Clear();
+                    DelayTime.Clear();
                     foreach (var item in (List<Tuple<string, string>>)data)
                     {
                         ActTime.Add(item.Item1);

@@ -745,6 +745,7 @@ namespace galvovik
         {
             // This mimics a long-running scenario
             Version = "1.1";
+            _sim = sims.TryGetValue(cfg.ECUId, out var sim) ? sim : sims[cfg.ECUId] = new MileRa.Sim.DemoSim();
             // Begin returns at once; a worker thread sleeps one second, then marks the link up and
             // signals completion, so ConnectionChanged handlers run on that thread after the
             // delay.
@@ -763,8 +764,10 @@ namespace galvovik
         }
 
         /// <summary>
-        /// One simulator per HwSim, used by GetECUResponse, Begin and Stop.
+        /// One simulator per ECU id, kept for the whole HwSim; Begin picks the ECU's one for
+        /// GetECUResponse and Stop.
         /// </summary>
+        readonly Dictionary<long, MileRa.Sim.DemoSim> sims = new Dictionary<long, MileRa.Sim.DemoSim>();
         MileRa.Sim.DemoSim _sim = new MileRa.Sim.DemoSim();
     }
 }

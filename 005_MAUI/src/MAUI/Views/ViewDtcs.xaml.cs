@@ -156,7 +156,7 @@ public partial class ViewDtcs
             _previousTappedBorder = currentBorder;
         }
 		
-		if (currentBorder?.BindingContext is DTCModelClass model)
+		if (currentBorder?.BindingContext is DTCModelClass model && model.Link.Trim() is not ("" or "----"))
         {
             envCallback?.Invoke(model.Link);
         }
