@@ -1,5 +1,6 @@
 // The start on a machine without a MAUI platform: gives MAUI a dispatcher, builds the app, creates
-// its window and first page, and keeps the app running (its dispatcher queue) until stopped.
+// its window and first page, tells the app the window was created (App.OnStart) and keeps the app
+// running (its dispatcher queue) until stopped.
 using System.Collections.Concurrent;
 using MAUI;
 using Microsoft.Maui;
