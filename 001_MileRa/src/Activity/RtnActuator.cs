@@ -133,9 +133,16 @@ namespace MileRa.Activity
 
         bool Unknown(Actuator a)
         {
+            string result = "Unknown routine: " + a?.Routine;
+            return Failed(new galvovik.ECUResponse { ErrType = galvovik.ECUResponse.ErrorType.InvalidResponse, Result = result }, result);
+        }
+
+        /// <summary>The actuator shows "Failed" with the reason; returns false.</summary>
+        bool Failed(galvovik.ECUResponse resp, string result)
+        {
             act.Status = "Failed";
-            act.Result = "Unknown routine: " + a?.Routine;
-            Resp = new galvovik.ECUResponse { ErrType = galvovik.ECUResponse.ErrorType.InvalidResponse, Result = act.Result };
+            act.Result = result;
+            Resp = resp;
             statusCallback();
             return false;
         }
@@ -153,13 +160,7 @@ namespace MileRa.Activity
                 {
                     RtnGetVal r = new RtnGetVal();
                     if (!ExecRtn(r, sess, ecu, cp.Service, cp.RequestParam))
-                    {
-                        act.Status = "Failed";
-                        act.Result = r.Resp.Result;
-                        Resp = r.Resp;
-                        statusCallback();
-                        return false;
-                    }
+                        return Failed(r.Resp, r.Resp.Result);
                 }
             }
             if (!IgnoreCommonSKDLL)
@@ -170,13 +171,7 @@ namespace MileRa.Activity
                     SeedKeyLoader loader = new SeedKeyLoader();
                     loader.LoadDll(cp);
                     if (!loader.Execute(dr, out string msg, out galvovik.ECUResponse resp))
-                    {
-                        act.Status = "Failed";
-                        act.Result = msg;
-                        Resp = resp;
-                        statusCallback();
-                        return false;
-                    }
+                        return Failed(resp, msg);
                 }
             }
             return true;
@@ -194,13 +189,7 @@ namespace MileRa.Activity
 
             AllowStop = true;
             if (!ExecRtn(r, sess, ecu, p.Services[0], p.Start))
-            {
-                act.Status = "Failed";
-                act.Result = r.Resp.Result;
-                Resp = r.Resp;
-                statusCallback();
-                return false;
-            }
+                return Failed(r.Resp, r.Resp.Result);
             Resp = r.Resp;
             act.Status = "Started";
             act.Result = r.Resp.Result;
@@ -239,13 +228,7 @@ namespace MileRa.Activity
             }
 
             if (!ExecRtn(r, sess, ecu, p.Services[1], p.Stop))
-            {
-                act.Status = "Failed";
-                act.Result = r.Resp.Result;
-                Resp = r.Resp;
-                statusCallback();
-                return false;
-            }
+                return Failed(r.Resp, r.Resp.Result);
             Resp = r.Resp;
             act.Status = "Completed";
             act.Result = "Control returned to ECU";

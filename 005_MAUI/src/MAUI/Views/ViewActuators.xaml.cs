@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
-using Microsoft.Maui.Graphics;
 using MAUI.CustomControls;
 
 namespace MAUI.Views;
@@ -18,15 +17,10 @@ namespace MAUI.Views;
 /// </summary>
 public partial class ViewActuators
 {
-    static readonly Color Normal = Color.FromArgb("#939598");
-    static readonly Color Selected = Color.FromArgb("#F47F21");
-
     ObservableCollection<ActuatorsClass> list = new ObservableCollection<ActuatorsClass>();
-    List<ViewDynVal.DyModelClass> menu = new List<ViewDynVal.DyModelClass>();
-    ViewDynVal.DyModelClass menuSelected;
+    readonly L2Menu menu;
     Action<int> OnStart;
     Action<int> OnStop;
-    SelectionHandler callback;
     bool ignoreSelection;
     volatile int runningIdx = -1;
     public bool VerticalMode { get; set; }
@@ -34,12 +28,13 @@ public partial class ViewActuators
     public ViewActuators()
     {
         InitializeComponent();
+        menu = new L2Menu(ActMenu, () => runningIdx >= 0);
     }
 
     /// <summary>The rows shown.</summary>
     internal IReadOnlyList<ActuatorsClass> Rows => list;
     /// <summary>The L2 groups shown.</summary>
-    internal IReadOnlyList<string> L2Items => menu.Select(m => m.Name).ToList();
+    internal IReadOnlyList<string> L2Items => menu.Names;
     /// <summary>The value control of the selected actuator.</summary>
     internal UCActControl ValueControl => ucActCtrl;
     internal bool CanStart => btnStart.IsEnabled;
@@ -76,26 +71,10 @@ public partial class ViewActuators
         l[idx].Result = res;
     }
 
-    internal void SetL2Menu(string[] l2, SelectionHandler callback)
-    {
-        this.callback = callback;
-        menu = (l2 ?? new string[0]).Select(n => new ViewDynVal.DyModelClass { Name = n, BackgroundColor = Normal }).ToList();
-        menuSelected = null;
-        ignoreSelection = true;
-        ActMenu.ItemsSource = menu;
-        ActMenu.SelectedItem = null;
-        ignoreSelection = false;
-        if (menu.Count > 0) SelectL2(menu[0].Name);
-    }
+    internal void SetL2Menu(string[] l2, SelectionHandler callback) => menu.Set(l2, callback);
 
     /// <summary>Chooses an L2 group as a tap on it does.</summary>
-    internal void SelectL2(string name)
-    {
-        var item = menu.FirstOrDefault(m => m.Name == name);
-        if (item == null) return;
-        if (ActMenu.SelectedItem == item) SelectMenu(item);
-        else ActMenu.SelectedItem = item; // raises SelectionChanged
-    }
+    internal void SelectL2(string name) => menu.Select(name);
 
     /// <summary>Selects an actuator row as a tap on it does.</summary>
     internal void SelectActuator(int idx)
@@ -103,21 +82,7 @@ public partial class ViewActuators
         collectionViewAct.SelectedItem = idx >= 0 && idx < list.Count ? list[idx] : null;
     }
 
-    void SelectMenu(ViewDynVal.DyModelClass item)
-    {
-        if (callback == null || runningIdx >= 0) return;
-        if (menuSelected != null) menuSelected.BackgroundColor = Normal;
-        item.BackgroundColor = Selected;
-        menuSelected = item;
-        callback(item.Name);
-    }
-
-    void MenuOnSelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (ignoreSelection) return;
-        if (e.CurrentSelection.FirstOrDefault() is ViewDynVal.DyModelClass item)
-            SelectMenu(item);
-    }
+    void MenuOnSelectionChanged(object sender, SelectionChangedEventArgs e) => menu.OnSelectionChanged(e);
 
     void CollectionViewAct_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Microsoft.Maui.Graphics;
 using MAUI.CustomControls;
 
 namespace MAUI.Views;
@@ -16,21 +15,17 @@ namespace MAUI.Views;
 /// </summary>
 public partial class ViewAdjustments
 {
-    static readonly Color Normal = Color.FromArgb("#939598");
-    static readonly Color Selected = Color.FromArgb("#F47F21");
-
     List<DynModelClass> list = new List<DynModelClass>();
     List<string> uiParams = new List<string>();
-    List<ViewDynVal.DyModelClass> menu = new List<ViewDynVal.DyModelClass>();
-    ViewDynVal.DyModelClass menuSelected;
+    readonly L2Menu menu;
     Action<int, string> onValueSet;
-    SelectionHandler callback;
     bool ignoreSelection;
     volatile bool writing;
 
     public ViewAdjustments()
     {
         InitializeComponent();
+        menu = new L2Menu(AdjMenu, () => writing);
         ucAdjCtrl.Applied = v => WriteSelected(v);
         btnWrite.IsEnabled = false;
     }
@@ -38,7 +33,7 @@ public partial class ViewAdjustments
     /// <summary>The rows shown: name, value, unit.</summary>
     internal IReadOnlyList<DynModelClass> Rows => list;
     /// <summary>The L2 groups shown.</summary>
-    internal IReadOnlyList<string> L2Items => menu.Select(m => m.Name).ToList();
+    internal IReadOnlyList<string> L2Items => menu.Names;
     /// <summary>The value control of the selected adjustment.</summary>
     internal UCActControl ValueControl => ucAdjCtrl;
 
@@ -63,26 +58,10 @@ public partial class ViewAdjustments
             l[idx].Value = val;
     }
 
-    internal void SetL2Menu(string[] l2, SelectionHandler callback)
-    {
-        this.callback = callback;
-        menu = (l2 ?? new string[0]).Select(n => new ViewDynVal.DyModelClass { Name = n, BackgroundColor = Normal }).ToList();
-        menuSelected = null;
-        ignoreSelection = true;
-        AdjMenu.ItemsSource = menu;
-        AdjMenu.SelectedItem = null;
-        ignoreSelection = false;
-        if (menu.Count > 0) SelectL2(menu[0].Name);
-    }
+    internal void SetL2Menu(string[] l2, SelectionHandler callback) => menu.Set(l2, callback);
 
     /// <summary>Chooses an L2 group as a tap on it does.</summary>
-    internal void SelectL2(string name)
-    {
-        var item = menu.FirstOrDefault(m => m.Name == name);
-        if (item == null) return;
-        if (AdjMenu.SelectedItem == item) SelectMenu(item);
-        else AdjMenu.SelectedItem = item; // raises SelectionChanged
-    }
+    internal void SelectL2(string name) => menu.Select(name);
 
     /// <summary>Selects an adjustment row as a tap on it does.</summary>
     internal void SelectRow(int idx)
@@ -90,21 +69,7 @@ public partial class ViewAdjustments
         collectionViewAdj.SelectedItem = idx >= 0 && idx < list.Count ? list[idx] : null;
     }
 
-    void SelectMenu(ViewDynVal.DyModelClass item)
-    {
-        if (callback == null || writing) return;
-        if (menuSelected != null) menuSelected.BackgroundColor = Normal;
-        item.BackgroundColor = Selected;
-        menuSelected = item;
-        callback(item.Name);
-    }
-
-    void MenuOnSelectionChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (ignoreSelection) return;
-        if (e.CurrentSelection.FirstOrDefault() is ViewDynVal.DyModelClass item)
-            SelectMenu(item);
-    }
+    void MenuOnSelectionChanged(object sender, SelectionChangedEventArgs e) => menu.OnSelectionChanged(e);
 
     void CollectionViewAdj_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

@@ -11,25 +11,20 @@ namespace MAUI.Views;
 /// </summary>
 public partial class ViewDynVal : ContentView
 {
-    static readonly Color Normal = Color.FromArgb("#939598");
-    static readonly Color Selected = Color.FromArgb("#F47F21");
-
-    private MileRa.UIFlow.SelectionHandler _callback;
-    private List<DyModelClass> dyModel = new List<DyModelClass>();
+    private readonly L2Menu menu;
     private List<DynModelClass> list = new List<DynModelClass>();
-    private DyModelClass previousSelectedItem;
     private Border _previousTappedBorder = null;
-    private bool ignoreSelection;
 
     public ViewDynVal()
     {
         InitializeComponent();
+        menu = new L2Menu(DynMenu, () => false);
     }
 
     public class DyModelClass : INotifyPropertyChanged
     {
         public string Name { get; set; }
-        private Color backgroundColor = Normal;
+        private Color backgroundColor = L2Menu.Normal;
 
         public Color BackgroundColor
         {
@@ -54,7 +49,7 @@ public partial class ViewDynVal : ContentView
     internal IReadOnlyList<DynModelClass> Rows => list;
 
     /// <summary>The L2 groups shown.</summary>
-    internal IReadOnlyList<string> L2Items => dyModel.Select(d => d.Name).ToList();
+    internal IReadOnlyList<string> L2Items => menu.Names;
 
     internal void SetDataFields(List<Tuple<string, string>> name_unit)
     {
@@ -75,47 +70,12 @@ public partial class ViewDynVal : ContentView
             l[idx].Value = val;
     }
 
-    internal void SetL2Menu(string[] l2, MileRa.UIFlow.SelectionHandler callback)
-    {
-        _callback = callback;
-        dyModel = (l2 ?? new string[0]).Select(n => new DyModelClass { Name = n, BackgroundColor = Normal }).ToList();
-        previousSelectedItem = null;
-        ignoreSelection = true;
-        DynMenu.ItemsSource = dyModel;
-        DynMenu.SelectedItem = null;
-        ignoreSelection = false;
-        if (dyModel.Count > 0)
-            SelectL2(dyModel[0].Name);
-    }
+    internal void SetL2Menu(string[] l2, MileRa.UIFlow.SelectionHandler callback) => menu.Set(l2, callback);
 
-    /// <summary>
-    /// Chooses an L2 group as a tap on it does.
-    /// </summary>
-    internal void SelectL2(string name)
-    {
-        var item = dyModel.FirstOrDefault(d => d.Name == name);
-        if (item == null) return;
-        if (DynMenu.SelectedItem == item)
-            Select(item);
-        else
-            DynMenu.SelectedItem = item; // raises SelectionChanged
-    }
+    /// <summary>Chooses an L2 group as a tap on it does.</summary>
+    internal void SelectL2(string name) => menu.Select(name);
 
-    private void Select(DyModelClass item)
-    {
-        if (previousSelectedItem != null)
-            previousSelectedItem.BackgroundColor = Normal;
-        item.BackgroundColor = Selected;
-        previousSelectedItem = item;
-        _callback?.Invoke(item.Name);
-    }
-
-    private void MenuOnSelectionChanged(object sender, Microsoft.Maui.Controls.SelectionChangedEventArgs e)
-    {
-        if (ignoreSelection) return;
-        if (e.CurrentSelection.FirstOrDefault() is DyModelClass currentSelected)
-            Select(currentSelected);
-    }
+    private void MenuOnSelectionChanged(object sender, Microsoft.Maui.Controls.SelectionChangedEventArgs e) => menu.OnSelectionChanged(e);
 
     private void OnBorderTapped(object sender, EventArgs e)
     {
@@ -123,7 +83,7 @@ public partial class ViewDynVal : ContentView
         {
             if (_previousTappedBorder != null)
                 _previousTappedBorder.BackgroundColor = Color.FromArgb("#FFFFFF");
-            currentBorder.BackgroundColor = Selected;
+            currentBorder.BackgroundColor = L2Menu.Selected;
             _previousTappedBorder = currentBorder;
         }
     }
