@@ -31,10 +31,7 @@ public class DatabaseTests
     [InlineData("BMS", typeof(galvovik.FFTypeKL4))]
     public void SelectingAnEcuLoadsItsVariant(string name, Type ff)
     {
-        DiagData.Init();
-        var dr = DiagData.DR;
-        dr.ActiveOEM = "Demo Motors";
-        dr.SelectVehicle("Demo EV", "2024");
+        var dr = TestData.OpenDemoEV();
         dr.SelectECU(name);
         var v = dr.ActiveECU.GetECU();
         Assert.IsType(ff, dr.ActiveECU.FF);

@@ -74,25 +74,14 @@ public class DynValActuatorTests : IDisposable
 
     public DynValActuatorTests()
     {
-        TestData.Init();
-        ECUSession.Init(hw);
-        DiagData.Init();
-        dr = DiagData.DR;
-        dr.ActiveOEM = "Demo Motors";
-        dr.SelectVehicle("Demo EV", "2024");
-        dr.SelectECU("VCU");
-        sess = ECUSession.GetSession(dr.ActiveECU);
-        Assert.True(SpinWait.SpinUntil(() => sess.Hw.HW2ECU, 10000), "no connection to the Demo ECU");
+        dr = TestData.OpenDemoEV();
+        sess = TestData.Connect(dr, "VCU", hw);
     }
 
     void UseBMS()
     {
         // The Demo hardware serves one line at a time; the BMS talks K-Line.
-        var bmsHw = new TestHw();
-        ECUSession.Init(bmsHw);
-        dr.SelectECU("BMS");
-        var s = ECUSession.GetSession(dr.ActiveECU);
-        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to the Demo BMS");
+        TestData.Connect(dr, "BMS", new TestHw());
     }
 
     public void Dispose()

@@ -22,13 +22,9 @@ public class IdentDtcReportRecordTests : IDisposable
 
     public IdentDtcReportRecordTests()
     {
-        TestData.Init();
         Host.Dispatcher.Install();
-        DiagData.Init();
+        dr = TestData.OpenDemoEV();
         DiagData.Lic = new Dalverel.AutoUpdate.Lic { Name = "Tester", Company = "Acme" };
-        dr = DiagData.DR;
-        dr.ActiveOEM = "Demo Motors";
-        dr.SelectVehicle("Demo EV", "2024");
         dr.ActiveVeh.RegNo = "KA01";
     }
 
@@ -37,14 +33,7 @@ public class IdentDtcReportRecordTests : IDisposable
         ECUSession.Close(dr.ActiveECU);
     }
 
-    void Connect(string ecu, galvovik.HwSim hw = null)
-    {
-        dr.SelectECU(ecu);
-        dr.ActiveECU.GetECU();
-        ECUSession.Init(hw ?? new galvovik.HwSim());
-        var s = ECUSession.GetSession(dr.ActiveECU);
-        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to " + ecu);
-    }
+    void Connect(string ecu, galvovik.HwSim hw = null) => TestData.Connect(dr, ecu, hw ?? new galvovik.HwSim());
 
     static IEnumerable<string> Rows(Element view, string list)
     {

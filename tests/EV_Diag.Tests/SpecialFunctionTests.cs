@@ -22,17 +22,9 @@ public class SpecialFunctionTests : IDisposable
 
     public SpecialFunctionTests()
     {
-        TestData.Init();
         Host.Dispatcher.Install();
-        DiagData.Init();
-        dr = DiagData.DR;
-        dr.ActiveOEM = "Demo Motors";
-        dr.SelectVehicle("Demo EV", "2024");
-        dr.SelectECU("VCU");
-        dr.ActiveECU.GetECU();
-        ECUSession.Init(new galvovik.HwSim());
-        var s = ECUSession.GetSession(dr.ActiveECU);
-        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to VCU");
+        dr = TestData.OpenDemoEV();
+        TestData.Connect(dr, "VCU", new galvovik.HwSim());
     }
 
     public void Dispose()

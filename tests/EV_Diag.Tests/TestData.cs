@@ -1,3 +1,7 @@
+using MileRa.Activity;
+using MileRa.DataModel;
+using Xunit;
+
 namespace EV_Diag.Tests;
 
 /// <summary>
@@ -36,5 +40,30 @@ public static class TestData
             root = Path.Combine(home, "EV-Diag", "AppData") + "/";
             return root;
         }
+    }
+
+    /// <summary>The database opened as the program opens it (DiagData.Init), with the Demo EV 2024 chosen.</summary>
+    public static Diagroot OpenDemoEV()
+    {
+        Init();
+        DiagData.Init();
+        var dr = DiagData.DR;
+        dr.ActiveOEM = "Demo Motors";
+        dr.SelectVehicle("Demo EV", "2024");
+        return dr;
+    }
+
+    /// <summary>
+    /// Chooses the ECU and opens its session on hw as the menu does; returns the session once the
+    /// ECU answers.
+    /// </summary>
+    public static CommSession Connect(Diagroot dr, string ecu, galvovik.IHwLayer hw)
+    {
+        dr.SelectECU(ecu);
+        dr.ActiveECU.GetECU();
+        ECUSession.Init(hw);
+        var s = ECUSession.GetSession(dr.ActiveECU);
+        Assert.True(SpinWait.SpinUntil(() => s.Hw.HW2ECU, 10000), "no connection to " + ecu);
+        return s;
     }
 }
