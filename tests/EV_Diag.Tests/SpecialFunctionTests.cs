@@ -58,8 +58,8 @@ public class SpecialFunctionTests : IDisposable
         return null;
     }
 
-    static void Click(object view, string handler) =>
-        view.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, EventArgs.Empty });
+    static void Click(object view, string handler, object sender = null) =>
+        view.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { sender, EventArgs.Empty });
 
     static IEnumerable<T> All<T>(IUIView f) => ((Element)f.Content.Widget).GetVisualTreeDescendants().OfType<T>();
 
@@ -203,6 +203,16 @@ public class SpecialFunctionTests : IDisposable
             Assert.Equal(new[] { "Completed", "pump Turned ON", "Inlet Valves Turned ON", "Completed" }, EolParameter.list.Select(p => p.Result));
             Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
         }
+        // Next, then "+"/"−" on an empty or non-number time reset it to 1; a number steps by one
+        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+        Click(view, "btnNext_Clicked");
+        var (p, q) = (EolParameter.list[0], EolParameter.list[1]);
+        (p.ActuationTime, p.DelayTime, q.ActuationTime) = ("", "abc", "100");
+        var param = All<EolParameter>(f).Single();
+        Click(param, "OnIncrementTimeClicked", new Button { BindingContext = p });
+        Click(param, "OnDelayDecrementTimeClicked", new Button { BindingContext = p });
+        Click(param, "OnIncrementTimeClicked", new Button { BindingContext = q });
+        Assert.Equal(("1", "1", "101"), (p.ActuationTime, p.DelayTime, q.ActuationTime));
     }
 
     [Fact]

@@ -55,7 +55,7 @@ public partial class EolParameter : ContentView
     {
         if (sender is Button btn && btn.BindingContext is EolParameterModelClass model)
         {
-            int time = Convert.ToInt32(model.ActuationTime.ToString());
+            int time = int.TryParse(model.ActuationTime, out int t) ? t : 327000; // not a number: in range, so the else-branch resets it
 
             const int minTime = 10;
             const int maxTime = 327000;
@@ -92,7 +92,7 @@ public partial class EolParameter : ContentView
     {
         if (sender is Button btn && btn.BindingContext is EolParameterModelClass model)
         {
-            int time = Convert.ToInt32(model.ActuationTime);
+            int time = int.TryParse(model.ActuationTime, out int t) ? t : 327000; // not a number: in range, so the else-branch resets it
             
             const int minTime = 10;
             const int maxTime = 327000;
@@ -115,7 +115,7 @@ public partial class EolParameter : ContentView
     {
         if (sender is Button btn && btn.BindingContext is EolParameterModelClass model)
         {
-            int time = Convert.ToInt32(model.DelayTime.ToString());
+            int time = int.TryParse(model.DelayTime, out int t) ? t : 327000; // not a number: in range, so the else-branch resets it
 
             const int minTime = 10;
             const int maxTime = 327000;
@@ -138,7 +138,7 @@ public partial class EolParameter : ContentView
     {
         if (sender is Button btn && btn.BindingContext is EolParameterModelClass model)
         {
-            int time = Convert.ToInt32(model.DelayTime);
+            int time = int.TryParse(model.DelayTime, out int t) ? t : 327000; // not a number: in range, so the else-branch resets it
 
             const int minTime = 10;
             const int maxTime = 327000;
