@@ -227,9 +227,9 @@ public static class SettingsManager
         public string RemoveFromMRU(string storeName, string f, bool save)
         {
             string sstore = GetSetting(storeName, "");
-            int n = sstore.IndexOf(f + "\t", StringComparison.Ordinal);
+            int n = ("\t" + sstore).IndexOf("\t" + f + "\t", StringComparison.Ordinal);
             if (n >= 0)
-                sstore = sstore.Replace(f + "\t", "");
+                sstore = sstore.Remove(n, f.Length + 1);
             if (save)
                 SaveSetting(storeName, sstore);
             return sstore;

@@ -66,7 +66,10 @@ public class FlowTests
     [InlineData("BMS")]
     public void SelectingAnEcuConnectsAndShowsItsFunctions(string ecu)
     {
-        TapEcu(OpenDiagnostics(), ecu);
+        var view = OpenDiagnostics();
+        // another unit, whose name begins with this one's, has its wake-up entry stored
+        ((List<string>)typeof(ViewVehicleSelection).GetField("WkUpList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view)).Add(ecu + "2/x");
+        TapEcu(view, ecu);
         Pump(() => MainMenu().Length > 0);
         var v = DiagData.DR.ActiveECU;
         Assert.Equal(ecu, v.ECUName);
@@ -74,6 +77,18 @@ public class FlowTests
         var expected = MileRa.UIFlow.Translator.GetFunctionArray(v.VisibleFunctions).ToList();
         expected.InsertRange(expected.IndexOf("Special Functions") + 1, v.GetECU().GetSplFuncGroup());
         Assert.Equal(expected, MainMenu());
+    }
+
+    [Fact]
+    public void TheConnectionBarClosesOnceConnectedAndStopsWatching()
+    {
+        d = Host.Dispatcher.Install();
+        var bar = new LoadingBar(new Diagroot { ActHw = new galvovik.HwSim { HW2ECU = true } });
+        _ = new Grid { bar };
+        Pump(() => bar.Parent == null, 5000);
+        var t0 = DateTime.Now;
+        d.RunPending(TimeSpan.FromMilliseconds(500));
+        Assert.True((DateTime.Now - t0).TotalMilliseconds > 400, "the closed bar's timer still ticks");
     }
 
     [Fact]

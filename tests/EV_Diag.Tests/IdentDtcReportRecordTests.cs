@@ -66,6 +66,18 @@ public class IdentDtcReportRecordTests : IDisposable
         Assert.Equal(new[] { "P0A80_00|Replace hybrid/EV battery pack|Active", "P0562_00|System voltage low|Active" }, Rows(view, "collectionDtc"));
     }
 
+    [Fact]
+    public void SelectingAnEcuByNameMakesItTheActiveOne()
+    {
+        new ViewIdent().SelectECUCommand.Execute("BMS");
+        Assert.Equal("$10", dr.ActiveECU.ECUId);
+        Connect("VCU");
+        var vcu = dr.ActiveECU;
+        new ViewDtcs().SelectECUCommand.Execute("BMS");
+        Assert.Equal(("BMS", "$10", "VCU"), (dr.ActiveECU.ECUName, dr.ActiveECU.ECUId, vcu.ECUName));
+        ECUSession.Close(vcu);
+    }
+
     [Theory]
     [InlineData("VCU", "_00")]
     [InlineData("BMS", "")]

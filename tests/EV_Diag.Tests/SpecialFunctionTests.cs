@@ -216,6 +216,22 @@ public class SpecialFunctionTests : IDisposable
     }
 
     [Fact]
+    public void OnlyALowCoolantLevelAbortsTheCoolantRoutine()
+    {
+        var view = new ViewGenRtn();
+        var active = typeof(ViewGenRtn).GetField("isCoolantRoutineActive", BindingFlags.NonPublic | BindingFlags.Instance);
+        active.SetValue(view, true);
+        view.UpdateDynVal("AuxBattVolt", "Low");
+        Assert.True((bool)active.GetValue(view));
+    }
+
+    [Fact]
+    public void ReloadBeforeAnySpecialFunctionIsChosenDoesNothing()
+    {
+        new MAUIContainer(new ContentPage(), null).SplFn.Reload();
+    }
+
+    [Fact]
     public void APreconditionOutOfRangeStopsTheRoutineWithItsMessage()
     {
         var sf = dr.ActiveECU.GetECU().GetSplFunc("Cooling cycle");

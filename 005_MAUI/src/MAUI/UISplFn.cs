@@ -18,7 +18,7 @@ internal class UISplFn : IViewSplFn
     IUIView? curView = null;
     public override void Reload()
     {
-        curView!.Reload();
+        curView?.Reload();
     }
 
     public override void Stop()

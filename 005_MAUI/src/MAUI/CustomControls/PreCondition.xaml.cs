@@ -30,7 +30,7 @@ public partial class PreCondition : ContentView
                 };
             } catch (Exception ex) { DBG.LogEx(this, ex); }
         })
-        { Name = "PreCondDynVal" };
+        { Name = "PreCondDynVal", IsBackground = true };
         this.bgw.Start();
     }
 

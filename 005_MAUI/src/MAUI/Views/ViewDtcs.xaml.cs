@@ -100,7 +100,7 @@ public partial class ViewDtcs
     {
         if (!string.IsNullOrEmpty(ecuName))
         {
-            ((DorvoRia.cECU)DiagData.DR.ActiveECU).ECUName = (ecuName);
+            DiagData.DR.SelectECU(ecuName);
             UpdateStatusBar();
         }
     }

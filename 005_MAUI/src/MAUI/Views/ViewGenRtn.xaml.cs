@@ -3,7 +3,8 @@
  * view listing routine categories. Start and Stop toggle the button pair and its colours, raise
  * START or STOP through UIEvent, and drive the CoolantRoutineManager, which receives this view at
  * construction. isCoolantRoutineActive gates status messages. A Low value passed to UpdateDynVal
- * stops the routine. On load the Tests item is selected, so its panel appears without a tap.
+ * for Coolant_Level stops the routine. On load the Tests item is selected, so its panel appears
+ * without a tap.
  */
 using System;
 using System.Collections.Generic;
@@ -84,9 +85,8 @@ public partial class ViewGenRtn : ContentView
     }
 
     /// <summary>
-    /// Any mnemonic reporting Low aborts, not only Coolant_Level. For Coolant_Level = Low, the
-    /// first block posts the abort message while the flag is still set. The second block then
-    /// clears the flag, so its own SetStatusMsg returns early, and StopRoutine is called twice.
+    /// Coolant_Level = Low aborts: the routine is stopped, the abort message posted while the flag
+    /// is still set, and then the flag cleared.
     /// </summary>
     internal void UpdateDynVal(string mne, string v)
     {
@@ -97,15 +97,8 @@ public partial class ViewGenRtn : ContentView
             {
                 coolantRoutineManager?.StopRoutine(); 
                 SetStatusMsg("Coolant Level Low. Routine Aborted.");
-
+                isCoolantRoutineActive = false;
             }
-        }
-        if (v == "Low")
-        {
-            isCoolantRoutineActive = false;  
-            coolantRoutineManager?.StopRoutine();
-            SetStatusMsg("Coolant Level Low. Routine Aborted.");
-
         }
     }
 

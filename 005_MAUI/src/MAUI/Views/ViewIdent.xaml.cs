@@ -105,8 +105,8 @@ public partial class ViewIdent : ContentView
     {
         if (!string.IsNullOrEmpty(ecuName))
         {
-            // Update the statusBar text with the selected ECU name
-            ((cECU)DiagData.DR.ActiveECU).ECUName = ecuName;
+            // Make the selected ECU the active one
+            DiagData.DR.SelectECU(ecuName);
             // Refresh the status bar
             UpdateStatusBar();
         }

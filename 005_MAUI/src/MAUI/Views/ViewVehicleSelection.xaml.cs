@@ -104,12 +104,11 @@ public partial class ViewVehicleSelection : ContentView
 
             string wakeup = "";
 
-            // Matching is by prefix, and the first matching entry wins. With "ABS/x" stored,
-            // tapping "ABS" gives "Oem,Model,ABS/x,,"; with no stored entry it gives
-            // "Oem,Model,ABS,,".
-            if (WkUpList.Any(x => x.StartsWith(tappedItem.Name)))
+            // Matching is by the unit's name before the "/". With "ABS/x" stored, tapping "ABS"
+            // gives "Oem,Model,ABS/x,,"; with no stored entry it gives "Oem,Model,ABS,,".
+            if (WkUpList.Any(x => x.StartsWith(tappedItem.Name + "/")))
             {
-                wakeup = WkUpList.FirstOrDefault(x => x.StartsWith(tappedItem.Name));
+                wakeup = WkUpList.FirstOrDefault(x => x.StartsWith(tappedItem.Name + "/"));
                 wakeup = oemName + "," + sVehicle + "," + wakeup + ",," ;
             }
             else
