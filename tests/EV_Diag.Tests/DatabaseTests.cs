@@ -49,11 +49,23 @@ public class DatabaseTests
         string root = TestData.Init();
         var jo = JObject.Parse(File.ReadAllText(root + "ECUList/VCU/ecu.json"));
         ((JObject)jo["VariantList"][0]["DynValList"][0]).Remove("BitMask");
+        jo["Endian"] = "Lit";
         Directory.CreateDirectory(root + "ECUList/BadVCU");
         File.WriteAllText(root + "ECUList/BadVCU/ecu.json", jo.ToString());
 
         var ecu = new Vehicle().GetECU("BadVCU");
+        Assert.True(ecu.IsLit);
         var ex = Assert.Throws<InvalidDataEntryException>(() => ecu.GetECU());
         Assert.Contains("VIN", ex.Message);
+        // a second call fails the same way, not with a half-built variant
+        Assert.Throws<InvalidDataEntryException>(() => ecu.GetECU());
+        Assert.Null(ecu.Comm);
+    }
+
+    [Fact]
+    public void AByteListShorterThanItsSlotFillsItsFirstBytes()
+    {
+        var v = new Vehicle().GetECU("VCU").GetECU();
+        Assert.Equal(new byte[] { 0x14, 0x00, 0x08, 0xFF }, Service.Get(v, "ClearDTC", "00 08").Req);
     }
 }

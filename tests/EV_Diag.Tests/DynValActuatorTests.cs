@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using galvovik;
 using MAUI;
 using MAUI.Views;
@@ -167,6 +168,47 @@ public class DynValActuatorTests : IDisposable
         hw.Refuse = r => r[0] == 0x22 && r[1] == 0x01 && r[2] == 0x10 ? TestHw.Negative(0x22, 0x31) : null;
         Assert.False(rtn.ExecSync(sess));
         Assert.Equal("NRC[31]: Request Out Of Range", rtn.Resp.Result);
+    }
+
+    /// <summary>
+    /// Signed, scaled and VIN values on their own, under a culture with a decimal comma.
+    /// </summary>
+    [Fact]
+    public void ValuesDecodeAndEncodeByTheirLayout()
+    {
+        static DynVal Dyn(string bitLen, string bitPos, string mask, string formula = "1,0") => new DynVal(new DorvoRia.cDynVal
+        {
+            ResByteConfig = new DorvoRia.cByteConfig { BytePos = "0", BitLen = bitLen, BitPos = bitPos },
+            BitMask = mask, Formula = formula, Unit = "", Mnemonic = "T"
+        }, new ECUVariant());
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var d = Dyn("12", "0", "-");
+            Assert.True(d.Apply(new byte[] { 0x0F, 0xFE }));
+            Assert.Equal("-2", d.Value);
+            d = Dyn("4", "4", "-");
+            Assert.True(d.Apply(new byte[] { 0xE0 }));
+            Assert.Equal("-2", d.Value);
+            d = Dyn("8", "0", "0", "0.5,-40");
+            Assert.True(d.Apply(new byte[] { 130 }));
+            Assert.Equal("25", d.Value);
+            Assert.Equal(10, IRoutineParam.ApplyConv("0.5:-40", "100"));
+
+            var req = new byte[2];
+            Dyn("16", "0", "-").Reverse(req, "-2");
+            Assert.Equal(new byte[] { 0xFF, 0xFE }, req);
+
+            d = Dyn("24", "0", "#VIN");
+            Assert.True(d.Apply(System.Text.Encoding.ASCII.GetBytes("62 ABC"), 3));
+            Assert.Equal("ABC", d.Value);
+            Assert.False(d.Apply(new byte[] { 0x41 }));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     // ---------------------------------------------------------------- actuators

@@ -226,6 +226,21 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
+    public void AFileThatCannotBeFetchedLeavesTheVersionAsItWas()
+    {
+        ServerRelease();
+        File.Delete(Path.Combine(Srv, "v2", "sub", "b.bin"));
+        Write(Path.Combine(Loc, "ver.json"), "{\"Ver\":\"1.0.0.1\",\"Dir\":\"v1\"}");
+        using var server = new UpdateServer(0, Srv);
+        server.Start();
+        using (new SettingScope("UpdateURL", server.Url + "al/app/do"))
+        {
+            Updater(server).Update(null);
+            Assert.Equal("1.0.0.1", new VerJson(Path.Combine(Loc, "ver.json"), null).Ver);
+        }
+    }
+
+    [Fact]
     public void TheConfiguredServerWinsOverTheAddressInTheCode()
     {
         using var server = new UpdateServer(0, Srv);

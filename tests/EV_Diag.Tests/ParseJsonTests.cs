@@ -22,6 +22,22 @@ public class ParseJsonTests
         var e = Assert.Throws<InvalidDataEntryException>(() => new cService().ParseJson("x.json", "{ \"RxTout\": \"fast\" }"));
         Assert.StartsWith("E3: Invalid entry in: RxTout", e.Message);
         Assert.Throws<InvalidDataEntryException>(() => new cService().ParseJson("x.json", "{ \"RxTout\": 5 ]"));
+
+        // the same bad JSON in a file that an entry names
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "bad.json"), "{ \"BytePos\": \"3\" ]");
+        e = Assert.Throws<InvalidDataEntryException>(() => new cService().ParseJson(Path.Combine(dir, "x.json"), "{ \"ReqByteConfig\": \"@bad.json\" }"));
+        Directory.Delete(dir, true);
+        Assert.StartsWith("E2: Invalid entry in: ReqByteConfig/JsonToken", e.Message);
+    }
+
+    [Fact]
+    public void FramesAndIntegersGiveTheirBytes()
+    {
+        var s = new cService();
+        Assert.Equal(new byte[] { 0x05, 0x0A, 0xBC, 0xAB, 0xCD }, s.ParseFrame("5 ABC\r ABCD\t"));
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, s.ParseInt("$0102030405", 40, false));
+        Assert.Equal(new byte[] { 6, 5, 4, 3, 2, 1 }, s.ParseInt("$010203040506", 48, true));
     }
 
     [Fact]

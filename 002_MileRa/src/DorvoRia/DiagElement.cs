@@ -191,7 +191,7 @@ namespace DorvoRia
 				if (bitlen <= 16) return new byte[] { (byte)((v >> 0) & 0xFF), (byte)((v >> 8) & 0xFF) };
 				if (bitlen <= 24) return new byte[] { (byte)((v >> 0) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 16) & 0xFF) };
 				if (bitlen <= 32) return new byte[] { (byte)((v >> 0) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 24) & 0xFF) };
-				if (bitlen <= 64) return new byte[] { (byte)((v >> 0) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 24) & 0xFF), (byte)((v >> 32) & 0xFF), (byte)((v >> 40) & 0xFF), (byte)((v >> 48) & 0xFF), (byte)((v >> 56) & 0xFF) };
+				if (bitlen <= 64) return new byte[] { (byte)((v >> 0) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 24) & 0xFF), (byte)((v >> 32) & 0xFF), (byte)((v >> 40) & 0xFF), (byte)((v >> 48) & 0xFF), (byte)((v >> 56) & 0xFF) }.Take((bitlen + 7) / 8).ToArray();
 				return new byte[0];
 			}
 			else
@@ -199,7 +199,7 @@ namespace DorvoRia
 				if (bitlen <= 16) return new byte[] { (byte)((v >> 8) & 0xFF), (byte)((v >> 0) & 0xFF) };
 				if (bitlen <= 24) return new byte[] { (byte)((v >> 16) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 0) & 0xFF) };
 				if (bitlen <= 32) return new byte[] { (byte)((v >> 24) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 0) & 0xFF) };
-				if (bitlen <= 64) return new byte[] { (byte)((v >> 56) & 0xFF), (byte)((v >> 48) & 0xFF), (byte)((v >> 40) & 0xFF), (byte)((v >> 32) & 0xFF), (byte)((v >> 24) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 0) & 0xFF) };
+				if (bitlen <= 64) return new byte[] { (byte)((v >> 56) & 0xFF), (byte)((v >> 48) & 0xFF), (byte)((v >> 40) & 0xFF), (byte)((v >> 32) & 0xFF), (byte)((v >> 24) & 0xFF), (byte)((v >> 16) & 0xFF), (byte)((v >> 8) & 0xFF), (byte)((v >> 0) & 0xFF) }.Skip(8 - (bitlen + 7) / 8).ToArray();
 				return new byte[0];
 			}
 		}
@@ -218,8 +218,8 @@ namespace DorvoRia
 
 		/// <summary>
 		/// Tokens split on space, comma or semicolon are read two hex digits at a time, so
-		/// "1A2B,3C" gives 1A 2B 3C; empty tokens add nothing and pairs that fail to parse are
-		/// dropped.
+		/// "1A2B,3C" gives 1A 2B 3C and a lone digit gives one byte; empty tokens add nothing and
+		/// pairs that fail to parse are dropped.
 		/// </summary>
 		public byte[] ParseFrame(string hex, int bitLen = 0 /*unknown*/)
 		{
@@ -239,13 +239,13 @@ namespace DorvoRia
 						return bb.ToArray();
 					}
 					// Odd-length tokens get a leading zero, so "123" reads as 01 23.
-					if (s.Length % 2 == 1)
-						ns = "0" + s;
+					if (ns.Length % 2 == 1)
+						ns = "0" + ns;
 				}
 
 				for (int i = 0; i < ns.Length; i += 2)
 				{
-					String ss2 = ns.Substring(i, 2);
+					String ss2 = ns.Substring(i, Math.Min(2, ns.Length - i));
 					try
 					{
 						bb.Add(byte.Parse(ss2, System.Globalization.NumberStyles.HexNumber));
@@ -366,8 +366,9 @@ namespace DorvoRia
 					catch (InvalidDataEntryException ide)
 					{
 						// Builds a path outward: an inner "E2: Invalid entry in: Foo/Id" under
-						// property Bar becomes "E2: Invalid entry in: Bar/Foo/Id".
-						string identifier = ide.Message.Split(':')[2].Trim();
+						// property Bar becomes "E2: Invalid entry in: Bar/Foo/Id"; a message with fewer
+						// than two ':', such as a JSON syntax error, is kept whole.
+						string identifier = ide.Message.Substring(ide.Message.IndexOf(':', ide.Message.IndexOf(':') + 1) + 1).Trim();
 						throw new InvalidDataEntryException("E2: Invalid entry in: " + m.Name + "/" + identifier);
 					}
 					catch (Exception ex)

@@ -227,7 +227,7 @@ namespace Dalverel.AutoUpdate
                         if ((retry = retry - 1) <= 0)
                         {
                             if (cb == null)
-                                break;
+                                return;
                             if (cb("Error downloading, Do you want to retry", -2) == false)
                             {
                                 cb("Downloading Aborted", -1);

@@ -344,7 +344,7 @@ namespace Dalverel.AutoUpdate
                         }
                         if ((retry = retry - 1) <= 0)
                             if (!conf("Error downloading file: " + f.Name + ", Do you want to retry"))
-                                break;
+                                return false;
                     }
                 }
                 prog?.Invoke(100 * (i + 1) / srvList.Files.Length);

@@ -80,12 +80,12 @@ namespace MileRa.DataModel
                 }
                 
                 // Formula 'factor,offset' gives value = raw × factor + offset, e.g. '0.5,-40'
-                // turns raw 130 into 25. float.Parse uses the current culture.
+                // turns raw 130 into 25. Both are read with '.' as the decimal point in any culture.
                 string[] vals = Formula.Split(',');
                 if (vals.Length == 2)
                 {
-                    factor = float.Parse(vals[0]);
-                    offset = float.Parse(vals[1]);
+                    factor = float.Parse(vals[0], System.Globalization.CultureInfo.InvariantCulture);
+                    offset = float.Parse(vals[1], System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             catch (Exception e)
@@ -257,6 +257,16 @@ namespace MileRa.DataModel
                 // The mask is applied before the sign test and the shift, so iBitMask uses the
                 // unshifted raw layout.
                 Raw &= iBitMask;
+
+                // Moves the field down to bit 0 after masking.
+                if (ResByteConfig.iBitPos > 0)
+                    Raw >>= ResByteConfig.iBitPos;
+
+                // For lengths that are not a multiple of 8, the result is cut to iBitLen bits,
+                // e.g. 12 bits keeps the low 0xFFF.
+                if (ResByteConfig.iBitLen % 8 != 0)
+                    Raw &= (1 << ResByteConfig.iBitLen) - 1;
+
                 if (signed)
                 {
                     // The sign bit is bit iBitLen−1. When it is set, 2^iBitLen is subtracted, e.g.
@@ -267,15 +277,6 @@ namespace MileRa.DataModel
                         Raw -= BitMax * 2;
                     }
                 }
-
-                // Moves the field down to bit 0 after masking and sign handling.
-                if (ResByteConfig.iBitPos > 0)
-                    Raw >>= ResByteConfig.iBitPos;
-
-                // For lengths that are not a multiple of 8, the result is cut to iBitLen bits,
-                // e.g. 12 bits keeps the low 0xFFF.
-                if (ResByteConfig.iBitLen % 8 != 0)
-                    Raw &= (1 << ResByteConfig.iBitLen) - 1;
 
                 float fVal = Raw * factor + offset;
 
@@ -321,7 +322,8 @@ namespace MileRa.DataModel
             switch (SplType)
             {
                 case "#VIN":
-                    Value = System.Text.Encoding.ASCII.GetString(frame, ResByteConfig.iBytePos, ResByteConfig.ByteLen);
+                    if (idx + ResByteConfig.iBytePos + ResByteConfig.ByteLen > frame.Length) return false;
+                    Value = System.Text.Encoding.ASCII.GetString(frame, idx + ResByteConfig.iBytePos, ResByteConfig.ByteLen);
                     return true;
             }
             Value = "Invalid";
@@ -342,7 +344,7 @@ namespace MileRa.DataModel
             dV /= this.factor;
 
             // The cast truncates toward zero, so 12.9 becomes 12.
-            uint Raw = (uint)dV;
+            uint Raw = (uint)(long)dV;
 
             if (ResByteConfig.iBitLen <= 8)
             {

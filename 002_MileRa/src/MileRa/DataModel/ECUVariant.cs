@@ -301,10 +301,10 @@ namespace MileRa.DataModel
         {
             if (enumCache == null)
             {
-                enumCache = new Dictionary<string, Dictionary<long, string>>();
+                var cache = new Dictionary<string, Dictionary<long, string>>();
                 foreach (var e in EnumList)
                 {
-                    if (enumCache.ContainsKey(e.Name)) continue;
+                    if (cache.ContainsKey(e.Name)) continue;
                     Dictionary<long, string> eks = new Dictionary<long, string>();
                     // KeyValues is a comma list of 'Text:Number' pairs, e.g. 'Off:0, On:1' gives
                     // 0→Off and 1→On.
@@ -315,16 +315,17 @@ namespace MileRa.DataModel
                         // Entries that do not split into exactly two parts, such as text that
                         // itself contains ':', are skipped.
                         if (fld.Length != 2) continue;
-                        // A non-numeric number throws FormatException. enumCache is then left
-                        // partly built, and later calls skip building it.
+                        // A non-numeric number throws FormatException before enumCache is set,
+                        // so the next call builds it again.
                         long qq = long.Parse(fld[1].Trim());
                         // On a repeated number the first text is kept; a repeated enum name also
                         // keeps its first definition.
                         if (eks.ContainsKey(qq)) continue;
                         eks.Add(qq, fld[0].Trim());
                     }
-                    enumCache.Add(e.Name, eks);
+                    cache.Add(e.Name, eks);
                 }
+                enumCache = cache;
             }
             if (!enumCache.ContainsKey(swt)) return "";
             Dictionary<long, string> vt = enumCache[swt];

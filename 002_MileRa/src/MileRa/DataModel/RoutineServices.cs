@@ -235,13 +235,13 @@ namespace MileRa.DataModel
         /// <summary>
         /// conv has the form "m:c" and gives the linear value v*m + c. For example, conv "0.5:-40"
         /// and v "100" give 100*0.5 - 40 = 10. A conv without ':' throws IndexOutOfRangeException,
-        /// and Double.Parse follows the current culture.
+        /// and m and c are read with '.' as the decimal point in any culture, v in the current one.
         /// </summary>
         public static double ApplyConv(string conv, string v)
         {
             string[] p = conv.Split(':');
-            double m = Double.Parse(p[0]);
-            double c = Double.Parse(p[1]);
+            double m = Double.Parse(p[0], System.Globalization.CultureInfo.InvariantCulture);
+            double c = Double.Parse(p[1], System.Globalization.CultureInfo.InvariantCulture);
 
             return Double.Parse(v) * m + c;
         }

@@ -44,7 +44,8 @@ namespace MileRa.DataModel
         /// <summary>
         /// Blank text leaves the slot untouched. Text with an inner space is parsed as a byte list;
         /// other text is parsed as a number of bitLen bits in IsLit order. A result longer than the
-        /// slot is dropped silently, and writing past the end of Req throws.
+        /// slot is dropped silently, a shorter one fills the slot's first bytes, and writing past the
+        /// end of Req throws.
         /// </summary>
         private void Subst(string v, int bitLen, int bytLen, int bytPos)
         {
@@ -53,7 +54,7 @@ namespace MileRa.DataModel
             byte[] vb = v.Trim().Contains(" ") ? ParseFrame(v, 0) : ParseInt(v, bitLen, IsLit);
 
             if (bytLen < vb.Length) return;
-            for (int i = 0; i < bytLen; i++)
+            for (int i = 0; i < vb.Length; i++)
             {
                 if (bytPos + i >= Req.Length)
                     throw new InvalidDataEntryException("E24: Incorrect request config in service: " + ServiceName);

@@ -43,11 +43,6 @@ namespace MileRa.DataModel
         private ECUVariant _variant;
         private galvovik.IFrameFormatter _ff;
 
-        public ECU()
-        {
-            IsLit = Endian == "Lit";
-        }
-
         /// <summary>
         /// Only the first variant in VariantList is used. The result is cached, so later calls skip
         /// the copy and InitCache.
@@ -68,12 +63,15 @@ namespace MileRa.DataModel
                 catch (InvalidDataEntryException)
                 {
                     // Rethrown unchanged so the original error code in the message is kept. Any
-                    // other error is logged and reported as E4.
+                    // other error is logged and reported as E4. Either way the variant is dropped,
+                    // so the next call builds it again.
+                    _variant = null;
                     throw;
                 }
                 catch (System.Exception ex)
                 {
                     DBG.LogEx(this, ex);
+                    _variant = null;
                     throw new InvalidDataEntryException("E4: Data loading error: " + ex.Message);
                 }
 
@@ -85,7 +83,7 @@ namespace MileRa.DataModel
             return _variant;
         }
 
-        public readonly bool IsLit;
+        public bool IsLit => Endian == "Lit";
 
         /// <summary>
         /// Built on first read and cached, so later changes to FrameFormatter, ECUId or TesterId do
