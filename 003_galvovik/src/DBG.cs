@@ -40,7 +40,7 @@ public static class DBG
     public static void LogEx(object module, Exception ex)
     {
         LastEx = ex;
-        Log(module, ex.GetType().ToString() + ": " + ex.Message + ": " + ex.StackTrace);
+        Log(module, "{0}", ex.GetType().ToString() + ": " + ex.Message + ": " + ex.StackTrace);
     }
 
     public static  void Log(object module, string format, params object [] args )
