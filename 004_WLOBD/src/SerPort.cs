@@ -313,7 +313,8 @@ public class COMSettings
         cs.WriteTimeout = int.Parse(pars[2]);
         cs.Databits = int.Parse(pars[3]);
         cs.ReadTimeout = int.Parse(pars[4]);
-        cs.Stopbits = (StopBits) ( pars.Length > 05 ? ParseStopBits(pars[5]) : 0);
+        cs.Stopbits = pars.Length > 05 ? ParseStopBits(pars[5]) : StopBits.One;
+        cs.SetDTR = pars.Length > 6 && pars[6] != "0";
         return cs;
     }
 
@@ -346,6 +347,8 @@ class SerPort : IDisposable
     object _qLock = new object();
     AutoResetEvent _qe = new AutoResetEvent(false);
     private bool _stopRequested = false;
+    List<byte> rxFrame = new List<byte>();
+    int rxState;
 
 
 
@@ -598,6 +601,7 @@ class SerPort : IDisposable
 
             _port.DataBits = com.Databits;
             _port.Parity = com.Parity;
+            _port.StopBits = com.Stopbits;
             DisableTX();
             frameSplitter = com.FrameSplitter;
 
@@ -636,8 +640,8 @@ class SerPort : IDisposable
         {
             if (_disposed)  // unusualy case
                 Thread.CurrentThread.Name = "StaleDataRecvd";
-            var frame = new List<byte>();
-            var state = 0;
+            var frame = rxFrame;
+            var state = rxState;
             while (true)
             {
                 
@@ -658,6 +662,7 @@ class SerPort : IDisposable
                 catch( Exception ex)
                 {
                     System.Diagnostics.Debug.Print(ex.Message);
+                    break;
                 }
 
 
@@ -709,8 +714,13 @@ class SerPort : IDisposable
                     }
                 }
             }
-            if (frame.Count > 0)
+            if (frame.Count > 0 && _packetLen == 0)
+            {
                 Append(frame);
+                frame = new List<byte>();
+            }
+            rxFrame = frame;
+            rxState = state;
         }
     }
 

@@ -37,13 +37,13 @@ public class Cmd : ICmd
             case "klinit":
                 CmdId = CMD_KL_BEGIN;
                 var kcfg = new KLCfg(parts, 1);
-                Payload = (kcfg).GetCmdBytes(0);
+                Payload = kcfg.Payload;
                 break;
             case "klsendrecv":
             case "klsend":
                 CmdId = CMD_KL_SENDRCV;
                 var kltx = new KLTxMsg(parts, 1);
-                Payload = kltx.GetCmdBytes(0);
+                Payload = kltx.Payload;
                 break;
             case "klstop":
                 CmdId = CMD_KL_STOP;
@@ -238,6 +238,7 @@ public class Cmd : ICmd
                 Baud = ushort.Parse(parts[idx + 1]);
                 TxMsg = new KLTxMsg(parts, idx + 2);
             }
+            GetPayloadBytes();
         }
 
         protected override byte[] GetPayloadBytes()
@@ -275,10 +276,10 @@ public class Cmd : ICmd
 
         public KLTxMsg(string[] parts, int idx) : base(CMD_KL_SENDRCV)
         {
-            if (parts == null) return;
+            if (parts == null) { GetPayloadBytes(); return; }
 
             int rem = parts.Length - idx;
-            if (rem < 4) return;
+            if (rem < 4) { GetPayloadBytes(); return; }
 
             MinRxLen = ushort.Parse(parts[idx]);
             RxWait_ms = ushort.Parse(parts[idx + 1]);
@@ -369,11 +370,11 @@ public class Cmd : ICmd
             i += 4;
             int len = b[i++];
             if (tid != id) return AddFrameRes.InvalidId;
-            if (len < (MultiRxLen - MultiRxIdx)) return AddFrameRes.InvalidLen;
+            if (len != 8 && len - 1 < (MultiRxLen - MultiRxIdx)) return AddFrameRes.InvalidLen;
             byte idx = b[i++];
             if (idx != MultiRxNxt) return AddFrameRes.InvalidIdx;
             MultiRxNxt = ((MultiRxNxt + 1) & 0xf) | 0x20;
-            for (int j = 0; j < len &&  MultiRxIdx < MultiRxLen && i < b.Length; j++) Payload[MultiRxIdx++] = b[i++];
+            for (int j = 1; j < len &&  MultiRxIdx < MultiRxLen && i < b.Length; j++) Payload[MultiRxIdx++] = b[i++];
             return MultiRxIdx < MultiRxLen ? AddFrameRes.Pending : AddFrameRes.Complete;
         }
 

@@ -31,9 +31,9 @@ namespace MileRa.WLOBD
 
             logCB("File modified: " + GetFileTime(file), 0);
 
+            busy = true;
             Thread t = new Thread(() =>
             {
-                busy = true;
                 AutoResetEvent ev = new AutoResetEvent(false);
 
                 string[] sArgs = Environment.GetCommandLineArgs();

@@ -213,6 +213,8 @@ namespace MileRa.WLOBD
 
         private void FlushQ2Async()
         {
+            if (comm == null)
+                return;
             lock (comm) // lock - GetECUResponse
             {
                 if (multiECUMode && comm.RxQ.Count > 0)
@@ -368,7 +370,7 @@ namespace MileRa.WLOBD
                 {
                     if (comm != null && comm.LastNak != null)
                     {
-                        if (!ECUConfig())
+                        if (ECUConfig())
                         {
                             GetECUResponseMx.Reset();
                             ECUResponse res2 = null;
@@ -500,7 +502,7 @@ namespace MileRa.WLOBD
         private ECUResponse GetECUResponseAsyncCAN(ECURequest rq)
         {
             ECUResponse ee = GetECUResponseAsyncCAN2(rq);
-            if(ee.ErrType == ECUResponse.ErrorType.Timeout)
+            if(ee?.ErrType == ECUResponse.ErrorType.Timeout)
             {
                 Thread.Sleep(500);
                 ee = GetECUResponseAsyncCAN2(rq);

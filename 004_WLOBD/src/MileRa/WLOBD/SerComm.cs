@@ -146,7 +146,7 @@ namespace MileRa.WLOBD
 
             if (frame.Count > 0)
             {
-                st = 1;
+                st = 0;
                 List<byte[]> nf = Parse(frame.ToArray());
 
                 if (nf == null)

@@ -121,6 +121,8 @@ namespace MileRa.WLOBD
                             if(ctWorker.IsCancellationRequested)
                                 return;
                             count = read.Result;
+                            if (count == 0)
+                                break;
 
                         }
                         catch (IOException)
@@ -168,6 +170,7 @@ namespace MileRa.WLOBD
         protected override void _Stop()
         {
             stopped = true;
+            Thread w = worker;
             if (worker != null)
             {
                 ctsWorker.Cancel();
@@ -180,7 +183,7 @@ namespace MileRa.WLOBD
 
             }
             Running = false;
-
+            w?.Join();
         }
     }
 
