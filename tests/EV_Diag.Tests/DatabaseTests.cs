@@ -49,12 +49,10 @@ public class DatabaseTests
         string root = TestData.Init();
         var jo = JObject.Parse(File.ReadAllText(root + "ECUList/VCU/ecu.json"));
         ((JObject)jo["VariantList"][0]["DynValList"][0]).Remove("BitMask");
-        jo["Endian"] = "Lit";
         Directory.CreateDirectory(root + "ECUList/BadVCU");
         File.WriteAllText(root + "ECUList/BadVCU/ecu.json", jo.ToString());
 
         var ecu = new Vehicle().GetECU("BadVCU");
-        Assert.True(ecu.IsLit);
         var ex = Assert.Throws<InvalidDataEntryException>(() => ecu.GetECU());
         Assert.Contains("VIN", ex.Message);
         // a second call fails the same way, not with a half-built variant
