@@ -18,13 +18,14 @@ namespace EV_Diag.Tests;
 public class SpecialFunctionTests : IDisposable
 {
     readonly Diagroot dr;
+    readonly DynValActuatorTests.TestHw hw = new DynValActuatorTests.TestHw();
     IUIView fn;
 
     public SpecialFunctionTests()
     {
         Host.Dispatcher.Install();
         dr = TestData.OpenDemoEV();
-        TestData.Connect(dr, "VCU", new galvovik.HwSim());
+        TestData.Connect(dr, "VCU", hw);
     }
 
     public void Dispose()
@@ -60,6 +61,14 @@ public class SpecialFunctionTests : IDisposable
 
     static void Click(object view, string handler, object sender = null) =>
         view.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { sender, EventArgs.Empty });
+
+    /// <summary>The last request sent that starts with the given bytes.</summary>
+    byte[] LastSent(params byte[] head)
+    {
+        lock (hw.Sent) return hw.Sent.Last(r => r.Take(head.Length).SequenceEqual(head));
+    }
+
+    static void Stops(IUIView f) => Assert.True(Task.Run(f.Stop).Wait(5000), "Stop blocks");
 
     static IEnumerable<T> All<T>(IUIView f) => ((Element)f.Content.Widget).GetVisualTreeDescendants().OfType<T>();
 
@@ -113,6 +122,29 @@ public class SpecialFunctionTests : IDisposable
     }
 
     [Fact]
+    public void C3iOneInjectorWritesKeepTheOthersAndType2RefusesACharOutsideItsAlphabet()
+    {
+        var sf = dr.ActiveECU.GetECU().GetSplFunc("Injector codes (C3i)");
+        string vp = "{'Image':'','InjCount':2,'CodeLen':'3','FrameLen':3,'SKDll':'SKDll1','DiagSession':'DiagSession:$03','Read':'ReadDID:$0200','Write':'WriteC3i'}";
+        (sf.RoutineParam, sf.ViewParam) = ("Type3", vp);
+        var f = Start(new UIC3i(new ViewC3i()), "Injector codes (C3i)");
+        Until(f, () => All<Label>(f).Any(l => l.Text == "Success"));
+        f.HandleActivity(UIEvent.Act2, Tuple.Create(1, new[] { "AAA", "" }));
+        f.HandleActivity(UIEvent.Act2, Tuple.Create(2, new[] { "", "BBB" }));
+        f.HandleActivity(UIEvent.Act1, null);
+        Until(f, () => All<Entry>(f).Select(e => e.Text).SequenceEqual(new[] { "AAA", "BBB" }));
+
+        (sf.RoutineParam, sf.ViewParam) = ("Type2", vp.Replace("2,'CodeLen':'3','FrameLen':3", "1,'CodeLen':'7','FrameLen':5").Replace("WriteC3i", "WriteC3i:$0200"));
+        f = Start(new UIC3i(new ViewC3i()), "Injector codes (C3i)");
+        Until(f, () => All<Label>(f).Any(l => l.Text == "Success"));
+        foreach (var (code, c) in new[] { ("9BCDEFG", '9'), ("ABCDEF0", '0') })
+        {
+            f.HandleActivity(UIEvent.Act2, Tuple.Create(1, new[] { code }));
+            Until(f, () => All<Label>(f).Any(l => l.Text == "Write Err:Invalid Char: " + c));
+        }
+    }
+
+    [Fact]
     public void SpcsRunsItsRoutineAndFillsBeforeDuringAndAfter()
     {
         var f = Start(new UISPCS(new StubToCleanUP.ViewSPCS()), "Injector quantity (SPCS)");
@@ -139,17 +171,21 @@ public class SpecialFunctionTests : IDisposable
     [Fact]
     public void EvacFillRunsBothActuatorsForTheTimesGiven()
     {
-        var view = new ViewEvacFill();
-        var f = Start(new EvacFill(view), "Evacuate & fill");
-        Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
-        Assert.Equal(new[] { "Evacuation time", "Pump start" }, Parameter.list.Select(p => p.Name));
-        Parameter.list[0].Status = "3";
-        Parameter.list[1].Status = "1";
-        var t0 = DateTime.Now;
-        Click(view, "btnStart_Clicked");
-        Until(f, () => Stat(f) == "Evacuate & fill: Completed, 1" && All<UIResult>(f).Any());
-        Assert.InRange((DateTime.Now - t0).TotalSeconds, 3, 8);
-        Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+        foreach (var evac in new[] { 3, 2 })    // opened again, it runs for the times then given
+        {
+            var view = new ViewEvacFill();
+            var f = Start(new EvacFill(view), "Evacuate & fill");
+            Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
+            Assert.Equal(new[] { "Evacuation time", "Pump start" }, Parameter.list.Select(p => p.Name));
+            Parameter.list[0].Status = evac.ToString();
+            Parameter.list[1].Status = "1";
+            var t0 = DateTime.Now;
+            Click(view, "btnStart_Clicked");
+            Until(f, () => Stat(f) == "Evacuate & fill: Completed, 1" && All<UIResult>(f).Any());
+            Assert.InRange((DateTime.Now - t0).TotalSeconds, evac, 8);
+            Assert.Equal(0x01 + evac * 0x10, LastSent(0x31, 0x01, 0xF0, 0x04)[6]);
+            Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
+        }
     }
 
     /// <summary>Repair Bleeding's IView class with what it shows kept.</summary>
@@ -157,12 +193,13 @@ public class SpecialFunctionTests : IDisposable
     {
         public readonly Dictionary<int, string> Rows = new();
         public readonly Dictionary<string, string> Res = new();
+        public int States, Fails;
         public string Stat => StatMsg;
         public override MileRa.UIFlow.View Content => null;
         public override event UIEventHandler UIEvent;
-        public override void SetDataValue(int idx, string status, string result) { lock (Rows) Rows[idx] = status + ", " + result; }
+        public override void SetDataValue(int idx, string status, string result) { lock (Rows) { Rows[idx] = status + ", " + result; Fails += status == "failed" ? 1 : 0; } }
         public override void UpdateResVal(string mne, string v) { lock (Res) Res[mne] = v; }
-        protected override void UpdateState(int st) { }
+        protected override void UpdateState(int st) { States++; }
         public override void UpdatePreCond(string mne, float v, Edituple<float, float, bool> e) { }
         public override void UpdateIdent(string mne, string v) { }
         public override void UpdateDynVal(string mne, string v) { }
@@ -187,6 +224,24 @@ public class SpecialFunctionTests : IDisposable
             Assert.True(SpinWait.SpinUntil(() => { lock (f.Rows) return f.Rows.GetValueOrDefault(i) == "Completed, 1"; }, 10000), wheels[i]);
         }
         Assert.True(SpinWait.SpinUntil(() => f.Stat == "Repair bleeding: Completed, 1" && f.Res.Count == 2, 10000), f.Stat);
+        Assert.True(SpinWait.SpinUntil(() => { lock (hw.Sent) return hw.Sent.Any(r => r.SequenceEqual(new byte[] { 0x2E, 0x01, 0x30, 0x00, 0xAA })); }, 5000), "end-of-line status not written");
+    }
+
+    [Fact]
+    public void RepairBleedingAfterAFailedWheelWaitsForTheNextWithoutRetryingOrSpinning()
+    {
+        var sf = dr.ActiveECU.GetECU().GetSplFunc("Repair bleeding");
+        sf.ViewParam = sf.ViewParam.Replace("DiagSession:$03", "DiagSession");
+        var f = Start(new Bleed(), "Repair bleeding");
+        Assert.True(SpinWait.SpinUntil(() => f.Stat == "Pre-Conditions Passed", 10000));
+        f.HandleActivity(UIEvent.REPAIRBLEED_EXECUTE, "ACTBLEEDFL,0");
+        Assert.True(SpinWait.SpinUntil(() => { lock (f.Rows) return f.Fails > 0; }, 10000));
+        int states = f.States;
+        Thread.Sleep(1000);
+        Assert.Equal("failed, E265: DiagSession Service", f.Rows[0]);
+        Assert.Equal(1, f.Fails);
+        Assert.InRange(f.States - states, 1, 30);
+        Stops(f);
     }
 
     [Fact]
@@ -198,8 +253,10 @@ public class SpecialFunctionTests : IDisposable
         {
             Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
             EolParameter.SelectedItem = EolParameter.list[0];
+            EolParameter.list[0].ActuationTime = run == 0 ? "100" : "50";
             Click(view, "btnStart_Clicked");
             Until(f, () => Stat(f) == "End of line: Completed, 1" && All<UIResult>(f).Any());
+            Assert.Equal(run == 0 ? 100 : 50, LastSent(0x31, 0x01, 0xF0, 0x05)[4]);
             Assert.Equal(new[] { "Completed", "pump Turned ON", "Inlet Valves Turned ON", "Completed" }, EolParameter.list.Select(p => p.Result));
             Assert.All(Values(All<UIResult>(f).Single(), "collectionViewEvacFillResult"), v => Assert.False(string.IsNullOrEmpty(v)));
         }
@@ -218,14 +275,73 @@ public class SpecialFunctionTests : IDisposable
     [Fact]
     public void APreconditionOutOfRangeStopsTheRoutineWithItsMessage()
     {
-        var sf = dr.ActiveECU.GetECU().GetSplFunc("Cooling cycle");
-        sf.ViewParam = sf.ViewParam.Replace("AuxBattVolt,0,25", "VehSpeed,0,10");
-        var f = Start(new UIGenRtn(new ViewGenRtn()), "Cooling cycle");
-        f.HandleActivity(UIEvent.START, null);
-        Until(f, () => Stat(f) == "Precondtion not passed");
-        Thread.Sleep(1000);
-        Assert.Equal("Precondtion not passed", Stat(f));
-        Assert.Equal("Not Tested", dr.ActiveECU.GetECU().GetActuator("ActCool").Status);
+        foreach (var (name, act) in new[] { ("Cooling cycle", "ActCool"), ("Evacuate & fill", "ActEvac"), ("End of line", "ActEolPrime") })
+        {
+            var sf = dr.ActiveECU.GetECU().GetSplFunc(name);
+            sf.ViewParam = sf.ViewParam.Replace("AuxBattVolt,0,25", "VehSpeed,0,10");
+            var f = Start<IUIView>(name == "Cooling cycle" ? new UIGenRtn(new ViewGenRtn()) : name == "End of line" ? new EOL(new ViewEOL()) : new EvacFill(new ViewEvacFill()), name);
+            f.HandleActivity(UIEvent.START, null);
+            Until(f, () => Stat(f) == "Precondtion not passed");
+            Thread.Sleep(1000);
+            Assert.Equal("Precondtion not passed", Stat(f));
+            Assert.Equal("Not Tested", dr.ActiveECU.GetECU().GetActuator(act).Status);
+            Stops(f);
+        }
+    }
+
+    [Fact]
+    public void StopRightAfterInitEndsTheWorkerBeforeItRuns()
+    {
+        var fns = new (string, Func<IUIView>)[] { ("Injector quantity (SPCS)", () => new UISPCS(new StubToCleanUP.ViewSPCS())),
+            ("Evacuate & fill", () => new EvacFill(new ViewEvacFill())), ("End of line", () => new EOL(new ViewEOL())), ("Repair bleeding", () => new Bleed()) };
+        for (int k = 0; k < 10; k++)    // the worker thread may or may not have started when the stop comes
+            foreach (var (name, make) in fns)
+            {
+                var f = make();
+                var t = new Thread(() => { f.Init(dr, name); f.HandleActivity(UIEvent.STOP, null); }) { IsBackground = true };
+                t.Start();
+                Assert.True(t.Join(5000), name + " blocks");
+                f.Stop();
+            }
+    }
+
+    [Fact]
+    public void ARefusedSeedKeyOrPumpShowsTheFailureAndStopReturns()
+    {
+        Func<byte[], galvovik.ECUResponse> noKey = r => r[0] == 0x27 ? DynValActuatorTests.TestHw.Negative(0x27, 0x35) : null;
+        hw.Refuse = noKey;
+        foreach (var name in new[] { "Cooling cycle", "End of line" })
+        {
+            var f = Start<IUIView>(name == "End of line" ? new EOL(new ViewEOL()) : new UIGenRtn(new ViewGenRtn()), name);
+            f.HandleActivity(UIEvent.START, null);
+            Until(f, () => Stat(f)?.StartsWith("Seed request refused") == true);
+            Stops(f);
+        }
+        var b = Start(new Bleed(), "Repair bleeding");
+        Assert.True(SpinWait.SpinUntil(() => b.Stat == "Pre-Conditions Passed", 10000));
+        b.HandleActivity(UIEvent.REPAIRBLEED_EXECUTE, "ACTBLEEDFL,0");
+        Assert.True(SpinWait.SpinUntil(() => { lock (b.Rows) return b.Rows.ContainsKey(0); }, 10000));
+        Stops(b);
+
+        // Evacuate & fill refused only at its final end-of-line write; End of line refused its pump
+        hw.Refuse = null;
+        var view = new ViewEvacFill();
+        var e = Start(new EvacFill(view), "Evacuate & fill");
+        Until(e, () => Stat(e) == "Precondtion OK, waiting for Start");
+        (Parameter.list[0].Status, Parameter.list[1].Status) = ("2", "1");
+        Click(view, "btnStart_Clicked");
+        Until(e, () => Stat(e) == "Test Running...");
+        hw.Refuse = noKey;
+        Until(e, () => Stat(e)?.StartsWith("Exception:  Test Completed, EOL_WRITE FAILED: Seed request refused") == true);
+
+        hw.Refuse = r => r.Take(4).SequenceEqual(new byte[] { 0x2F, 0xF0, 0x20, 0x03 }) ? DynValActuatorTests.TestHw.Negative(0x2F, 0x22) : null;
+        var eolView = new ViewEOL();
+        var eol = Start(new EOL(eolView), "End of line");
+        Until(eol, () => Stat(eol) == "Precondtion OK, waiting for Start");
+        EolParameter.SelectedItem = EolParameter.list[0];
+        Click(eolView, "btnStart_Clicked");
+        Until(eol, () => Stat(eol) == "End of line Run failed: pump not turned ON");
+        Stops(eol);
     }
 
     [Fact]

@@ -255,6 +255,8 @@ namespace MileRa.UIFlow
                             IsLocked = false;
                             return;
                         }
+                        for (i = 0; i < InjCount; i++)
+                            if (selInj <= 0 || (i + 1) == selInj) cachedStr[i] = data[i];
                         break;
                     case "Type2":     
                         if (param.iCodeLen != 7)
@@ -277,6 +279,8 @@ namespace MileRa.UIFlow
                             IsLocked = false;
                             return;
                         }
+                        for (i = 0; i < InjCount; i++)
+                            if (selInj <= 0 || (i + 1) == selInj) cachedStr[i] = data[i];
                         break;                  
                 }
                 UpdateFields(data, "Success");
@@ -354,6 +358,7 @@ namespace MileRa.UIFlow
             {
                 bc -= 5;
                 int z = Map2.IndexOf(inj[i]);
+                if (z < 0) throw new DorvoRia.InvalidDataEntryException("Invalid Char: " + inj[i].ToString());
                 if (bc < 0)
                 {
                     b[bp++] |= (byte)(z >> -bc);
@@ -364,6 +369,7 @@ namespace MileRa.UIFlow
                     b[bp] |= (byte)(z << bc);
             }
             int  x = Map2.IndexOf(inj[6]);
+            if (x < 0) throw new DorvoRia.InvalidDataEntryException("Invalid Char: " + inj[6].ToString());
 
             b[idx + 4] = (byte)(x << 3);
         }

@@ -45,7 +45,7 @@ namespace MileRa.UIFlow
                     {
                         Write(t.Item1, t.Item2);
                     }
-                    catch (FormatException e)
+                    catch (Exception e) when (e is FormatException || e is InvalidDataEntryException)
                     {
                         UpdateStatus(false, "Write Err: " + e.Message);
                         IsLocked = false;

@@ -318,11 +318,11 @@ namespace MileRa.UIFlow
 
         private void RunFunc()
         {
+            stopTrigger.Reset();
+            stopDone.Reset();
+            Stopped = false;
             new Thread(() =>
             {
-                stopTrigger.Reset();
-                stopDone.Reset();
-                Stopped = false;
                 try
                 {
                     RunFuncProc();
@@ -454,7 +454,7 @@ namespace MileRa.UIFlow
                                     StatMsg = "Precondtion not passed";
                                     UpdateState(st);
                                     passed = false;
-                                    st = 2;
+                                    st = 1;
                                     break;
                                 }
                             }
@@ -538,6 +538,12 @@ namespace MileRa.UIFlow
                                     st = 99;
                                     i++;
                                     idx++;
+                                }
+                                else
+                                {
+                                    st = -1;
+                                    StatMsg = name + " Run failed: pump not turned ON";
+                                    UpdateState(st);
                                 }
                             }
                             else if (i == 2)

@@ -76,6 +76,7 @@ namespace MileRa.UIFlow
                     break;
                 case MileRa.UIFlow.UIEvent.Act3:
                     List<Tuple<string, string>> times = (List<Tuple<string, string>>)data;
+                    act.time.Clear();
                     foreach (Tuple<string, string> t in times)
                     {
                         act.time.Add(t.Item2);
@@ -132,7 +133,7 @@ namespace MileRa.UIFlow
             {
                 if (!SKDll.Execute((DataModel.Diagroot)dr, out string Message, out galvovik.ECUResponse ecuResponse))
                 {
-                    return;
+                    throw new InvalidDataEntryException(" Test Completed, EOL_WRITE FAILED: " + Message);
                 }
             }
             if (adj_eol != null)
@@ -224,10 +225,10 @@ namespace MileRa.UIFlow
 
         private void RunFunc()
         {
+            stopTrigger.Reset();
+            stopDone.Reset();
+            Stopped = false;
             new Thread(new ThreadStart(() => {
-                stopTrigger.Reset();
-                stopDone.Reset();
-                Stopped = false;
                 try
                 {
                     RunFuncProc();
@@ -404,7 +405,7 @@ namespace MileRa.UIFlow
                                     StatMsg = "Precondtion not passed";
                                     UpdateState(st);
                                     prepassed = false;
-                                    st = 2;
+                                    st = 1;
                                     break;//break foreach loop
                                 }
                             }

@@ -141,10 +141,10 @@ namespace MileRa.UIFlow {
 			var from_ecu = new List<Tuple<string, string>>();
 		}
 		private void RunFunc() {
+			stopTrigger.Reset();
+			stopDone.Reset();
+			Stopped = false;
 			var t = new Thread(() => {
-				stopTrigger.Reset();
-				stopDone.Reset();
-				Stopped = false;
 				try {
 					RunFuncProc();
 				} catch(Exception ex) {

@@ -255,11 +255,11 @@ namespace MileRa.UIFlow
 
         private void RunFunc()
         {
+            stopTrigger.Reset();
+            stopDone.Reset();
+            Stopped = false;
             new Thread(new ThreadStart(() =>
             {
-                stopTrigger.Reset();
-                stopDone.Reset();
-                Stopped = false;
                 try
                 {
                     RunFuncProc();
@@ -267,13 +267,14 @@ namespace MileRa.UIFlow
                 catch (Exception ex)
                 {
                     SetDataValue(idx, "failed", ex.Message);
-                    RunFunc();
                     DBG.LogEx(this, ex);
                     StatMsg = "Exception: " + ex.Message;
                     UpdateState(2);
                     stopDone.Set();
                     Stopped = true;
                     IsLocked = false;
+                    st = 100;
+                    RunFunc();
                 }
             }))
             { Name = "Proc" + name }.Start();
@@ -394,7 +395,7 @@ namespace MileRa.UIFlow
             ECUResponse badResp;
             if (skDllParam != null && !SKDll.Execute(dr, out reason, out badResp))
             {
-                return;
+                throw new DorvoRia.InvalidDataEntryException(" Test Completed, EOL_WRITE FAILED: " + reason);
             }
 
 
@@ -597,7 +598,7 @@ namespace MileRa.UIFlow
                     case 100:
                         StatMsg = " ";
                         UpdateState(2);
-                        stopTrigger.Set();
+                        stopTrigger.Reset();
                         IsLocked = false;
                         Stopped = false;
                         stopDone.Set();

@@ -152,11 +152,11 @@ namespace MileRa.UIFlow
 
         private void RunFunc()
         {
+            stopTrigger.Reset();
+            stopDone.Reset();
+            Stopped = false;
             new Thread(delegate()
             {
-                stopTrigger.Reset();
-                stopDone.Reset();
-                Stopped = false;
                 try
                 {
                     RunFuncProc();
