@@ -82,6 +82,35 @@ public class DemoSimTests : IClassFixture<DemoSimTests.Sessions>
         Assert.Equal(new byte[] { 0x59, 0x02, 0xFF }, s.ExecService(read).Payload);
     }
 
+    /// <summary>The Demo hardware giving no reply at all (null) to the first Silent reads by identifier.</summary>
+    class SilentHw : galvovik.HwSim
+    {
+        public int Silent;
+
+        public override galvovik.ECUResponse GetECUResponse(galvovik.ECURequest r) =>
+            r.req[0] == 0x22 && Interlocked.Decrement(ref Silent) >= 0 ? null : base.GetECUResponse(r);
+    }
+
+    [Fact]
+    public void ASessionStartedAgainConnectsAndARequestTwiceUnansweredIsSentAgain()
+    {
+        var ecu = f.S["VCU"].ECU;
+        var hw = new SilentHw();
+        var s = new CommSession(ecu);
+        s.Start(hw);
+        Assert.True(SpinWait.SpinUntil(() => hw.HW2ECU, 10000));
+        s.Stop();
+        Thread.Sleep(200);
+        hw.HW2ECU = false;
+        s.Start(hw);
+        Assert.True(SpinWait.SpinUntil(() => hw.HW2ECU, 10000), "no connection after the second start");
+
+        hw.Silent = 2;
+        var r = s.ExecService(Service.Get(ecu.GetECU(), "ReadDID", "$F18C"));
+        s.Stop();
+        Assert.True(r.IsPositive);
+    }
+
     [Fact]
     public void AWrittenValueIsReadBack()
     {

@@ -148,6 +148,20 @@ public class DynValActuatorTests : IDisposable
     }
 
     [Fact]
+    public void ChoosingGroupsOneRightAfterAnotherEndsEachReading()
+    {
+        var adapter = Show<UIDynVal>(ui.DynVal, EGroupType.DynVal);
+        var view = (ViewDynVal)adapter.Content.Widget;
+        ui.L1Selected("Powertrain");
+        var th = new Thread(() =>
+        {
+            for (int i = 0; i < 50; i++) view.SelectL2(i % 2 == 0 ? "Thermal" : "Drive");
+        }) { IsBackground = true };
+        th.Start();
+        Assert.True(th.Join(20000), "a group's reading did not end");
+    }
+
+    [Fact]
     public void RtnDynValReadsEachRequestOnceAndReportsEveryValue()
     {
         var ecu = dr.ActiveECU.GetECU();
@@ -257,6 +271,18 @@ public class DynValActuatorTests : IDisposable
         view.StopRunning();
         Assert.True(th.Join(3000));
         Assert.Equal("Completed", view.Rows[idx].Status);
+    }
+
+    [Fact]
+    public void TheFillPumpIsSwitchedOffWhenTheEvacuationResultCannotBeRead()
+    {
+        var ecu = dr.ActiveECU.GetECU();
+        var act = ecu.GetActuator("ActEvac");
+        act.time.AddRange(new[] { "1", "0" });
+        hw.Refuse = r => r.Length >= 4 && r[0] == 0x31 && r[1] == 0x03 && r[2] == 0xF0 && r[3] == 0x04 ? TestHw.Negative(0x31, 0x22) : null;
+        Assert.False(new RtnActuator(dr, act, ecu.GetActuator("ActEvacPump"), null).ExecSync2(sess));
+        Assert.Equal("Get Result: Failed", act.Status);
+        Assert.Contains(hw.Sent, r => r.Length >= 4 && r[0] == 0x31 && r[1] == 0x02 && r[2] == 0xF0 && r[3] == 0x01);
     }
 
     [Fact]

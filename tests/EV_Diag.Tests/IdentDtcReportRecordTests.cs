@@ -157,4 +157,18 @@ public class IdentDtcReportRecordTests : IDisposable
         Assert.Null(view.LogFile);
         Assert.Equal("Not running", view.Status.Text);
     }
+
+    [Fact]
+    public void RecordWhoseValuesCannotBeReadReportsNotRunning()
+    {
+        Connect("VCU");
+        dr.ActiveECU.GetECU().GetDynValPar("SOC").Service = "NoSuchService";
+        var view = new ViewRecord();
+        var ui = new UIRecord(view);
+        ui.Init(dr, null);
+        view.UIEvent(UIEvent.Act1, 100);
+        Assert.True(SpinWait.SpinUntil(() => !ui.IsLocked, 5000));
+        RunPending(view);
+        Assert.Equal("Not running", view.Status.Text);
+    }
 }

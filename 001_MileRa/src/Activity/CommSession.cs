@@ -49,6 +49,8 @@ namespace MileRa.Activity
         public void Start(IHwLayer hw)
         {
             Stop();
+            ctsAbortMonitor = new CancellationTokenSource();
+            ctAbortMonitor = ctsAbortMonitor.Token;
             Hw = hw;
             Hw.Begin(new HWConfig()
             {
@@ -61,7 +63,7 @@ namespace MileRa.Activity
             {
                 Name = "ProchwMonitor"
             };
-            hwMonitor.Start();
+            hwMonitor.Start(ctAbortMonitor);
         }
 
         /// <summary>
@@ -87,7 +89,7 @@ namespace MileRa.Activity
             // Get Response
             r = Hw.GetECUResponse(new ECURequest(ECU.FF, s.Req));
 
-            switch (r.ErrType)
+            switch (r?.ErrType)
             {
                 case ECUResponse.ErrorType.NoErr: return r;
                 case ECUResponse.ErrorType.NegativeResponse: return r;
@@ -147,8 +149,9 @@ namespace MileRa.Activity
             return StartCommRoutine;
         }
 
-        private void ProchwMonitor()
+        private void ProchwMonitor(object token)
         {
+            CancellationToken ctAbortMonitor = (CancellationToken)token;
             int succ = 0;
             while (true)
             {

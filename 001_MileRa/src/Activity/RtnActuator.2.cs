@@ -99,7 +99,8 @@ namespace MileRa.Activity
 			dynamic hasResVal = !string.IsNullOrEmpty(p.ResVal);
 			dynamic matched = val.Resp.Result == p.ResVal;
 			string result = (hasResVal ? (matched ? "Success" : "Unsuccess") : val.Resp.Result);
-			act.Result = result;
+			if (act.Status != "Stopped")
+				act.Result = result;
 			statusCallback();
 			return true;
 		}

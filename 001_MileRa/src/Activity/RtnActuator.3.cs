@@ -141,7 +141,8 @@ namespace MileRa.Activity
 				}
 				var hasResVal = !string.IsNullOrEmpty(p.ResVal);
 				var matched = check.Resp.Result == p.ResVal;
-				act.Result = hasResVal ? (matched ? "Success" : "Unsuccess") : check.Resp.Result;
+				if (act.Status != "Stopped")
+					act.Result = hasResVal ? (matched ? "Success" : "Unsuccess") : check.Resp.Result;
 				statusCallback();
 
 				return true;

@@ -144,7 +144,8 @@ namespace MileRa.Activity
             // Show result
             var hasResVal = !String.IsNullOrEmpty(p.ResVal);
             var isMatch = r.Resp.Result == p.ResVal;
-            act.Result = hasResVal ? (isMatch ? "Success" : "Unsuccess") : r.Resp.Result;
+            if (act.Status != "Stopped")
+                act.Result = hasResVal ? (isMatch ? "Success" : "Unsuccess") : r.Resp.Result;
             statusCallback.Invoke();
 
             return true;

@@ -75,6 +75,7 @@ namespace MileRa.Activity
                 {
                     if (!ExecRtn(rg, sess, ecu, p.Services[3], p.Mon))
                     {
+                        if (pumpMotorStarts > 0) ExecRtn(new RtnGetVal(), sess, ecu, p2.Services[1], p2.Stop);
                         act.Status = "Monitor: Failed";
                         act.Result = rg.Resp.Result;
                         Resp = rg.Resp;
@@ -120,6 +121,7 @@ namespace MileRa.Activity
             if (AllowStop)
             {
                 if (!ExecRtn(rg, sess, ecu, p.Services[1], p.Stop)) {
+                    if (pumpMotorStarts > 0) ExecRtn(new RtnGetVal(), sess, ecu, p2.Services[1], p2.Stop);
                     act.Status = "Failed";
                     act.Result = rg.Resp.Result;
                     statusCallback();
@@ -128,6 +130,7 @@ namespace MileRa.Activity
             }
 
             if (!ExecRtn(rg, sess, ecu, p.Services[2], p.Res)) {
+                if (pumpMotorStarts > 0) ExecRtn(new RtnGetVal(), sess, ecu, p2.Services[1], p2.Stop);
                 act.Status = "Get Result: Failed";
                 act.Result = rg.Resp.Result;
                 statusCallback();

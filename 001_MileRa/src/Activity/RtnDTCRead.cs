@@ -169,7 +169,7 @@ namespace MileRa.Activity
 			byte[] pl = r.Payload;
 			int ln = s.ResByteConfig.iBitLen / 8;
 			if (ln <= 0) throw new InvalidDataEntryException("DTC ResByteConfig.iBitLen is 0");
-			for (int i = s.ResByteConfig.iBytePos; i < pl.Length - s.ResByteConfig.iBytePos; i += ln)
+			for (int i = s.ResByteConfig.iBytePos; i <= pl.Length - ln; i += ln)
 			{
 				string pcode = GetPCode(pl[i], pl[i + 1]);
 				if (pcode == "U3FFF") { break; }

@@ -267,12 +267,12 @@ namespace MileRa.UIFlow
         public void Reload()
         {
             Stop();
+            stopSignal.Reset();
             thDynList = new Thread(() => {
                 try
                 {
                     var sess = ECUSession.GetSession(dr.ActiveECU);
                     rtn = new RtnDynVal(dynList, false);
-                    stopSignal.Reset();
                     rtn.Valchanged += (string d, string v) =>
                     {
                         for (int i = 0; i < dynList.Count; i++)
@@ -373,11 +373,11 @@ namespace MileRa.UIFlow
             }
             if (IsLocked) return;
             IsLocked = true;
+            stopSignal.Reset();
             thDynList = new Thread(() => {
                 try
                 {
                     rtn = new Activity.RtnDynVal(actList.Values, false);
-                    stopSignal.Reset();
                     rtn.Valchanged += (string d, string v) =>
                     {
                         actList[d].New++;
@@ -412,6 +412,10 @@ namespace MileRa.UIFlow
                     }
                 }
                 catch (ThreadAbortException) { }
+                catch (Exception e)
+                {
+                    DBG.LogEx(this, e);
+                }
                 SetLog(false, 0, null);
                 IsLocked = false;
             })
