@@ -28,7 +28,7 @@ namespace MileRa.Activity
 
             if (act.time.Count < 2)
             {
-                if (!ExecRtn(r, sess, ecu, p.Services[0], act.time[0]))
+                if (!ExecRtn(r, sess, ecu, p.Services[0], p.Start + "," + act.time[0]))
                 {
                     act.Status = "Failed";
                     act.Result = r.Resp.Result;
