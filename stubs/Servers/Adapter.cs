@@ -1,5 +1,5 @@
-// Stand-in for the SELLANIX VCI adapter on Wi-Fi (the device the plug-in 004_WLOBD talks to): a
-// TCP server on 127.0.0.1 speaking the adapter's side of the frame protocol of 004_WLOBD Cmd.cs,
+// Stand-in for the SELLANIX VCI adapter on Wi-Fi (the device the plug-in SELLANIXPlugin talks to): a
+// TCP server on 127.0.0.1 speaking the adapter's side of the frame protocol of SELLANIXPlugin Cmd.cs,
 // 3C CmdId Seq LenLo LenHi payload CS 3E (CS: low byte of the sum of the bytes before it). Every
 // command is answered with its CmdId and Seq and the status 0 (done); READ_VER with the version
 // text. The ECUs behind it answer as the program's Demo simulator does (MileRa.Sim.DemoSim), one
