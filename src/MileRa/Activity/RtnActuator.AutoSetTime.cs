@@ -9,10 +9,10 @@ namespace MileRa.Activity
 	{
 		private bool ExecAuto_n(CommSession sess, dynamic p)
 		{
-			ECUVariant eCUVariant = dr.ActiveECU.GetECU();
+			ECUVariant ecu = dr.ActiveECU.GetECU();
 			RtnGetVal val = new RtnGetVal();
 			p.Timer = Convert.ToUInt32(act.time[0]) * p.conv;
-			if (!Prepare(sess, eCUVariant, eCommParamType.ActuatorDiagSession, eCommParamType.ActuatorSKDll))
+			if (!Prepare(sess, ecu, eCommParamType.ActuatorDiagSession, eCommParamType.ActuatorSKDll))
 				return false;
 			{
 				dynamic paramType = p.GetType();
@@ -20,7 +20,7 @@ namespace MileRa.Activity
 				bool hasMon = paramType.ToString().Contains("MON") && !string.IsNullOrEmpty(p.Services[3]);
 				bool hasTimer = paramType.ToString().Contains("TIMER") && p.Timer > 0;
 				mayStop = AllowStop || (!hasTimer && !hasMon);
-				if (!ExecRtn(val, sess, eCUVariant, p.Services[0], p.Start))
+				if (!ExecRtn(val, sess, ecu, p.Services[0], p.Start))
 				{
 					act.Status = "Failed";
 					act.Result = val.Resp.Result;
@@ -29,18 +29,18 @@ namespace MileRa.Activity
 					return false;
 				}
 				_exitReason exitReason = _exitReason.EXP;
-				DateTime now = DateTime.Now;
+				DateTime start = DateTime.Now;
 				while (true)
 				{
-					double totalMilliseconds = (DateTime.Now - now).TotalMilliseconds;
-					if (hasTimer && totalMilliseconds >= p.Timer)
+					double elapsed = (DateTime.Now - start).TotalMilliseconds;
+					if (hasTimer && elapsed >= p.Timer)
 					{
 						exitReason = _exitReason.TIMER;
 						break;
 					}
 					if (hasMon)
 					{
-						if (!ExecRtn(val, sess, eCUVariant, p.Services[3], p.Mon))
+						if (!ExecRtn(val, sess, ecu, p.Services[3], p.Mon))
 						{
 							act.Status = "Monitor: Failed";
 							act.Result = val.Resp.Result;
@@ -55,7 +55,7 @@ namespace MileRa.Activity
 							break;
 						}
 					}
-					string status = ((hasTimer && !hasMon) ? ("Remaining: " + ((p.Timer - totalMilliseconds) / 1000).ToString("0.0") + " s") : (hasMon ? ("Running: " + (totalMilliseconds / 1000.0).ToString("0.0") + " s") : "Started"));
+					string status = ((hasTimer && !hasMon) ? ("Remaining: " + ((p.Timer - elapsed) / 1000).ToString("0.0") + " s") : (hasMon ? ("Running: " + (elapsed / 1000.0).ToString("0.0") + " s") : "Started"));
 					act.Status = status;
 					statusCallback();
 					if (userFlag.WaitOne(new TimeSpan(0, 0, 0, 0, 100)) && stopped && (AllowStop || (!hasTimer && !hasMon)))
@@ -65,14 +65,14 @@ namespace MileRa.Activity
 					}
 				}
 				Resp = val.Resp;
-				if (AllowStop && !ExecRtn(val, sess, eCUVariant, p.Services[1], p.Stop))
+				if (AllowStop && !ExecRtn(val, sess, ecu, p.Services[1], p.Stop))
 				{
 					act.Status = "Failed";
 					act.Result = val.Resp.Result;
 					statusCallback();
 					return false;
 				}
-				if (!ExecRtn(val, sess, eCUVariant, p.Services[2], p.Res))
+				if (!ExecRtn(val, sess, ecu, p.Services[2], p.Res))
 				{
 					act.Status = "Get Result: Failed";
 					act.Result = val.Resp.Result;
