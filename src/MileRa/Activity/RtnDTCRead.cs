@@ -56,14 +56,14 @@ namespace MileRa.Activity
 			if (!r.IsPositive) return false;
 
 			DTCConfig c = new DTCConfig(v.DTCConfig, v);
-			DynVal[] ss2 = c.GetEnvDynList(code);
-			if (ss2 == null) return false;
-			if (ss2.Length < 1) return false;
+			DynVal[] envDyns = c.GetEnvDynList(code);
+			if (envDyns == null) return false;
+			if (envDyns.Length < 1) return false;
 
 			int l = s.ResByteConfig.iBytePos;
-			for (int k = 0; k < ss2.Length; k++)
+			for (int k = 0; k < envDyns.Length; k++)
 			{
-				DynVal dv = ss2[k];
+				DynVal dv = envDyns[k];
 				if (dv == null) continue;
 				if (r.Payload.Length > l + k) dv.Apply(r.Payload, l + k, false);
 				res.Add(new Tuple<string, string, string>(dv.DispText, dv.Value, dv.Unit));

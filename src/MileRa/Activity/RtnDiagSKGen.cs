@@ -34,9 +34,9 @@ namespace MileRa.Activity
       {
         SeedKeyLoader skl = new SeedKeyLoader();
         skl.LoadDll(dll);
-        if (!skl.Execute(dr, out _, out var x))
+        if (!skl.Execute(dr, out _, out var resp))
         {
-          Resp = x;
+          Resp = resp;
           return false;
         }
       }

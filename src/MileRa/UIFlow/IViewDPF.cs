@@ -107,10 +107,10 @@ namespace MileRa.UIFlow
             var sessInfo = param.DiagSession.Split(':');
             if (sessInfo.Length == 2)
             {
-                var sess = new RtnGenSendRecv { Param = new RoutineParam { FF = com.ECU.FF, Service = Service.Get(ecu, sessInfo[0], sessInfo[1]), } };
-                if (!sess.ExecSync(com))
+                var diagSess = new RtnGenSendRecv { Param = new RoutineParam { FF = com.ECU.FF, Service = Service.Get(ecu, sessInfo[0], sessInfo[1]), } };
+                if (!diagSess.ExecSync(com))
                 {
-                    UpdateStatus(false, "StartDiag Err: " + sess.Resp.Result);
+                    UpdateStatus(false, "StartDiag Err: " + diagSess.Resp.Result);
                     IsLocked = false;
                     return;
                 }
@@ -160,10 +160,10 @@ namespace MileRa.UIFlow
             var ecu = dr.ActiveECU.GetECU();
             var sessInfo = param.DiagSession.Split(':');
             if (sessInfo.Length != 2) throw new InvalidDataEntryException("E32: C3i-Diag Service");
-            var sess = new RtnGenSendRecv { Param = new RoutineParam { FF = com.ECU.FF, Service = Service.Get(ecu, sessInfo[0], sessInfo[1]) } };
-            if (!sess.ExecSync(com))
+            var diagSess = new RtnGenSendRecv { Param = new RoutineParam { FF = com.ECU.FF, Service = Service.Get(ecu, sessInfo[0], sessInfo[1]) } };
+            if (!diagSess.ExecSync(com))
             {
-                UpdateStatus(false, "StartDiag Err: " + sess.Resp.Result);
+                UpdateStatus(false, "StartDiag Err: " + diagSess.Resp.Result);
                 IsLocked = false;
                 return;
             }

@@ -51,7 +51,7 @@ namespace MileRa.UIFlow
         private AutoResetEvent stopDone = new AutoResetEvent(false);
         protected abstract void UpdateState(int st);
         private List<Tuple<string, string, string, string, string>> preCondList;
-        public int flag = 0;
+        public int onOffCount = 0;
         public abstract void UpdatePreCond(string mne, float v, Edituple<float, float, bool> edituple);
         public abstract void SetDataValue(int idx, string status, string result);
 
@@ -95,7 +95,7 @@ namespace MileRa.UIFlow
                     return false;
                 }
             }
-            flag++;
+            onOffCount++;
             return true;
         }
         public bool Act_OnOff(string l, bool On)
@@ -116,7 +116,7 @@ namespace MileRa.UIFlow
                 return false;
             }
 
-            flag++;
+            onOffCount++;
             return true;
         }
         public bool Act_OnOff(ref Actuator splact, bool On)
@@ -329,7 +329,7 @@ namespace MileRa.UIFlow
                 }
                 catch (Exception e)
                 {
-                    if (flag != 0)              //when exception occurs the exception will call this function to null the device.
+                    if (onOffCount != 0)              //when exception occurs the exception will call this function to null the device.
                     {
                         Act_OnOff(Actlist, false);
                     }
@@ -426,10 +426,10 @@ namespace MileRa.UIFlow
                             rtnPreCondDynVal.Init(sess);
                             rtnPreCondDynVal.Valchanged += (mne, v) =>
                             {
-                                float l = preCondRes[mne].Item1;
-                                float m = preCondRes[mne].Item2;
+                                float min = preCondRes[mne].Item1;
+                                float max = preCondRes[mne].Item2;
                                 bool parsed = float.TryParse(v, out float n);
-                                preCondRes[mne].Item3 = !parsed ? false : n > m ? false : n < l ? false : true;
+                                preCondRes[mne].Item3 = !parsed ? false : n > max ? false : n < min ? false : true;
                                 UpdatePreCond(mne, n, preCondRes[mne]);
                             };
                         }

@@ -13,7 +13,7 @@ namespace MileRa.UIFlow
         Boolean Started = false;
         Boolean Stopped = true;
 
-        public int flag1 = 0;
+        public int isNewAct = 0;
         public string act_mnemonic;
 
         public System.Collections.Generic.List<Byte> bytes = new List<byte>();
@@ -21,7 +21,7 @@ namespace MileRa.UIFlow
         public int i = 1;
         public int idx = 0;
         public int res = 0;
-        public string[] s;
+        public string[] actData;
         private List<string> curr_act = new List<string>();
         private String adj_eol;
         private Adjustment adj;
@@ -94,32 +94,32 @@ namespace MileRa.UIFlow
                     Stop2();
                     break;
                 case MileRa.UIFlow.UIEvent.Act3:
-                    s = data.ToString().Split(',');
-                    act_mnemonic = s[0];
+                    actData = data.ToString().Split(',');
+                    act_mnemonic = actData[0];
                     if (curr_act.Count == 0)
                     {
-                        curr_act.Add(s[0]);
+                        curr_act.Add(actData[0]);
                         act.Result = null;
-                        flag1 = 0;
+                        isNewAct = 0;
                     }
                     else
                     {
                         foreach (var f in curr_act)
                         {
-                            flag1 = 1;
-                            if (f == s[0])
+                            isNewAct = 1;
+                            if (f == actData[0])
                             {
-                                flag1 = 0;
+                                isNewAct = 0;
                                 break;
                             }
                         }
                     }
-                    if (flag1 != 0)
+                    if (isNewAct != 0)
                     {
-                        curr_act.Add(s[0]);
+                        curr_act.Add(actData[0]);
                     }
 
-                    idx = Convert.ToInt16(s[1]);
+                    idx = Convert.ToInt16(actData[1]);
 
                     act = ecu.GetActuator(act_mnemonic);
                     act.Result = null;
@@ -137,7 +137,7 @@ namespace MileRa.UIFlow
             this.name = routine.ToString();
             this.dr = dr;
             ecu = dr.ActiveECU.GetECU();
-            flag1 = 0;
+            isNewAct = 0;
             cSplFunc func = ecu.GetSplFunc(routine.ToString());
             SplFnEvacFill_Param viewParam = new SplFnEvacFill_Param(func.ViewParam);
 
@@ -469,9 +469,9 @@ namespace MileRa.UIFlow
                                 float min = preCondRes[mne].Item1;
                                 float max = preCondRes[mne].Item2;
 
-                                float dob;
-                                preCondRes[mne].Item3 = float.TryParse(v, out dob) ? ((dob > max) ? false : (dob < min) ? false : true) : false;
-                                UpdatePreCond(mne, dob, preCondRes[mne]);
+                                float val;
+                                preCondRes[mne].Item3 = float.TryParse(v, out val) ? ((val > max) ? false : (val < min) ? false : true) : false;
+                                UpdatePreCond(mne, val, preCondRes[mne]);
                             };
                         }
                         st = 1;
@@ -582,13 +582,13 @@ namespace MileRa.UIFlow
 
                         if (!rtnActuator.ExecSync(sess))
                         {
-                            curr_act.Remove(s[0]);
+                            curr_act.Remove(actData[0]);
                             st = 100;
                             StatMsg = name + " Run failed: " + galvovik.NegResp.Translate(rtnActuator.Resp);
                         }                    
                         else if (Stopped)
                         {
-                            curr_act.Remove(s[0]);
+                            curr_act.Remove(actData[0]);
                             st = rtnActuator.AllowStop ? 4 : 5;
                             act.Result = "Success";
                         }

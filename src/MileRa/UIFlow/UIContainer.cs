@@ -27,18 +27,18 @@ namespace MileRa.UIFlow
             adjList.Clear();
             foreach(var l in L)
             {
-                var act = e.GetAdjustment(l);
-                if (act == null)
+                var adj = e.GetAdjustment(l);
+                if (adj == null)
                 {
                     continue;
                 }
 
-                var ap = act.GetRoutineParam() as Adjustment_Type1;
+                var ap = adj.GetRoutineParam() as Adjustment_Type1;
                 var dyn = e.GetDynValPar(ap.DynVal);
-                if (dyn == null) throw new DorvoRia.InvalidDataEntryException("DynVal: " + ap.DynVal + " in Adj " + act.Mnemonic + " not Available");
+                if (dyn == null) throw new DorvoRia.InvalidDataEntryException("DynVal: " + ap.DynVal + " in Adj " + adj.Mnemonic + " not Available");
                 lv.Add(dyn);
 
-                adjList.Add(new Tuple<Adjustment, DynVal, Adjustment_Type1>(act, dyn, ap));
+                adjList.Add(new Tuple<Adjustment, DynVal, Adjustment_Type1>(adj, dyn, ap));
             }
 
             var sess = ECUSession.GetSession(dr.ActiveECU);
@@ -48,10 +48,10 @@ namespace MileRa.UIFlow
 
             foreach(var ln in adjList)
             {
-                var act = ln.Item1;
+                var adj = ln.Item1;
                 var dyn = ln.Item2;
                 var ap = ln.Item3;
-                lst.Add(new Tuple<string, string, string, string>(act.Text, dyn.Value, dyn.Unit, ap.UIParam));
+                lst.Add(new Tuple<string, string, string, string>(adj.Text, dyn.Value, dyn.Unit, ap.UIParam));
             }
 
             SetDataFields(lst, (int idx, string v) =>
@@ -314,7 +314,7 @@ namespace MileRa.UIFlow
     {
         private DataModel.Diagroot dr;
         private Activity.CommSession sess;
-        private Dictionary<string, DataModel.DynVal> actList;
+        private Dictionary<string, DataModel.DynVal> recDynVals;
         private Activity.RtnDynVal rtn;
         private Thread thDynList;
         private AutoResetEvent stopSignal = new AutoResetEvent(false);
@@ -333,10 +333,10 @@ namespace MileRa.UIFlow
             this.dr = dr;
             sess = ECUSession.GetSession(dr.ActiveECU);
             var e  = dr.ActiveECU.GetECU();
-            actList = e.GetRecDynVals();
-            if (actList == null) return;
+            recDynVals = e.GetRecDynVals();
+            if (recDynVals == null) return;
             List<string> L = new List<string>();
-            foreach(var l in actList.Values)
+            foreach(var l in recDynVals.Values)
             {
                 L.Add(l.Mnemonic);
                 l.New = 0;
@@ -366,7 +366,7 @@ namespace MileRa.UIFlow
 
         public void Start()
         {
-            if (actList == null)
+            if (recDynVals == null)
             {
                 SetLog(false, 0, null);
                 return;
@@ -377,10 +377,10 @@ namespace MileRa.UIFlow
             thDynList = new Thread(() => {
                 try
                 {
-                    rtn = new Activity.RtnDynVal(actList.Values, false);
+                    rtn = new Activity.RtnDynVal(recDynVals.Values, false);
                     rtn.Valchanged += (string d, string v) =>
                     {
-                        actList[d].New++;
+                        recDynVals[d].New++;
                     };
                     rtn.Init(sess);
 
@@ -401,7 +401,7 @@ namespace MileRa.UIFlow
                         if (to <= DateTime.Now)
                         {
                             List<string> vl = new List<string>();
-                            foreach(var l in actList.Values)
+                            foreach(var l in recDynVals.Values)
                             {
                                 vl.Add(l.New > 0 ? l.Value:"");
                                 l.New = 0;
