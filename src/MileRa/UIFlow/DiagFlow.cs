@@ -48,7 +48,7 @@ namespace MileRa.UIFlow
                             ECUSession.Close(_comm.ECU);
                             return;
                         }
-                        var functions = Translator.GetFunctionArray(((cECU)dr.ActiveECU).VisibleFunctions);
+                        var functions = Translator.GetFunctionArray(dr.ActiveECU.VisibleFunctions);
                         var splfunc = ecu.GetSplFuncGroup();
                         if (splfunc.Count > 0)
                         {

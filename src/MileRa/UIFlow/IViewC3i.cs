@@ -167,7 +167,7 @@ namespace MileRa.UIFlow
                         {
                             cachedStr = new string[InjCount];
                             cachedBytes = red2.Resp.Payload;
-                            cachedOffset = ((cByteConfig)red2.Param.Service.ResByteConfig).iBytePos;
+                            cachedOffset = red2.Param.Service.ResByteConfig.iBytePos;
                             for (int i = 0; i < InjCount; i++)
                             {
                                 string s1 = GetInjString(cachedBytes, cachedOffset + i * param.FrameLen);
@@ -237,7 +237,7 @@ namespace MileRa.UIFlow
                         break;
                     case "Type3":
                         red2.Param.Service = Service.Get(ecu, sa[0], "");
-                        int j = ((cByteConfig)red2.Param.Service.ReqByteConfig).iBytePos;
+                        int j = red2.Param.Service.ReqByteConfig.iBytePos;
                         for (; j <= cachedOffset; j++)
                         {
                             red2.Param.Service.Req[j] = cachedBytes[j];

@@ -67,7 +67,7 @@ namespace MileRa.UIFlow
                 skDllParam = ecu.GetCommParam(param.SKDll);
                 SKDll.LoadDll(skDllParam);
             }
-            InitUI(GetCaseNames(param.Cases), ((cECU)dr.ActiveECU).ECUName);
+            InitUI(GetCaseNames(param.Cases), dr.ActiveECU.ECUName);
             allDyns = GetDynVals(ecu, param.Dyns);
             curCase = 0;
             Reload();

@@ -29,7 +29,7 @@ namespace MileRa.UIFlow
         {
             var sess = ECUSession.GetSession(dr.ActiveECU);
             var ecu = dr.ActiveECU.GetECU();
-            var svc = Service.Get(ecu, ((cECUVariant)ecu).DTCConfig.EraseServices);
+            var svc = Service.Get(ecu, ecu.DTCConfig.EraseServices);
             var ra = new RtnGenSendRecv { Param = new RoutineParam { Service = svc, FF = dr.ActiveECU.FF } };
             ra.ExecSync(sess);
             Reload();
@@ -41,7 +41,7 @@ namespace MileRa.UIFlow
             var rd = new RtnDTCRead(IsHistory);
             rd.ExecSync(sess);
             // Update info
-            var dl = ((cECUVariant)dr.ActiveECU.GetECU()).DTCConfig.GetLinkPath();
+            var dl = dr.ActiveECU.GetECU().DTCConfig.GetLinkPath();
             UpdateCode(dl, rd.Result, delegate (string code)
             {
                 var xrd = new RtnDTCReadEnv(code, IsHistory);

@@ -131,7 +131,7 @@ namespace MileRa.UIFlow
 
             if (skDllParam != null)
             {
-                if (!SKDll.Execute((DataModel.Diagroot)dr, out string Message, out galvovik.ECUResponse ecuResponse))
+                if (!SKDll.Execute(dr, out string Message, out galvovik.ECUResponse ecuResponse))
                 {
                     throw new InvalidDataEntryException(" Test Completed, EOL_WRITE FAILED: " + Message);
                 }
@@ -438,7 +438,7 @@ namespace MileRa.UIFlow
                         if (skDllParam != null)
                         {
                             runSKDLL = true;
-                            if (!SKDll.Execute((DataModel.Diagroot)dr, out string reason, out ECUResponse ecuResponse))
+                            if (!SKDll.Execute(dr, out string reason, out ECUResponse ecuResponse))
                             {
                                 StatMsg = reason;
                                 st = -1; UpdateState(st);
@@ -464,7 +464,7 @@ namespace MileRa.UIFlow
                         break;
 
                     case 3: //main test
-                        rtnActuator = new RtnActuator((DataModel.Diagroot)dr, act, act2, () => 
+                        rtnActuator = new RtnActuator(dr, act, act2, () => 
                         {
                             System.Threading.Thread.Sleep(100);
                             rtnDynVal.ExecSync(sess);

@@ -24,7 +24,7 @@ namespace MileRa.UIFlow
             SetImage(dr.ActiveVeh.GetImageFile());
             var ecu = dr.ActiveECU.GetECU();
             var fields = ecu.GetIdentCodes();
-            fields.Insert(0, ((cVehicle)dr.ActiveVeh).ModelName);
+            fields.Insert(0, dr.ActiveVeh.ModelName);
             SetDataFields(fields.ToArray());
             Reload();
         }

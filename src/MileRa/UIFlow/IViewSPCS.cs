@@ -195,7 +195,7 @@ namespace MileRa.UIFlow
                             AfterList = new List<Tuple<string, string, string>>();
 
                             foreach (DynVal d in mdpList.Values)
-                                B4List.Add(new Tuple<string, string, string>(((cDynVal)d).DispText, d.Value,((cDynVal)d).Unit));
+                                B4List.Add(new Tuple<string, string, string>(d.DispText, d.Value,d.Unit));
                             UpdateMDPList(0, B4List);
                             st = 1;
                             if (Stopped) st = 5;
@@ -262,7 +262,7 @@ namespace MileRa.UIFlow
                                     CurList.Clear();
                                     foreach (DynVal d in mdpList.Values)
                                     {
-                                        CurList.Add(new Tuple<string, string, string>(((cDynVal)d).DispText, d.Value, ((cDynVal)d).Unit));
+                                        CurList.Add(new Tuple<string, string, string>(d.DispText, d.Value, d.Unit));
                                     }                                    
                                     UpdateMDPList(1, CurList);
                                 }
@@ -290,7 +290,7 @@ namespace MileRa.UIFlow
                         else
                         {   
                             foreach (DynVal d in mdpList.Values) 
-                                AfterList.Add(new Tuple<string, string, string>(((cDynVal)d).DispText, d.Value, ((cDynVal)d).Unit));                            
+                                AfterList.Add(new Tuple<string, string, string>(d.DispText, d.Value, d.Unit));                            
                             UpdateMDPList(2,AfterList);
                             st = 5;
                         }
