@@ -66,7 +66,7 @@ namespace MileRa.WLOBD
 
                     logCB("OTA Begin", 0);
 
-                    Cmd cmd = new Cmd(1);
+                    Cmd cmd = new Cmd(Cmd.CMD_OTA_BEGIN);
 
                     ev.Reset();
                     byte[] ba = cmd.GetCmdBytes();
@@ -97,7 +97,7 @@ namespace MileRa.WLOBD
                     }
 
                     logCB("OTA Write", 0);
-                    cmd.CmdId = 2;
+                    cmd.CmdId = Cmd.CMD_OTA_WRITE;
 
                     FileStream fs = File.OpenRead(file);
 
@@ -171,7 +171,7 @@ namespace MileRa.WLOBD
 
                     logCB("OTA Commit", 100);
 
-                    cmd.CmdId = 3;
+                    cmd.CmdId = Cmd.CMD_OTA_FINISH;
 
                     comm.Send(cmd.GetCmdBytes());
 
@@ -196,7 +196,7 @@ namespace MileRa.WLOBD
 
                     logCB("OTA Success, Rebooting...", 100);
 
-                    cmd.CmdId = 0;
+                    cmd.CmdId = Cmd.CMD_RESET;
                     cmd.Payload = null;
                     comm.Send(cmd.GetCmdBytes());
 

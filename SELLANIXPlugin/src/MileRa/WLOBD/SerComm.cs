@@ -201,7 +201,7 @@ namespace MileRa.WLOBD
                     break;
 
                 case 5:
-                    if (len > 4800)
+                    if (len > Cmd.MAXRxFrameLen)
                     {
                         ProcRecursive();
                         break;
