@@ -62,7 +62,7 @@ namespace MileRa.WLOBD
                 foreach (CmdRes r in CmdRes.Parse(b)) 
                     if(r.IsValid && r is CmdResVer v)
                     {
-                        c.Ver = r as CmdResVer;
+                        c.Ver = v;
                         wait4rx.Set();
                     }
 
