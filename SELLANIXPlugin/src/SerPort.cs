@@ -369,11 +369,11 @@ class SerPort : IDisposable
                 {
                     if (_disposed)
                         return;
-                    var bbb = frameSplitter?.Parse(null);
-                    if (bbb!=null)
+                    var frames = frameSplitter?.Parse(null);
+                    if (frames!=null)
                         lock (_qLock)
                         {
-                            foreach (var b in bbb)
+                            foreach (var b in frames)
                             {
                                 _q.Enqueue(b.ToArray());
                             }

@@ -159,23 +159,23 @@ public class Cmd : ICmd
             }
         }
 
-        public CANCfg(uint eCUId, uint devId, uint baud) : base(CMD_CAN_BEGIN)
+        public CANCfg(uint ecuId, uint devId, uint baud) : base(CMD_CAN_BEGIN)
         {
             Baud = baud;
             Dual = 0;
-            if (eCUId <= 0x7ff)
+            if (ecuId <= 0x7ff)
             {
-                Code = (eCUId | devId) << 21;
-                Mask = (eCUId ^ devId) << 21;
+                Code = (ecuId | devId) << 21;
+                Mask = (ecuId ^ devId) << 21;
                 Mask |= 0x1fffff;
             }
             else
             {
-                Code = (eCUId | devId) << 3;
-                Mask = (eCUId ^ devId) << 3;
+                Code = (ecuId | devId) << 3;
+                Mask = (ecuId ^ devId) << 3;
             }
         }
-        public CANCfg(uint eCUId, uint devId, uint baud, string filterMask): base(CMD_CAN_BEGIN)
+        public CANCfg(uint ecuId, uint devId, uint baud, string filterMask): base(CMD_CAN_BEGIN)
         {
             Baud = baud;
             Dual = 0;
@@ -186,16 +186,16 @@ public class Cmd : ICmd
                 Code = uint.Parse(fields[1], System.Globalization.NumberStyles.HexNumber);
                 Mask = uint.Parse(fields[2], System.Globalization.NumberStyles.HexNumber);
             }
-            else if (eCUId <= 0x7ff)
+            else if (ecuId <= 0x7ff)
             {
-                Code = (eCUId | devId) << 21;
-                Mask = (eCUId ^ devId) << 21;
+                Code = (ecuId | devId) << 21;
+                Mask = (ecuId ^ devId) << 21;
                 Mask |= 0x1fffff;
             }
             else
             {
-                Code = (eCUId | devId) << 3;
-                Mask = (eCUId ^ devId) << 3;
+                Code = (ecuId | devId) << 3;
+                Mask = (ecuId ^ devId) << 3;
             }
         }
 

@@ -259,9 +259,9 @@ namespace MileRa.WLOBD
             klHdrMask = args.Length > 1 ? (byte)HexLib.ParseInt(args[1]) : (byte)0xC0;
             ushort fmt = args.Length > 2 ? (byte)HexLib.ParseInt(args[2]) : (ushort)1;
 
-            string kLInit = args.Length > 3 ? args[3] : "81";
+            string klInit = args.Length > 3 ? args[3] : "81";
 
-            Cmd.KLCfg cmd = new Cmd.KLCfg(fmt, baudrate, (byte)cfg.ECUId, (byte)cfg.TesterId, klHdrMask, kLInit);
+            Cmd.KLCfg cmd = new Cmd.KLCfg(fmt, baudrate, (byte)cfg.ECUId, (byte)cfg.TesterId, klHdrMask, klInit);
 
             return comm.Run(cmd, (s, v) =>
             {
@@ -501,13 +501,13 @@ namespace MileRa.WLOBD
 
         private ECUResponse GetECUResponseAsyncCAN(ECURequest rq)
         {
-            ECUResponse ee = GetECUResponseAsyncCAN2(rq);
-            if(ee?.ErrType == ECUResponse.ErrorType.Timeout)
+            ECUResponse res = GetECUResponseAsyncCAN2(rq);
+            if(res?.ErrType == ECUResponse.ErrorType.Timeout)
             {
                 Thread.Sleep(500);
-                ee = GetECUResponseAsyncCAN2(rq);
+                res = GetECUResponseAsyncCAN2(rq);
             }
-            return ee;
+            return res;
         }
         private ECUResponse GetECUResponseAsyncCAN2(ECURequest rq)
         {
@@ -627,22 +627,22 @@ namespace MileRa.WLOBD
                             {
                                 rqp = FormatFFCAN(rxr.Frame.Payload, false);
 
-                                var xx = rq.FF.GetResponse(rqp);
+                                var rsp = rq.FF.GetResponse(rqp);
 
-                                if (xx.ErrType == ECUResponse.ErrorType.ResponsePending)
+                                if (rsp.ErrType == ECUResponse.ErrorType.ResponsePending)
                                 {
                                     rxt = 5000;
                                     continue;
                                 }
 
-                                if (xx.IsPositive || xx.ErrType == ECUResponse.ErrorType.NegativeResponse)
+                                if (rsp.IsPositive || rsp.ErrType == ECUResponse.ErrorType.NegativeResponse)
                                 {
-                                    return xx;
+                                    return rsp;
                                 }
 
-                                if (xx.ErrType == ECUResponse.ErrorType.Timeout || i >= rr.Count)
+                                if (rsp.ErrType == ECUResponse.ErrorType.Timeout || i >= rr.Count)
                                 {
-                                    return xx;
+                                    return rsp;
                                 }
                             }
                         }
