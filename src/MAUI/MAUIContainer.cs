@@ -485,7 +485,7 @@ namespace MAUI
             get
             {
                 if (_uiReport == null)
-                    _uiReport = new UIReport(new StubToCleanUP.ViewReport());
+                    _uiReport = new UIReport(new ViewReport());
                 return _uiReport;
             }
         }
@@ -495,7 +495,7 @@ namespace MAUI
             get
             {
                 if (_uiRecord == null)
-                    _uiRecord = new UIRecord(new StubToCleanUP.ViewRecord());
+                    _uiRecord = new UIRecord(new ViewRecord());
                 return _uiRecord;
             }
         }
@@ -611,7 +611,7 @@ namespace MAUI
             get
             {
                 if (_uiDPF == null)
-                    _uiDPF = new UIDPF(new StubToCleanUP.ViewDPF());
+                    _uiDPF = new UIDPF(new ViewDPF());
                 return _uiDPF;
             }
         }
@@ -631,7 +631,7 @@ namespace MAUI
             get
             {
                 if (_uiSPCS == null)
-                    _uiSPCS = new UISPCS(new StubToCleanUP.ViewSPCS());
+                    _uiSPCS = new UISPCS(new ViewSPCS());
                 return _uiSPCS;
             }
         }

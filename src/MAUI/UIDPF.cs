@@ -1,7 +1,7 @@
 using MileRa.UIFlow;
 using View = MileRa.UIFlow.View;
 
-using StubToCleanUP;
+using MAUI.Views;
 
 namespace MAUI;
 

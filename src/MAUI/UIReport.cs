@@ -1,6 +1,6 @@
 using MileRa.UIFlow;
 using View = MileRa.UIFlow.View;
-using StubToCleanUP;
+using MAUI.Views;
 
 namespace MAUI;
 

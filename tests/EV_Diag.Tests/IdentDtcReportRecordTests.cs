@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls;
 using MileRa.Activity;
 using MileRa.DataModel;
 using MileRa.UIFlow;
-using StubToCleanUP;
 using Xunit;
 
 namespace EV_Diag.Tests;

@@ -93,7 +93,7 @@ public class SpecialFunctionTests : IDisposable
     [Fact]
     public void DpfReadsACasesValuesAndWritesThem()
     {
-        var f = Start(new UIDPF(new StubToCleanUP.ViewDPF()), "Particulate filter (DPF)");
+        var f = Start(new UIDPF(new ViewDPF()), "Particulate filter (DPF)");
         Until(f, () => All<Label>(f).Any(l => l.Text == "Read Success") && All<Entry>(f).Count() == 2);
         f.HandleActivity(UIEvent.Act2, Tuple.Create(3, new[] { Tuple.Create("DpfAshLoad", "42"), Tuple.Create("DpfSootMass", "1250") }));
         Until(f, () => All<Label>(f).Any(l => l.Text == "Write Success"));
@@ -114,7 +114,7 @@ public class SpecialFunctionTests : IDisposable
             Assert.False(c3i.IsLocked);
         }
 
-        var dpf = Start(new UIDPF(new StubToCleanUP.ViewDPF()), "Particulate filter (DPF)");
+        var dpf = Start(new UIDPF(new ViewDPF()), "Particulate filter (DPF)");
         Until(dpf, () => All<Label>(dpf).Any(l => l.Text == "Read Success"));
         dpf.HandleActivity(UIEvent.Act2, Tuple.Create(3, new[] { Tuple.Create("DpfAshLoad", "abc") }));
         Until(dpf, () => All<Label>(dpf).Any(l => l.Text?.StartsWith("Write Err: ") == true));
@@ -147,7 +147,7 @@ public class SpecialFunctionTests : IDisposable
     [Fact]
     public void SpcsRunsItsRoutineAndFillsBeforeDuringAndAfter()
     {
-        var f = Start(new UISPCS(new StubToCleanUP.ViewSPCS()), "Injector quantity (SPCS)");
+        var f = Start(new UISPCS(new ViewSPCS()), "Injector quantity (SPCS)");
         Until(f, () => Stat(f) == "Precondtion OK, waiting for Start");
         f.HandleActivity(UIEvent.Act1, null);
         Until(f, () => All<Label>(f).Any(l => l.Text == "SPCS Completed Successfully..."));
@@ -308,7 +308,7 @@ public class SpecialFunctionTests : IDisposable
     [Fact]
     public void StopRightAfterInitEndsTheWorkerBeforeItRuns()
     {
-        var fns = new (string, Func<IUIView>)[] { ("Injector quantity (SPCS)", () => new UISPCS(new StubToCleanUP.ViewSPCS())),
+        var fns = new (string, Func<IUIView>)[] { ("Injector quantity (SPCS)", () => new UISPCS(new ViewSPCS())),
             ("Evacuate & fill", () => new EvacFill(new ViewEvacFill())), ("End of line", () => new EOL(new ViewEOL())), ("Repair bleeding", () => new Bleed()) };
         for (int k = 0; k < 10; k++)    // the worker thread may or may not have started when the stop comes
             foreach (var (name, make) in fns)

@@ -1,7 +1,7 @@
 /*
  * Views written in code, without XAML, for the screens whose adapters take them from here.
  */
-namespace StubToCleanUP;
+namespace MAUI.Views;
 
 /// <summary>
 /// Record: the period (ms), Start (Act1 with the period) and Stop (Act2), the last recorded values,
