@@ -30,10 +30,10 @@ internal class UISPCS : IViewSPCS
         viewSPCS.SetStatusMsg(this.StatMsg);
         switch (st)
         {
-            case 2:
+            case (int)ItemWave.State.stDone:
                 viewSPCS.EnableState(true, false);
                 break;
-            case 3:
+            case (int)ItemWave.State.stTout:
                 viewSPCS.EnableState(false, true);
                 break;
             default:
@@ -69,10 +69,10 @@ internal class UIGenRtn : IViewGenRtn
         view.SetStatusMsg(this.StatMsg);
         switch (st)
         {
-            case 2:
+            case (int)ItemWave.State.stDone:
                 view.EnableState(true, false);
                 break;
-            case 3:
+            case (int)ItemWave.State.stTout:
                 view.EnableState(false, true);
                 break;
             default:
