@@ -18,17 +18,17 @@ public partial class RepairBleeding_Parameter : ContentView
 
 		List<string> paramList = new List<string>();
 		list = new ObservableCollection<RepairBleedingParameterModelClass>();
-		foreach (Tuple<string, string, string, string> ii2 in p)
+		foreach (Tuple<string, string, string, string> t in p)
 		{
-			paramList.Add(ii2.Item1);
-			paramList.Add(ii2.Item2);
-			paramList.Add(ii2.Item3);
-			paramList.Add(ii2.Item4);
+			paramList.Add(t.Item1);
+			paramList.Add(t.Item2);
+			paramList.Add(t.Item3);
+			paramList.Add(t.Item4);
 		}
 		foreach (string item in paramList)
 		{
-			RepairBleedingParameterModelClass mesurement = new RepairBleedingParameterModelClass { Name = item, Status ="", Result=""};
-			list.Add(mesurement);
+			RepairBleedingParameterModelClass step = new RepairBleedingParameterModelClass { Name = item, Status ="", Result=""};
+			list.Add(step);
 		}
 
 

@@ -28,13 +28,13 @@ public partial class UIResult : ContentView
 			mapDyn.Clear();
 			if (p != null)
 			{
-				foreach (var ii2 in p)
+				foreach (var t in p)
 
 
 				{
-					MesurementModelClass mesurement = new MesurementModelClass { Name = ii2.Item1, Value = "", Unit = ii2.Item3, MNE = ii2.Item1 };
+					MesurementModelClass mesurement = new MesurementModelClass { Name = t.Item1, Value = "", Unit = t.Item3, MNE = t.Item1 };
 					list.Add(mesurement);
-					mapDyn.Add(ii2.Item1, mesurement);
+					mapDyn.Add(t.Item1, mesurement);
 				}
 			}
 

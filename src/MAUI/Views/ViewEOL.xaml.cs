@@ -265,10 +265,10 @@ public partial class ViewEOL : ContentView
     private void btnStart_Clicked(object sender, EventArgs e)
     {
         var selectedItem = EolParameter.SelectedItem;
-        var eOLParameter = EolParameter.list;
+        var paramList = EolParameter.list;
         var timelist = new List<Tuple<string, string>>();
 
-        foreach (var item in eOLParameter)
+        foreach (var item in paramList)
         {
             timelist.Add(new Tuple<string, string>(item.ActuationTime, item.DelayTime));
         }

@@ -162,13 +162,13 @@ public partial class ViewVehicleSelection : ContentView
             {
                 if (s.Contains("/") == false)
                 {
-                    string[] img2 = _callback(ListType.EcuImage, s);
-                    Items.Add(new Item { Name = s, Img = img2[0].ToString() });
+                    string[] ecuImg = _callback(ListType.EcuImage, s);
+                    Items.Add(new Item { Name = s, Img = ecuImg[0].ToString() });
                 }
                 else
                 {
-                    string[] img2 = _callback(ListType.EcuImage, s.Split("/")[0]);
-                    Items.Add(new Item { Name = s.Split("/")[0], Img = img2[0].ToString() });
+                    string[] ecuImg = _callback(ListType.EcuImage, s.Split("/")[0]);
+                    Items.Add(new Item { Name = s.Split("/")[0], Img = ecuImg[0].ToString() });
                     WkUpList.Add(s);
                 }
             }
