@@ -208,13 +208,13 @@ public partial class ViewEOL : ContentView
     internal void UpdateTime(List<Tuple<string, string, string>> p)
     {
     }
-    internal void EnableState(bool v1, bool v2)
+    internal void EnableState(bool canStart, bool canStop)
     {
         
         Dispatcher.Dispatch(() =>
         {
-            btnStart.IsEnabled = v1;
-            btnStop.IsEnabled = v2;
+            btnStart.IsEnabled = canStart;
+            btnStop.IsEnabled = canStop;
         });
     }
 

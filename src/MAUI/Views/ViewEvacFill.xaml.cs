@@ -240,15 +240,15 @@ public partial class ViewEvacFill : ContentView
 	}
 
     /// <summary>
-    /// v1 enables Start and v2 enables Stop. Dispatch posts the change to the UI thread, so the
-    /// diagnostic flow can call this from any thread.
+    /// canStart enables Start and canStop enables Stop. Dispatch posts the change to the UI thread,
+    /// so the diagnostic flow can call this from any thread.
     /// </summary>
-    internal void EnableState(bool v1, bool v2)
+    internal void EnableState(bool canStart, bool canStop)
     {
         Dispatcher.Dispatch(() =>
         {
-            btnStart.IsEnabled = v1;
-            btnStop.IsEnabled = v2;
+            btnStart.IsEnabled = canStart;
+            btnStop.IsEnabled = canStop;
         });
     }
 

@@ -49,12 +49,12 @@ public partial class ViewGenRtn : ContentView
         DynMenu.ItemsSource = Methods;
     }
 
-    internal void EnableState(bool v1, bool v2)
+    internal void EnableState(bool canStart, bool canStop)
     {
         Dispatcher.Dispatch(() =>
         {
-            btnStart.IsEnabled = v1;
-            btnStop.IsEnabled = v2;
+            btnStart.IsEnabled = canStart;
+            btnStop.IsEnabled = canStop;
         });
     }
 

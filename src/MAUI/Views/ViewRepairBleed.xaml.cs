@@ -204,13 +204,13 @@ public partial class ViewRepairBleed : ContentView
         UpdateMenuBackground("Tests");
     }
 
-    internal void EnableState(bool v1, bool v2)
+    internal void EnableState(bool canStart, bool canStop)
     {
         // Ensure UI updates are applied on the main thread
         Dispatcher.Dispatch(() =>
         {
-            btnStart.IsEnabled = v1;
-            btnStop.IsEnabled = v2;
+            btnStart.IsEnabled = canStart;
+            btnStop.IsEnabled = canStop;
         });
     }
 
