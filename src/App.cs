@@ -100,8 +100,7 @@ public static class APP
                 if (btf == 1)
                 {
                     SettingsManager.Default.SaveSetting("BringToFront", 0);
-                    dynamic x = w;
-                    x.BTF();
+                    w.BTF();
                 }
             }
         }) { Name = "BTFMonitor", IsBackground = true }.Start();

@@ -37,8 +37,7 @@ public partial class RepairBleeding_Parameter : ContentView
 
 	internal void SetDataValues(int idx, string status, string result)
 	{
-		var z = idx;
-		if(z == 0 && status == "Completed")
+		if(idx == 0 && status == "Completed")
 		{
 			Screen[] RepairBleedingParameter = new[] {
 			new Screen
@@ -56,11 +55,11 @@ public partial class RepairBleeding_Parameter : ContentView
 				MauiPopup.PopupAction.DisplayPopup(prePopup);
 			});
 		}
-		if (z != -1)
+		if (idx != -1)
 		{
 			// Update the value based on the index
-			list[z].Status = status;
-			list[z].Result = result;
+			list[idx].Status = status;
+			list[idx].Result = result;
 		}
 		else
 		{
