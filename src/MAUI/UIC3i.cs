@@ -17,7 +17,7 @@ internal class UIC3i : IViewC3i
 
     public override void UpdateFields(string?[] data, string err)
     {
-        viewC3i.UpdateFields(data as string[] ?? [], err);
+        viewC3i.UpdateFields(data ?? [], err);
     }
 
     public override void InitUI(int count, int codeLen, string imagePath)

@@ -93,7 +93,7 @@ public partial class ViewDtcs
 
     internal void UpdateStatusBar()
     {
-        statusBar.Text = $"{(DiagData.DR?.ActiveECU?.ECUName != null ? ((DorvoRia.cECU)DiagData.DR.ActiveECU).ECUName : " No ECU Selected")}";
+        statusBar.Text = $"{(DiagData.DR?.ActiveECU?.ECUName != null ? DiagData.DR.ActiveECU.ECUName : " No ECU Selected")}";
     }
 
     void OnECUSelected(string ecuName)

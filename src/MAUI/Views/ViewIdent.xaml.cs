@@ -98,7 +98,7 @@ public partial class ViewIdent : ContentView
 
     internal void UpdateStatusBar()
     {
-        statusBar.Text = (DiagData.DR?.ActiveECU?.ECUName == null) ? " No ECU Selected" : ((cECU)DiagData.DR.ActiveECU).ECUName;
+        statusBar.Text = (DiagData.DR?.ActiveECU?.ECUName == null) ? " No ECU Selected" : DiagData.DR.ActiveECU.ECUName;
     }
     // Event handler for ECU selection
     private void OnECUSelected(string ecuName)
