@@ -280,11 +280,11 @@ namespace MileRa.DataModel
         /// Reverse lookup: returns the number of the first entry whose text matches exactly, or 0
         /// when none does. An enum name that is not in the table throws KeyNotFoundException.
         /// </summary>
-        internal long GetEnumNumber(string swt, string v)
+        internal long GetEnumNumber(string enumName, string v)
         {
             // Called only to build enumCache.
-            if (enumCache == null) GetEnumText(swt, 0);
-            Dictionary<long, string> ts = enumCache[swt];
+            if (enumCache == null) GetEnumText(enumName, 0);
+            Dictionary<long, string> ts = enumCache[enumName];
             foreach (var kvp in ts)
             {
                 if (kvp.Value == v)
@@ -294,10 +294,10 @@ namespace MileRa.DataModel
         }
 
         /// <summary>
-        /// Returns the text for value v of enum swt, or an empty string when the enum or the value
-        /// is unknown.
+        /// Returns the text for value v of the enum enumName, or an empty string when the enum or
+        /// the value is unknown.
         /// </summary>
-        internal string GetEnumText(string swt, long v)
+        internal string GetEnumText(string enumName, long v)
         {
             if (enumCache == null)
             {
@@ -305,7 +305,7 @@ namespace MileRa.DataModel
                 foreach (var e in EnumList)
                 {
                     if (cache.ContainsKey(e.Name)) continue;
-                    Dictionary<long, string> eks = new Dictionary<long, string>();
+                    Dictionary<long, string> texts = new Dictionary<long, string>();
                     // KeyValues is a comma list of 'Text:Number' pairs, e.g. 'Off:0, On:1' gives
                     // 0→Off and 1→On.
                     string[] kvs = e.KeyValues.Split(',');
@@ -317,18 +317,18 @@ namespace MileRa.DataModel
                         if (fld.Length != 2) continue;
                         // A non-numeric number throws FormatException before enumCache is set,
                         // so the next call builds it again.
-                        long qq = long.Parse(fld[1].Trim());
+                        long number = long.Parse(fld[1].Trim());
                         // On a repeated number the first text is kept; a repeated enum name also
                         // keeps its first definition.
-                        if (eks.ContainsKey(qq)) continue;
-                        eks.Add(qq, fld[0].Trim());
+                        if (texts.ContainsKey(number)) continue;
+                        texts.Add(number, fld[0].Trim());
                     }
-                    cache.Add(e.Name, eks);
+                    cache.Add(e.Name, texts);
                 }
                 enumCache = cache;
             }
-            if (!enumCache.ContainsKey(swt)) return "";
-            Dictionary<long, string> vt = enumCache[swt];
+            if (!enumCache.ContainsKey(enumName)) return "";
+            Dictionary<long, string> vt = enumCache[enumName];
             if (!vt.ContainsKey(v)) return "";
             return vt[v];
         }

@@ -233,8 +233,8 @@ namespace MileRa.DataModel
             }
             public bool LoadMRU(string storeName, out string[] data, int maxCount)
             {
-                var data1 = GetSetting(storeName, "");
-                if (data1.Length == 0)
+                var stored = GetSetting(storeName, "");
+                if (stored.Length == 0)
                 {
                     data = null;
                     return false;
@@ -243,7 +243,7 @@ namespace MileRa.DataModel
                 // Splitting into at most maxCount+1 pieces leaves any extra entries joined in the
                 // last piece, and Take then drops that piece. With maxCount 2, "a\tb\tc\td\t"
                 // yields a and b.
-                var recent = data1.Split("\t".ToCharArray(), maxCount + 1, StringSplitOptions.RemoveEmptyEntries);
+                var recent = stored.Split("\t".ToCharArray(), maxCount + 1, StringSplitOptions.RemoveEmptyEntries);
                 data =
                     recent.Length < maxCount
                         ? recent
