@@ -252,8 +252,7 @@ namespace MileRa.DataModel
         /// </summary>
         public static double ApplyEnum(DynVal d, string v)
         {
-            long vv = d.Ecu.GetEnumNumber(d.Enum, v);
-            return vv;
+            return d.Ecu.GetEnumNumber(d.Enum, v);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace MileRa.DataModel
             Dictionary<string, string> _store = new Dictionary<string, string>();
             public FileSettings(string file)
             {
-                _file = _file = file;
+                _file = file;
                 Load(_file);
             }
             void Load(string file)
