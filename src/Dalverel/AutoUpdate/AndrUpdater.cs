@@ -139,7 +139,7 @@ namespace Dalverel.AutoUpdate
                     else if (p == -2)
                         return conf(msg);
                     else
-                        return false; ;
+                        return false;
                 });
             })
             { Name = "UpdateProc" }.Start();
@@ -224,7 +224,7 @@ namespace Dalverel.AutoUpdate
                         {
                             DBG.LogEx(this, ex);
                         }
-                        if ((retry = retry - 1) <= 0)
+                        if (--retry <= 0)
                         {
                             if (cb == null)
                                 return;

@@ -342,7 +342,7 @@ namespace Dalverel.AutoUpdate
                         {
                             DBG.LogEx(this, ex);
                         }
-                        if ((retry = retry - 1) <= 0)
+                        if (--retry <= 0)
                             if (!conf("Error downloading file: " + f.Name + ", Do you want to retry"))
                                 return false;
                     }
