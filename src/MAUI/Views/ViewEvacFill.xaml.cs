@@ -66,7 +66,7 @@ public partial class ViewEvacFill : ContentView
                  new MethodDetail { Name = "Parameters" },
                  new MethodDetail { Name = "Measurement" },
                  new MethodDetail { Name = "Result" },
-            }; ;
+            };
 		DynMenu.ItemsSource = Methods;
 	}
 
